@@ -2,9 +2,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Windows.Forms.Layout;
-using QuaveNex.Core;
-using QuaveNex.Core.Models;
-using QuaveNex.Core.Services;
 using QuaveNex.Models;
 using QuaveNex.Services;
 

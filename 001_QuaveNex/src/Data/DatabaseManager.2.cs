@@ -20,13 +20,13 @@ public sealed partial class DatabaseManager
             Directory = reader.GetString(3),
             Extension = reader.IsDBNull(4) ? string.Empty : reader.GetString(4),
             SizeBytes = reader.IsDBNull(5) ? null : reader.GetInt64(5),
-            CreatedUtc = reader.IsDBNull(6) ? null : DateTime.Parse(reader.GetString(6)),
-            LastModifiedUtc = reader.IsDBNull(7) ? null : DateTime.Parse(reader.GetString(7)),
+            CreatedUtc = reader.IsDBNull(6) ? null : ParseUtc(reader.GetString(6)),
+            LastModifiedUtc = reader.IsDBNull(7) ? null : ParseUtc(reader.GetString(7)),
             Author = reader.IsDBNull(8) ? null : reader.GetString(8),
             OldPath = reader.IsDBNull(9) ? null : reader.GetString(9),
             RelatedEventId = reader.IsDBNull(10) ? null : reader.GetInt64(10),
             ChangeType = Enum.Parse<FileChangeType>(reader.GetString(11)),
-            DetectedUtc = DateTime.Parse(reader.GetString(12)),
+            DetectedUtc = ParseUtc(reader.GetString(12)),
             ProcessId = reader.IsDBNull(13) ? null : reader.GetInt32(13),
             ProcessName = reader.IsDBNull(14) ? null : reader.GetString(14),
             ProcessChain = reader.IsDBNull(15) ? null : reader.GetString(15),
@@ -221,7 +221,7 @@ public sealed partial class DatabaseManager
             SELECT Id, FileName, FullPath, Directory, Extension, SizeBytes, CreatedUtc, LastModifiedUtc, Author, OldPath, RelatedEventId, ChangeType, DetectedUtc, ProcessId, ProcessName, ProcessChain, AgentName, EditorAmbiguous, AgentSessionId
             FROM FileEvents
             WHERE Id > $afterId AND ChangeType <> 'QuaveNex'
-            ORDER BY Id DESC
+            ORDER BY Id ASC
             LIMIT $limit;
             """;
         cmd.Parameters.AddWithValue("$afterId", afterId);

@@ -3,8 +3,6 @@ using System.IO;
 using Microsoft.Data.Sqlite;
 using QuaveNex.Attribution;
 using QuaveNex.Models;
-using QuaveNex.Remote;
-using QuaveNex.Scrubber;
 using QuaveNex.Services;
 using QuaveNex.Snapshots;
 

@@ -350,7 +350,7 @@ public sealed partial class DatabaseManager
     {
         // Empty entries and surrounding spaces are removed, so a missing setting yields an empty
         // list.
-        return (value ?? string.Empty).Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        return (value ?? string.Empty).Split(';').Select(entry => entry.Trim()).Where(entry => entry.Length > 0).ToList();
     }
 
     /// <summary>
@@ -507,11 +507,11 @@ public sealed partial class DatabaseManager
         // SUM into 0.
         reader.Read();
         return new SnapshotStats(
-            CurrentCount: reader.GetInt64(0),
-            ObjectCount: reader.GetInt64(1),
+            Versions: reader.GetInt64(0),
+            Copies: reader.GetInt64(1),
             StoredBytes: reader.GetInt64(2),
-            UncompressedBytes: reader.GetInt64(3),
-            SnapshotWatchCount: reader.GetInt32(4));
+            OriginalBytes: reader.GetInt64(3),
+            FoldersOn: reader.GetInt32(4));
     }
 
     private static QuaveNex.Models.FileVersion? LatestFileVersion(SqliteConnection conn, SqliteTransaction? tx, string path)

@@ -75,8 +75,8 @@ public sealed class CommandServer : IAsyncDisposable
     {
         string? userName = null;
         var copy = new CopyCache();
-        var reader = new StreamReader(pipe, Encoding.UTF8, true, leaveOpen: true);
-        var writer = new StreamWriter(pipe, new UTF8Encoding(false), leaveOpen: true) { AutoFlush = true };
+        var reader = new StreamReader(pipe, Encoding.UTF8, true, bufferSize: 1024, leaveOpen: true);
+        var writer = new StreamWriter(pipe, new UTF8Encoding(false), bufferSize: 1024, leaveOpen: true) { AutoFlush = true };
         try
         {
             while (!token.IsCancellationRequested && pipe.IsConnected)

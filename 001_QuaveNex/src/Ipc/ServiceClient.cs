@@ -170,8 +170,8 @@ public sealed class ServiceClient : IDisposable
         }
 
         _pipe = pipe;
-        _reader = new StreamReader(pipe, Encoding.UTF8, true, leaveOpen: true);
-        _writer = new StreamWriter(pipe, new UTF8Encoding(false), leaveOpen: true) { AutoFlush = true };
+        _reader = new StreamReader(pipe, Encoding.UTF8, true, bufferSize: 1024, leaveOpen: true);
+        _writer = new StreamWriter(pipe, new UTF8Encoding(false), bufferSize: 1024, leaveOpen: true) { AutoFlush = true };
     }
 
     private void Disconnect()

@@ -18,7 +18,7 @@ public static class BetaExpiry
     /// <summary>The build-date ceiling. A beta never runs past 90 days after its build, even on its first run.</summary>
     public const int CeilingDays = 90;
     /// <summary>
-    /// Within this many days of the end the state reads Warning instead of Running; with 7 days
+    /// Within this many days of the end the state reads Ending instead of Running; with 7 days
     /// left it warns, with 8 it doesn't.
     /// </summary>
     public const int WarningDays = 7;
@@ -112,7 +112,7 @@ public static class BetaExpiry
         // never 0.
         var daysLeft = Math.Max(1, (int)Math.Ceiling((end - nowUtc).TotalDays));
         return new BetaStatus(
-            daysLeft <= WarningDays ? BetaState.Warning : BetaState.Running,
+            daysLeft <= WarningDays ? BetaState.Ending : BetaState.Running,
             started,
             end,
             daysLeft);
@@ -230,7 +230,7 @@ public static class BetaExpiry
     /// would never see the 64-bit process's copy.
     /// </summary>
     private static RegistryKey RegistryKey64() =>
-        RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+        Microsoft.Win32.RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
 
     private static DateTime? Parse(string? value)
     {

@@ -159,7 +159,7 @@ public sealed class BurstWatcher(DatabaseManager db, Action<string> log, TimeSpa
             var emitted = new BurstRecord(
                 id, candidate.Folder, candidate.StartUtc, nowUtc,
                 group.ProcessName, group.AgentName, group.AgentSessionId,
-                group.Deleted, group.Renamed, group.Changed, SentUtc: null);
+                group.Deleted, group.Renamed, group.Changed, AlertedUtc: null);
             _db.LogJournalEvent("Burst Detected", Describe(emitted), "QuaveNexAI Monitor");
             _log($"Burst: {Describe(emitted)}");
             Interlocked.Increment(ref BurstsFound);

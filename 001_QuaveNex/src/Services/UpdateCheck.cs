@@ -121,8 +121,8 @@ public static class UpdateCheck
         // exists.
         var verdict =
             minimum is not null && installed < minimum ? UpdateVerdict.TooOld
-            : latest > installed ? UpdateVerdict.Newer
-            : UpdateVerdict.Current;
+            : latest > installed ? UpdateVerdict.NewerAvailable
+            : UpdateVerdict.UpToDate;
 
         // The non-null assertions hold because the parsed versions were non-null only for non-null
         // text.

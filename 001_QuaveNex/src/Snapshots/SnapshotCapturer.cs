@@ -254,7 +254,7 @@ public sealed partial class SnapshotCapturer : IDisposable
             // folder entry.
             case FileChangeType.Created or FileChangeType.Modified when Directory.Exists(path):
                 if (touch.ChangeType == FileChangeType.Created && !IsExcludedFolder(path))
-                    _work.Enqueue(() => Record(path, FileVersion.KindFolder, null, touch.Utc));
+                    _work.Enqueue(() => Record(path, FileVersion.Folder, null, touch.Utc));
                 break;
 
             case FileChangeType.Created or FileChangeType.Modified:
@@ -326,7 +326,7 @@ public sealed partial class SnapshotCapturer : IDisposable
             // checked.
             if (latest is { IsPresent: true })
             {
-                Record(path, FileVersion.KindAbsent, null, utc);
+                Record(path, FileVersion.Absent, null, utc);
                 return;
             }
 
@@ -334,7 +334,7 @@ public sealed partial class SnapshotCapturer : IDisposable
             // now becomes absent too.
             foreach (var child in _db.GetLatestFileVersionsUnder(path))
                 if (!File.Exists(child.Path))
-                    Record(child.Path, FileVersion.KindAbsent, null, utc);
+                    Record(child.Path, FileVersion.Absent, null, utc);
         }
     }
 
@@ -355,7 +355,7 @@ public sealed partial class SnapshotCapturer : IDisposable
                     var movedTo = newPath + child.Path[oldPath.Length..];
                     // The old path is marked absent before the carry so each file's old and new
                     // timelines both show the move.
-                    Record(child.Path, FileVersion.KindAbsent, null, utc);
+                    Record(child.Path, FileVersion.Absent, null, utc);
 
                     // Carry the last known version over to where each file now lives, so the
                     // timeline of the renamed folder continues instead of restarting at a scan.
@@ -373,7 +373,7 @@ public sealed partial class SnapshotCapturer : IDisposable
         var from = fromInScope ? _db.GetLatestFileVersion(oldPath) : null;
         if (from is { IsPresent: true })
         {
-            Record(oldPath, FileVersion.KindAbsent, null, utc);
+            Record(oldPath, FileVersion.Absent, null, utc);
 
             if (toInScope && !IsExcluded(newPath))
                 Carry(newPath, from, utc);
@@ -395,7 +395,7 @@ public sealed partial class SnapshotCapturer : IDisposable
         try
         {
             lock (_captureLock)
-                if (_db.RecordFileVersion(path, kind, hash, utc, lastEventId: LastEventId(path)) && kind == FileVersion.KindAbsent)
+                if (_db.RecordFileVersion(path, kind, hash, utc, fileEventId: LastEventId(path)) && kind == FileVersion.Absent)
                     Interlocked.Increment(ref _absent);
         }
         catch (Exception ex)
@@ -516,14 +516,14 @@ public sealed partial class SnapshotCapturer : IDisposable
             {
                 case CaptureOutcome.Stored:
                     _db.RecordSnapshotObject(result.Hash!, result.SizeBytes, result.StoredBytes);
-                    Count(_db.RecordFileVersion(path, FileVersion.KindVersion, result.Hash,
+                    Count(_db.RecordFileVersion(path, FileVersion.Version, result.Hash,
                         capture.LastTouchUtc, result.SizeBytes, result.ModifiedUtc,
                         LastEventId(path), Sources.Watcher), ref _stored);
                     break;
 
                 case CaptureOutcome.TooLarge:
                     // Recorded rather than silently dropped: "skipped" is itself information.
-                    Count(_db.RecordFileVersion(path, FileVersion.KindSkipped, null,
+                    Count(_db.RecordFileVersion(path, FileVersion.Skipped, null,
                         capture.LastTouchUtc, result.SizeBytes, result.ModifiedUtc,
                         LastEventId(path)), ref _skipped);
                     break;
@@ -540,7 +540,7 @@ public sealed partial class SnapshotCapturer : IDisposable
                     else
                         // A version that says we *tried* beats none at all, which would read as a
                         // file we forgot existed.
-                        Count(_db.RecordFileVersion(path, FileVersion.KindSkipped, null,
+                        Count(_db.RecordFileVersion(path, FileVersion.Skipped, null,
                             capture.LastTouchUtc, result.SizeBytes, result.ModifiedUtc,
                             LastEventId(path)), ref _skipped);
                     break;
@@ -590,7 +590,7 @@ public sealed partial class SnapshotCapturer : IDisposable
                     _db.RecordSnapshotObject(result.Hash!, result.SizeBytes, result.StoredBytes);
                     // False from the database means the content equals the latest recorded
                     // version, so nothing new was added.
-                    if (!_db.RecordFileVersion(path, FileVersion.KindVersion, result.Hash,
+                    if (!_db.RecordFileVersion(path, FileVersion.Version, result.Hash,
                             touch, result.SizeBytes, result.ModifiedUtc, LastEventId(path), Sources.PreEdit))
                     {
                         Interlocked.Increment(ref _unchanged);
@@ -601,7 +601,7 @@ public sealed partial class SnapshotCapturer : IDisposable
                     return PreEditOutcome.Stored;
 
                 case { Outcome: CaptureOutcome.TooLarge } result:
-                    Count(_db.RecordFileVersion(path, FileVersion.KindSkipped, null,
+                    Count(_db.RecordFileVersion(path, FileVersion.Skipped, null,
                         touch, result.SizeBytes, result.ModifiedUtc, LastEventId(path), Sources.PreEdit), ref _skipped);
                     return PreEditOutcome.TooLarge;
 
@@ -701,7 +701,7 @@ public sealed partial class SnapshotCapturer : IDisposable
     {
         _db.RecordSnapshotObject(result.Hash!, result.SizeBytes, result.StoredBytes);
 
-        var added = _db.RecordFileVersion(path, FileVersion.KindVersion, result.Hash, readUtc,
+        var added = _db.RecordFileVersion(path, FileVersion.Version, result.Hash, readUtc,
             result.SizeBytes, result.ModifiedUtc, source: Sources.Scan);
         if (added)
             Interlocked.Increment(ref _stored);

@@ -1,5 +1,3 @@
-using QuaveNex.Snapshots.Models;
-
 namespace QuaveNex.Snapshots;
 
 /// <summary>The full change list for one session detected by the agent.</summary>

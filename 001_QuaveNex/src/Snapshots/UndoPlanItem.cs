@@ -26,6 +26,6 @@ public sealed record UndoPlanItem(
     string? SkippedFolder = null)
 {
     /// <summary>Whether the line changes anything at all.</summary>
-    public bool IsChange => Action is UndoAction.Restore or UndoAction.Delete or UndoAction.Move
-        or UndoAction.Restamp or UndoAction.Reopen;
+    public bool IsChange => Action is UndoAction.Move or UndoAction.Restore or UndoAction.Revert
+        or UndoAction.Remove or UndoAction.RemoveFolder;
 }
