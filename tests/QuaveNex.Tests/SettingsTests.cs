@@ -25,6 +25,7 @@ public class SettingsTests
         Assert.Equal(250, Db.GetBatchSize());
         Assert.Equal((int)FileEventProcessor.DefaultBatchWait.TotalMilliseconds, Db.GetBatchWaitMilliseconds());
 
+        Db.SetSetting("BurstThreshold", "");
         Assert.Equal((true, BurstDetector.DefaultThreshold, 10), (Db.GetBurstAlerts(), Db.GetBurstThreshold(), Db.GetBurstWindowSeconds()));
         Db.SetBurstAlerts(false);
         Db.SetBurstThreshold(5);

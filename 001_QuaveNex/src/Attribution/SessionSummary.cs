@@ -218,14 +218,14 @@ public static class SessionSummarizer
         if (parents.Count == 0)
             return null;
 
-        // Paths are split on backslashes only; "C:\\work\\a" and "C:\\work\\b" share depth 2,
+        // Paths are split on the platform's separator; "C:\\work\\a" and "C:\\work\\b" share depth 2,
         // giving "C:\\work".
-        string[] shared = parents[0].TrimEnd('\\').Split('\\');
+        string[] shared = parents[0].TrimEnd(Path.DirectorySeparatorChar).Split(Path.DirectorySeparatorChar);
         int depth = shared.Length;
 
         foreach (string parent in parents.Skip(1))
         {
-            string[] parts = parent.TrimEnd('\\').Split('\\');
+            string[] parts = parent.TrimEnd(Path.DirectorySeparatorChar).Split(Path.DirectorySeparatorChar);
             int match = 0;
             while (match < depth && match < parts.Length && string.Equals(parts[match], shared[match], StringComparison.OrdinalIgnoreCase))
                 match++;
@@ -236,10 +236,10 @@ public static class SessionSummarizer
         if (depth == 0)
             return null;
 
-        string folder = string.Join('\\', shared.Take(depth));
+        string folder = string.Join(Path.DirectorySeparatorChar, shared.Take(depth));
         // A shared drive alone gives "C:", which names the current folder on that drive, so the
         // backslash is restored to mean its root.
-        return folder.EndsWith(':') ? folder + '\\' : folder;
+        return folder.EndsWith(':') ? folder + Path.DirectorySeparatorChar : folder;
     }
 
     private sealed class Track

@@ -59,9 +59,10 @@ public sealed partial class DatabaseManager
             return new DatabaseManager(Path.Combine(overridden, DatabaseFileName), null);
         }
 
+        // DoNotVerify: a folder not made yet still has its name, and ResolveDatabaseLocation makes it.
         var location = ResolveDatabaseLocation(
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), OwnAgentName),
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), OwnAgentName));
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), OwnAgentName),
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData, Environment.SpecialFolderOption.DoNotVerify), OwnAgentName));
         return new DatabaseManager(location.DatabasePath, location.Note);
     }
 

@@ -269,6 +269,20 @@ public sealed partial class DatabaseManager
     }
 
     /// <summary>
+    /// Starts a folder's undo promise once its first copies are taken; a promise already running
+    /// keeps its start, and a folder with snapshots off has none.
+    /// </summary>
+    public void SetSnapshotsFromUtc(long id, DateTime utc)
+    {
+        using var conn = OpenConnection();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = "UPDATE MonitoredFolders SET SnapshotsFromUtc = $from WHERE Id = $id AND Snapshots = 1 AND SnapshotsFromUtc IS NULL;";
+        cmd.Parameters.AddWithValue("$from", utc.ToUniversalTime().ToString("o"));
+        cmd.Parameters.AddWithValue("$id", id);
+        cmd.ExecuteNonQuery();
+    }
+
+    /// <summary>
     /// Whether the folder's add/change prompt is muted ("Don't ask again").
     /// Per folder, so muting one folder leaves the others prompting.
     /// </summary>
@@ -468,7 +482,7 @@ public sealed partial class DatabaseManager
     {
         // A trailing backslash is trimmed first so that "C:\Data\" and "C:\Data" build the same
         // bounds instead of "C:\Data\\".
-        var prefix = folder.TrimEnd('\\');
+        var prefix = folder.TrimEnd(Path.DirectorySeparatorChar);
         using var conn = OpenConnection();
         using var cmd = conn.CreateCommand();
         // Rows are ranked per path before the Kind filter is applied. A path whose newest row is
@@ -479,13 +493,14 @@ public sealed partial class DatabaseManager
                           "    FROM FileVersions\n" +
                           "    WHERE Path > $from AND Path < $to AND Kind <> 'folder')\n" +
                           "WHERE Newest = 1 AND Kind IN ('version', 'skipped', 'evicted');";
-        cmd.Parameters.AddWithValue("$from", prefix + @"\");
-        // ']' is the character right after '\' in ordinal order, so the half-open text range from
-        // "prefix\" to "prefix]" matches exactly the paths that start with "prefix\". For example,
+        cmd.Parameters.AddWithValue("$from", prefix + Path.DirectorySeparatorChar);
+        // The character right after the separator in ordinal order (']' after '\', '0' after '/')
+        // closes the half-open text range from "prefix\" to "prefix]", which matches exactly the
+        // paths that start with "prefix\". For example,
         // folder "C:\Data" gives the bounds "C:\Data\" and "C:\Data]", which takes in
         // "C:\Data\a.txt" but not "C:\DataOld\a.txt". This relies on SQLite's default binary
         // comparison of the Path column.
-        cmd.Parameters.AddWithValue("$to", prefix + "]");
+        cmd.Parameters.AddWithValue("$to", prefix + (char)(Path.DirectorySeparatorChar + 1));
         return ReadFileVersions(cmd);
     }
 

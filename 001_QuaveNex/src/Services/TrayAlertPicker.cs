@@ -42,10 +42,10 @@ public static class TrayAlertPicker
 
             // Trimming lets "C:\Work" and "C:\Work\" compare alike before the separator is
             // appended.
-            var root = folder.Path.TrimEnd('\\');
+            var root = folder.Path.TrimEnd(Path.DirectorySeparatorChar);
             // Appending the separator stops "C:\Work" from claiming "C:\Workshop\a.txt"; the
             // folder path itself never matches.
-            if (!path.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase))
+            if (!path.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
                 continue;
             }
@@ -54,13 +54,13 @@ public static class TrayAlertPicker
             {
                 // A non-recursive folder owns only files directly inside it, so
                 // "C:\Work\sub\a.txt" is rejected by "C:\Work".
-                var dir = Path.GetDirectoryName(path)?.TrimEnd('\\');
+                var dir = Path.GetDirectoryName(path)?.TrimEnd(Path.DirectorySeparatorChar);
                 if (!string.Equals(dir, root, StringComparison.OrdinalIgnoreCase)) continue;
             }
 
             // Longest root wins: "C:\Work\App" beats "C:\Work"; on equal length the earlier folder
             // stays.
-            if (best is null || root.Length > best.Path.TrimEnd('\\').Length)
+            if (best is null || root.Length > best.Path.TrimEnd(Path.DirectorySeparatorChar).Length)
             {
                 best = folder;
             }

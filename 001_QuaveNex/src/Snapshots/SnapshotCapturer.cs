@@ -90,7 +90,7 @@ public sealed partial class SnapshotCapturer : IDisposable
         _log = log ?? (_ => { });
         // The trailing separator makes this a folder prefix, so a sibling folder whose name merely
         // starts with the same letters is not treated as our own data.
-        _ownDataDirectory = Path.GetDirectoryName(Path.GetFullPath(db.DatabasePath))!.TrimEnd('\\') + '\\';
+        _ownDataDirectory = Path.GetDirectoryName(Path.GetFullPath(db.DatabasePath))!.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
     }
 
     /// <summary>How many background scans have completed since start-up.</summary>
@@ -157,7 +157,7 @@ public sealed partial class SnapshotCapturer : IDisposable
     {
         var next = folders
             .Where(f => f.IsEnabled && f.Snapshots)
-            .Select(f => new Root(Path.GetFullPath(f.Path).TrimEnd('\\'), f.IncludeSubfolders, f.Id))
+            .Select(f => new Root(Path.GetFullPath(f.Path).TrimEnd(Path.DirectorySeparatorChar), f.IncludeSubfolders, f.Id))
             .ToList();
         var policy = _db.GetSnapshotPolicy();
 
@@ -200,13 +200,13 @@ public sealed partial class SnapshotCapturer : IDisposable
 
         lock (_gate)
         {
-            var full = Path.GetFullPath(folderPath).TrimEnd('\\');
+            var full = Path.GetFullPath(folderPath).TrimEnd(Path.DirectorySeparatorChar);
             // A root matches when it equals the lost folder, contains it, or lies inside it, so
             // losing a parent folder rescans the covered folder below it.
             root = _roots.FirstOrDefault(r =>
                 r.Path.Equals(full, StringComparison.OrdinalIgnoreCase) ||
-                full.StartsWith(r.Path + '\\', StringComparison.OrdinalIgnoreCase) ||
-                r.Path.StartsWith(full + '\\', StringComparison.OrdinalIgnoreCase));
+                full.StartsWith(r.Path + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
+                r.Path.StartsWith(full + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
         }
 
         if (root is null)
@@ -695,6 +695,82 @@ public sealed partial class SnapshotCapturer : IDisposable
     }
 
     /// <summary>
+    /// Sweeps a folder: every file whose content differs from its latest version gets a new one,
+    /// and files on record that are gone now are recorded absent. A file recorded with the same
+    /// size and write time is taken as unchanged and not read. Once a watched folder's first sweep
+    /// is done, its undo promise starts (SnapshotsFromUtc): from then on its files have copies.
+    /// </summary>
+    private void Scan(Root root)
+    {
+        SnapshotPolicy policy;
+        lock (_gate)
+            policy = _policy;
+
+        var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var path in EnumerateFiles(root, policy))
+        {
+            _stopping.Token.ThrowIfCancellationRequested();
+            seen.Add(path);
+            Interlocked.Increment(ref _scannedFiles);
+            // A file waiting for its quiet period is about to be captured anyway.
+            if (IsPending(path))
+                continue;
+
+            lock (_captureLock)
+            {
+                var latest = _db.GetLatestFileVersion(path);
+                try
+                {
+                    var info = new FileInfo(path);
+                    if (latest is { Kind: FileVersion.Version or FileVersion.Skipped } && latest.SizeBytes == info.Length
+                        && latest.ModifiedUtc == info.LastWriteTimeUtc)
+                        continue;
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+
+                var readUtc = DateTime.UtcNow;
+                var result = _store.Capture(path, policy.MaxFileBytes);
+                switch (result.Outcome)
+                {
+                    case CaptureOutcome.Stored:
+                        if (RecordStored(path, result, readUtc))
+                            Interlocked.Increment(ref _scanChanges);
+                        else
+                            Interlocked.Increment(ref _unchanged);
+                        break;
+
+                    case CaptureOutcome.TooLarge:
+                        if (_db.RecordFileVersion(path, FileVersion.Skipped, null, readUtc, result.SizeBytes,
+                                result.ModifiedUtc, source: Sources.Scan))
+                        {
+                            Interlocked.Increment(ref _skipped);
+                            Interlocked.Increment(ref _scanChanges);
+                        }
+                        break;
+
+                    case CaptureOutcome.Unreadable:
+                        // Retried the way a watched change is, then recorded as skipped.
+                        Schedule(path, readUtc);
+                        break;
+                }
+            }
+        }
+
+        var now = DateTime.UtcNow;
+        foreach (var gone in _db.GetLatestFileVersionsUnder(root.Path))
+        {
+            if (!seen.Contains(gone.Path) && !IsPending(gone.Path) && !File.Exists(gone.Path))
+            {
+                Record(gone.Path, FileVersion.Absent, null, now);
+                Interlocked.Increment(ref _scanChanges);
+            }
+        }
+
+        if (root.FolderId is { } folderId)
+            _db.SetSnapshotsFromUtc(folderId, DateTime.UtcNow);
+    }
+
+    /// <summary>
     /// Records a copy that a scan has stored as the file's latest version.
     /// </summary>
     private bool RecordStored(string path, CaptureResult result, DateTime readUtc)
@@ -740,7 +816,7 @@ public sealed partial class SnapshotCapturer : IDisposable
                 // The own-data check adds a separator because the data directory prefix ends with
                 // one.
                 if (policy.SkipFolders.Contains(Path.GetFileName(subfolder)) ||
-                    IsOwnData(subfolder + '\\'))
+                    IsOwnData(subfolder + Path.DirectorySeparatorChar))
                 {
                     continue;
                 }
@@ -835,7 +911,7 @@ public sealed partial class SnapshotCapturer : IDisposable
         {
             // The separator keeps a root from matching a sibling folder whose name begins with the
             // root's name.
-            if (!path.StartsWith(root.Path + '\\', StringComparison.OrdinalIgnoreCase))
+            if (!path.StartsWith(root.Path + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 continue;
             // A root without subfolders covers only files directly inside it.
             if (root.IncludeSubfolders ||

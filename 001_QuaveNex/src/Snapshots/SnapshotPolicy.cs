@@ -81,6 +81,9 @@ public sealed record SnapshotPolicy(
         return SkipExtensions.Contains(Path.GetExtension(path));
     }
 
+    /// <summary>Whether this folder itself, or a folder it lies in, is on the skip list.</summary>
+    public bool IsExcludedFolder(string path) => SkippedFolderOf(path + Path.DirectorySeparatorChar) is not null;
+
     /// <summary>
     /// The monitored-root-relative path of the first folder on the skip list, or null — the
     /// path the activity banner names to the user.
@@ -90,7 +93,7 @@ public sealed record SnapshotPolicy(
         var parts = path.Split('\\', '/');
         for (int i = 0; i < parts.Length - 1; i++)
             if (SkipFolders.Contains(parts[i]))
-                return string.Join('\\', parts, 0, i + 1);
+                return string.Join(Path.DirectorySeparatorChar.ToString(), parts, 0, i + 1);
         return null;
     }
 }

@@ -62,8 +62,8 @@ public static class SnapshotPromptFinder
             {
                 // The trailing backslash is trimmed before one is appended, so "C:\\Work\\"
                 // matches "C:\\Work\\a.txt" but never "C:\\Workbench\\a.txt".
-                var trimmed = f.Path.TrimEnd('\\');
-                return path.StartsWith(trimmed + "\\", StringComparison.OrdinalIgnoreCase)
+                var trimmed = f.Path.TrimEnd(Path.DirectorySeparatorChar);
+                return path.StartsWith(trimmed + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
                     && (f.IncludeSubfolders || string.Equals(Path.GetDirectoryName(path), trimmed, StringComparison.OrdinalIgnoreCase));
             })
             .OrderByDescending(f => f.Path.Length)

@@ -72,6 +72,15 @@ public sealed class SnapshotStore
     /// <summary>Creates the tree and its permissions if they are not in place. Safe to call often.</summary>
     public void EnsureCreated()
     {
+        if (!OperatingSystem.IsWindows())
+        {
+            // No access lists here: the tree is its owner's alone.
+            Directory.CreateDirectory(Root);
+            File.SetUnixFileMode(Root, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            Directory.CreateDirectory(ObjectsDirectory);
+            return;
+        }
+
         Directory.CreateDirectory(Root);
         DirectoryInfo info = new(Root);
         // An existing directory keeps whatever list it had, so it is compared on every call and

@@ -265,7 +265,7 @@ public sealed partial class UndoPlanner
                 // Empty means every entry now inside is going away and no restored or moved file
                 // lands under it.
                 empty = Directory.EnumerateFileSystemEntries(folder).All(still.Contains) &&
-                        !files.Any(p => p.StartsWith(folder + @"\", StringComparison.OrdinalIgnoreCase));
+                        !files.Any(p => p.StartsWith(folder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { continue; }
             if (!empty) continue;
@@ -276,11 +276,15 @@ public sealed partial class UndoPlanner
 
     private static MonitoredFolder? CoveringFolder(string path, IReadOnlyList<MonitoredFolder> folders)
         => folders.Where(f => f.IsEnabled && f.Snapshots)
-                  .Where(f => { var root = f.Path.TrimEnd('\\'); return path.StartsWith(root + @"\", StringComparison.OrdinalIgnoreCase) && (f.IncludeSubfolders || string.Equals(Path.GetDirectoryName(path), root, StringComparison.OrdinalIgnoreCase)); })
+                  .Where(f => { var root = f.Path.TrimEnd(Path.DirectorySeparatorChar); return path.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) && (f.IncludeSubfolders || string.Equals(Path.GetDirectoryName(path), root, StringComparison.OrdinalIgnoreCase)); })
                   .OrderByDescending(f => f.Path.Length).FirstOrDefault();
 
     private static bool IsFolderByHistory(string path, IReadOnlyList<string> relatedPaths)
-        => relatedPaths.Any(p => p.StartsWith(path + @"\", StringComparison.OrdinalIgnoreCase));
+        => relatedPaths.Any(p => p.StartsWith(path + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>An absence, a hashed version, or one with a recorded size can be checked against the disk.</summary>
+    private static bool CanCompare(FileVersion version)
+        => version.Kind == FileVersion.Absent || version.Hash is not null || version.SizeBytes is not null;
 
     private static bool Matches(DiskState disk, FileVersion? version) => version?.Kind switch
     {
