@@ -15,8 +15,8 @@ public sealed class ProcessInfo
     public DateTime? ExitedUtc { get; set; }
 }
 
-public sealed record FileAttribution(int ProcessId, string ProcessName, string ProcessChain, string? AgentName,
-    bool EditorAmbiguous, string? AgentSessionKey)
+public sealed record FileAttribution(int ProcessId, string ProcessName, string ProcessChain, string? AgentName = null,
+    bool EditorAmbiguous = false, string? AgentSessionKey = null)
 {
     /// <summary>
     /// Placeholder used when nothing is known about the process beyond its id.

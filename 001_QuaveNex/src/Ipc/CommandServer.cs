@@ -370,6 +370,18 @@ public sealed class CommandServer : IAsyncDisposable
 
     private static NamedPipeServerStream CreatePipe(string pipeName)
     {
+        if (!OperatingSystem.IsWindows())
+        {
+            // Off Windows the pipe is a Unix socket, which never reaches the network; it is opened
+            // to every local user, as the access list below does on Windows.
+            var local = new NamedPipeServerStream(pipeName, PipeDirection.InOut,
+                NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+            File.SetUnixFileMode(Path.IsPathRooted(pipeName) ? pipeName : Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + pipeName),
+                UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.GroupRead | UnixFileMode.GroupWrite
+                | UnixFileMode.OtherRead | UnixFileMode.OtherWrite);
+            return local;
+        }
+
         var security = new PipeSecurity();
         // Any authenticated user; network callers refused.
         security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));

@@ -18,16 +18,21 @@ public sealed class ServiceClient : IDisposable
     private readonly string _pipeName;
     private readonly int _connectTimeoutMilliseconds;
     private readonly bool _allowImpersonation;
+    private readonly bool _autoStartService;
     private NamedPipeClientStream? _pipe;
     private StreamReader? _reader;
     private StreamWriter? _writer;
     private readonly object _gate = new();
 
-    public ServiceClient(string? pipeName = null, int connectTimeoutMilliseconds = 300, bool allowImpersonation = false)
+    /// <param name="autoStartService">When the service doesn't answer, ask the Service Control Manager
+    /// to start it, and connect once it runs.</param>
+    public ServiceClient(string? pipeName = null, int timeoutMilliseconds = 300, bool allowImpersonation = false,
+        bool autoStartService = false)
     {
         _pipeName = pipeName ?? ServiceProtocol.PipeName;
-        _connectTimeoutMilliseconds = connectTimeoutMilliseconds;
+        _connectTimeoutMilliseconds = timeoutMilliseconds;
         _allowImpersonation = allowImpersonation;
+        _autoStartService = autoStartService;
     }
 
     /// <summary>
@@ -161,7 +166,14 @@ public sealed class ServiceClient : IDisposable
             _allowImpersonation ? TokenImpersonationLevel.Impersonation : TokenImpersonationLevel.Identification);
         try
         {
-            pipe.Connect(_connectTimeoutMilliseconds);
+            try
+            {
+                pipe.Connect(_connectTimeoutMilliseconds);
+            }
+            catch (TimeoutException) when (_autoStartService && StartService())
+            {
+                pipe.Connect(_connectTimeoutMilliseconds);
+            }
         }
         catch
         {
@@ -172,6 +184,35 @@ public sealed class ServiceClient : IDisposable
         _pipe = pipe;
         _reader = new StreamReader(pipe, Encoding.UTF8, true, bufferSize: 1024, leaveOpen: true);
         _writer = new StreamWriter(pipe, new UTF8Encoding(false), bufferSize: 1024, leaveOpen: true) { AutoFlush = true };
+    }
+
+    /// <summary>
+    /// Starts the stopped service and waits until it runs. False where there is no Service Control
+    /// Manager, the service isn't installed or stopped, or this account may not start it.
+    /// </summary>
+    private static bool StartService()
+    {
+        if (!OperatingSystem.IsWindows())
+        {
+            return false;
+        }
+
+        try
+        {
+            using var service = new System.ServiceProcess.ServiceController(ServiceProtocol.ServiceName);
+            if (service.Status != System.ServiceProcess.ServiceControllerStatus.Stopped)
+            {
+                return false;
+            }
+
+            service.Start();
+            service.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Running, TimeSpan.FromSeconds(15));
+            return true;
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or System.ServiceProcess.TimeoutException or System.ComponentModel.Win32Exception)
+        {
+            return false;
+        }
     }
 
     private void Disconnect()

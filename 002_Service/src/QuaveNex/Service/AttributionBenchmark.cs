@@ -163,7 +163,7 @@ public static class AttributionBenchmark
         // The real service wiring: database, pipeline, monitor.
         var db = DatabaseManager.Instance;
         db.Initialize();
-        db.AddMonitoredFolder(watch, recursiveSubfolders: true);
+        db.AddMonitoredFolder(watch, includeSubfolders: true);
 
         var pipeline = new MonitoringPipeline(
             db.GetQueueCapacity(),

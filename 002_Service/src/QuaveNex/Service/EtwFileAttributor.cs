@@ -87,10 +87,13 @@ public sealed class EtwFileAttributor : IFileAttributor, IDisposable
             $"Kernel trace clock re-aligned by {change:c} (the PC slept or its clock changed).");
         // The trailing backslash keeps a sibling folder with a longer name from matching the data
         // directory prefix.
-        _ownDataDirectory = Path.GetFullPath(ownDataDirectory).TrimEnd('\\') + "\\";
+        _ownDataDirectory = Path.GetFullPath(ownDataDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
     }
 
     public bool IsRunning { get; private set; }
+
+    /// <summary>How many folders the tracing currently keeps touches for.</summary>
+    public int RootCount => _roots.Length;
 
     public long FileEventsSeen;
     public long TouchesRecorded;
@@ -132,7 +135,7 @@ public sealed class EtwFileAttributor : IFileAttributor, IDisposable
         // The array is replaced in one assignment. Callbacks read it through a local copy and
         // never see it half-built.
         _roots = roots
-            .Select(r => Path.GetFullPath(r).TrimEnd('\\') + "\\")
+            .Select(r => Path.GetFullPath(r).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar)
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToArray();
     }
@@ -158,7 +161,7 @@ public sealed class EtwFileAttributor : IFileAttributor, IDisposable
                 p.ProcessID, p.ParentID, p.ImageFileName, p.CommandLine, Wall(p.TimeStamp));
             // Processes already running when the session starts are reported without a start time.
             kernel.ProcessDCStart += p => _tracker.OnStart(
-                p.ProcessID, p.ParentID, p.ImageFileName, p.CommandLine, start: null);
+                p.ProcessID, p.ParentID, p.ImageFileName, p.CommandLine, startUtc: null);
             kernel.ProcessStop += p => _tracker.OnStop(p.ProcessID, Wall(p.TimeStamp));
 
             kernel.FileIOCreate += OnCreate;
@@ -260,7 +263,7 @@ public sealed class EtwFileAttributor : IFileAttributor, IDisposable
         // watcher's own reads all do it, and remembering those touches
         // lets them supersede the write a moment later. Open-if, Supersede
         // and Create can still establish an output stream.
-        if (d.CreateDisposition == CreateDisposition.OPEN_EXISING) return;
+        if (d.CreateDisposition == CreateDisposition.OPEN_EXISTING) return;
         OnFileEvent(d.FileName, d.ProcessID, d.TimeStamp, 0, d.FileObject, isWrite: true);
     }
 
@@ -414,7 +417,7 @@ public sealed class EtwFileAttributor : IFileAttributor, IDisposable
         if (string.IsNullOrEmpty(rawPath)) return null;
         // Trailing backslashes are removed so a folder and its entries compare the same way
         // against roots that end in a backslash.
-        var path = _paths.ToDosPath(rawPath).TrimEnd('\\');
+        var path = _paths.ToDosPath(rawPath).TrimEnd(Path.DirectorySeparatorChar);
 
         // Our own log, state and cache directories churn constantly
         // and must never count as evidence about anything.
@@ -484,6 +487,8 @@ internal sealed class DevicePathConverter
 
     public DevicePathConverter()
     {
+        // Only Windows names paths by device; elsewhere they pass through as they are.
+        if (!OperatingSystem.IsWindows()) return;
         foreach (var drive in DriveInfo.GetDrives())
         {
             var letter = drive.Name.TrimEnd('\\');

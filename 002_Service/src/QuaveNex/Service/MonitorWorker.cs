@@ -23,8 +23,9 @@ public sealed class MonitorWorker : BackgroundService, IServiceCommandHandler
     /// <summary>
     /// This is the identity the service process runs as, read once when the type is first used.
     /// </summary>
-    private static readonly string AccountName = System.Security.Principal.WindowsIdentity
-        .GetCurrent().Name;
+    private static readonly string AccountName = OperatingSystem.IsWindows()
+        ? System.Security.Principal.WindowsIdentity.GetCurrent().Name
+        : Environment.UserName;
 
     /// <summary>
     /// ToString(3) gives three version fields. The text "unknown" appears only if the assembly has
@@ -86,7 +87,7 @@ public sealed class MonitorWorker : BackgroundService, IServiceCommandHandler
 
         DateTime trialStartedUtc = Trial.EnsureStarted(Db, DateTime.UtcNow);
         ProStatus status = Trial.Current(Db, DateTime.UtcNow);
-        _log.Write(status.State == QuaveNex.Services.ProState.Pro
+        _log.Write(status.State == QuaveNex.Services.ProState.Licensed
             ? "QuaveNexAI Pro, licensed to " + status.License.Name + "."
             : $"Trial started {trialStartedUtc:yyyy-MM-dd}, ends {status.TrialEndsUtc:yyyy-MM-dd}" +
               (status.TakingCopies ? "." : ": Monitoring only, no new copies."));
@@ -189,10 +190,10 @@ public sealed class MonitorWorker : BackgroundService, IServiceCommandHandler
                 {
                     // The folders are re-swept only while recording. Once recording resumes, the
                     // resume path sweeps them instead.
-                    _snapshots.SetFolders(Db.GetMonitoredFolders(), sweep: true, addWatch: true);
+                    _snapshots.SetFolders(Db.GetMonitoredFolders(), rescanAll: true, scanNew: true);
                 }
                 Db.LogJournalEvent("Protection On",
-                    status.State == QuaveNex.Services.ProState.Pro
+                    status.State == QuaveNex.Services.ProState.Licensed
                         ? "QuaveNexAI Pro, licensed to " + status.License.Name +
                           ": new changes are protected again."
                         : "New changes are protected again.",
@@ -251,7 +252,7 @@ public sealed class MonitorWorker : BackgroundService, IServiceCommandHandler
             {
                 StartWatchers("Monitoring Started", userName);
                 // The sweep catches files that changed while recording was stopped.
-                _snapshots?.SetFolders(Db.GetMonitoredFolders(), sweep: true, addWatch: true);
+                _snapshots?.SetFolders(Db.GetMonitoredFolders(), rescanAll: true, scanNew: true);
                 _log.Write("Beta no longer stopped: recording again.");
             }
         }
@@ -367,7 +368,7 @@ public sealed class MonitorWorker : BackgroundService, IServiceCommandHandler
 
             StartWatchers("Monitoring Resumed", userName);
             // The sweep picks up files changed while paused.
-            _snapshots?.SetFolders(Db.GetMonitoredFolders(), sweep: true, addWatch: true);
+            _snapshots?.SetFolders(Db.GetMonitoredFolders(), rescanAll: true, scanNew: true);
             _log.Write("Resumed by " + userName + ".");
         }
     }
@@ -383,8 +384,8 @@ public sealed class MonitorWorker : BackgroundService, IServiceCommandHandler
             RefreshAttributionSettings();
             // A reload adjusts the folder set without a full sweep. New watches are added only
             // while recording.
-            _snapshots?.SetFolders(Db.GetMonitoredFolders(), sweep: false,
-                addWatch: !Stopped);
+            _snapshots?.SetFolders(Db.GetMonitoredFolders(), rescanAll: false,
+                scanNew: !Stopped);
             _bursts?.Reload(Db.GetMonitoredFolders());
             if (Stopped)
             {
@@ -622,7 +623,7 @@ public sealed class MonitorWorker : BackgroundService, IServiceCommandHandler
             created.Start();
             // While stopped, the capturer still runs, for undo and pre-edit copies, but neither
             // sweeps nor watches.
-            created.SetFolders(Db.GetMonitoredFolders(), sweep: !Stopped, addWatch: !Stopped);
+            created.SetFolders(Db.GetMonitoredFolders(), rescanAll: !Stopped, scanNew: !Stopped);
             _snapshots = created;
             // Undo shares the capturer's store, so it restores from the same copies the capturer
             // keeps.

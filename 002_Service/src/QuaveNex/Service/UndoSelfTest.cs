@@ -108,8 +108,8 @@ public static class UndoSelfTest
         db.Initialize();
         // The 64 KB store limit sits below huge.bin's 100 KB, so no earlier copy of that file is
         // kept and check 14 expects SkippedTooLarge.
-        db.SetSnapshotLimits(maximumStoreBytes: 64 * 1024, excludedFolders: [], alwaysSnapshotExtensions: [],
-            keepSnapshotsDays: 7, maximumBackupFileBytes: 2L * 1024 * 1024 * 1024);
+        db.SetSnapshotLimits(maxFileBytes: 64 * 1024, userSkipFolders: [], userSkipExtensions: [],
+            keepDays: 7, maxStoreBytes: 2L * 1024 * 1024 * 1024);
         string Ws(string rel) => Path.Combine(workspace, rel);
         void WriteFile(string rel, string text)
         {
@@ -127,8 +127,8 @@ public static class UndoSelfTest
         WriteFile("huge.bin", new string('h', 100 * 1024));     // over the copy limit
         WriteFile(@"node_modules\lib.js", "skipped folder");    // under a build folder, so never copied
         WriteFile("control.txt", "not part of the session");    // the control: the agent never touches it
-        var folder = db.AddMonitoredFolder(workspace, recursive: true);
-        db.SetMonitoredFolderSnapshots(folder.Id, copy: true);
+        var folder = db.AddMonitoredFolder(workspace, includeSubfolders: true);
+        db.SetMonitoredFolderSnapshots(folder.Id, on: true);
 
         var rules = new AgentRuleMatcher(new[]
         {
@@ -246,7 +246,7 @@ public static class UndoSelfTest
         var server = new CommandServer(handler, pipeName);
         server.Start();
 
-        var client = new ServiceClient(pipeName, timeoutMs: 3000);
+        var client = new ServiceClient(pipeName, timeoutMilliseconds: 3000);
         try
         {
             // Undo the third agent's session in part: only one of its two files.
@@ -257,7 +257,7 @@ public static class UndoSelfTest
             if (partial != null)
             {
                 new UndoRunner(db, client.ReadCopy, null)
-                    .Run(partial, selected: new[] { Ws("later-kept.txt") }, forcedConflicts: null, user: Environment.UserName);
+                    .Run(partial, keep: new[] { Ws("later-kept.txt") }, force: null, userName: Environment.UserName);
                 WaitUntil(() => capturer.Stats.Pending == 0);
                 Thread.Sleep(1500);
             }
@@ -334,9 +334,9 @@ public static class UndoSelfTest
             {
                 var runner = new UndoRunner(db, client.ReadCopy, Recycle);
                 result = runner.Run(plan,
-                    selected: new[] { Ws("keep-agent.txt") },
-                    forcedConflicts: new[] { Ws("conflict-forced.txt") },
-                    user: Environment.UserName);
+                    keep: new[] { Ws("keep-agent.txt") },
+                    force: new[] { Ws("conflict-forced.txt") },
+                    userName: Environment.UserName);
             }
             Log($"  undo: {result.Count(UndoOutcome.Done)} done, {result.Count(UndoOutcome.Skipped)} left, {result.Count(UndoOutcome.Failed)} failed");
 
@@ -370,9 +370,9 @@ public static class UndoSelfTest
             Check("13. Undo anyway on a conflict reverts it",
                 Read("conflict-forced.txt") == "base conflict-forced.txt", Read("conflict-forced.txt") ?? "missing");
             Check("14. a file whose earlier version was too large is reported, not touched",
-                Item("huge.bin").Action == UndoAction.SkippedTooLarge && Read("huge.bin")!.EndsWith("agent"), Item("huge.bin").Detail);
+                Item("huge.bin").Action == UndoAction.CantRestore && Read("huge.bin")!.EndsWith("agent"), Item("huge.bin").Detail);
             Check("15. a file in a skipped folder is reported, not touched",
-                Item(@"node_modules\lib.js").Action == UndoAction.SkippedFolder && Read(@"node_modules\lib.js")!.EndsWith("agent"),
+                Item(@"node_modules\lib.js") is { Action: UndoAction.NotCovered, SkippedFolder: not null } && Read(@"node_modules\lib.js")!.EndsWith("agent"),
                 Item(@"node_modules\lib.js").Detail);
             Check("16. a file the agent didn't touch is untouched",
                 Read("control.txt") == "not part of the session", "unchanged");
