@@ -78,14 +78,15 @@ public sealed class LogReader
         {
             // Trimming and re-adding the separator makes "C:\src" and "C:\src\" give the same
             // prefix.
-            var full = Path.GetFullPath(folder).TrimEnd('\\') + "\\";
+            var full = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             where.Add("FullPath >= $prefix AND FullPath < $prefixEnd");
             cmd.Parameters.AddWithValue("$prefix", full);
-            // The exclusive upper bound swaps the trailing '\' for ']', the next character up, so
+            // The exclusive upper bound swaps the trailing separator for the next character up
+            // (']' after '\', '0' after '/'), so
             // the range takes in every path under the folder and nothing beside it. For C:\src
             // that is "C:\src\" <= FullPath < "C:\src]", which keeps C:\src2\a.txt out and lets
             // the prefix be matched without LIKE and its wildcards.
-            cmd.Parameters.AddWithValue("$prefixEnd", full[..^1] + "]");
+            cmd.Parameters.AddWithValue("$prefixEnd", full[..^1] + (char)(Path.DirectorySeparatorChar + 1));
         }
         if (!string.IsNullOrEmpty(agent))
         {
@@ -173,11 +174,11 @@ public sealed class LogReader
                 ["started"] = Local(started),
                 ["ended"] = Local(last),
                 ["folder"] = SessionSummarizer.CommonFolder(files.Count > 0 ? files : all),
-                ["changed"] = files.Count(f => f.Outcome == SessionFileOutcome.Modified),
+                ["changed"] = files.Count(f => f.Outcome == SessionFileOutcome.Changed),
                 ["created"] = files.Count(f => f.Outcome == SessionFileOutcome.Created),
                 ["deleted"] = files.Count(f => f.Outcome == SessionFileOutcome.Deleted),
                 ["in_skipped_folders"] = all.Count(f =>
-                    f.Outcome != SessionFileOutcome.Renamed && policy.SkippedFolderOf(f.Path) != null),
+                    f.Outcome != SessionFileOutcome.Temporary && policy.SkippedFolderOf(f.Path) != null),
                 ["note"] = note,
                 ["undone"] = undone == null ? null : Local(undone),
             });
@@ -216,7 +217,7 @@ public sealed class LogReader
             rows.Add(new JsonObject
             {
                 ["path"] = file.Path,
-                ["what_happened"] = file.Outcome.ToString(), // Created | Modified | Deleted | Renamed
+                ["what_happened"] = file.Outcome.ToString(), // Created | Changed | Deleted | Temporary
                 ["renamed_from"] = file.RenamedFrom,
                 ["first_change"] = Local(file.FirstUtc),
                 ["last_change"] = Local(file.LastUtc),

@@ -36,7 +36,7 @@ public static class Tools
         return name switch
         {
             "agent_sessions" => reader.AgentSessions(Double(arguments, "hours"), Str(arguments, "agent"), Int(arguments, "limit")),
-            "session_files" => reader.SessionFiles(Long(arguments, "session") ?? throw new ArgumentException("session_files needs a session number."), includeSkippedFolders: arguments["include_skipped_folders"] is JsonValue flag && flag.TryGetValue(out bool include) && include),
+            "session_files" => reader.SessionFiles(Long(arguments, "session") ?? throw new ArgumentException("session_files needs a session number."), includeSkipped: arguments["include_skipped_folders"] is JsonValue flag && flag.TryGetValue(out bool include) && include),
             "recent_changes" => reader.RecentChanges(Str(arguments, "folder"), Double(arguments, "hours"), Str(arguments, "agent"), Int(arguments, "limit")),
             "file_history" => reader.FileHistory(Str(arguments, "path") ?? throw new ArgumentException("file_history needs a path."), Int(arguments, "limit")),
             _ => throw new ArgumentException("There is no tool called " + name + ".")

@@ -119,7 +119,7 @@ public sealed class AboutForm : Form
                     : name + " not added";
             };
             // Pre-edit copies are only mentioned when the service reports at least one.
-            lines.Add("Pre-edit hooks: " + hook(Hooks.HookAgent.Claude) + "; " + hook(Hooks.HookAgent.Codex)
+            lines.Add("Pre-edit hooks: " + hook(Hooks.HookAgent.ClaudeCode) + "; " + hook(Hooks.HookAgent.Codex)
                       + (service?.Snapshots is { } s && s.PreEdits > 0 ? $"; {s.PreEdits:N0} copies kept before an edit since the service started" : "")
                       + (hooks.HookProgramExists ? "" : " (the hook program isn't installed)"));
 

@@ -37,7 +37,7 @@ internal class Program
             // Codex and anything else as Claude.
             HookAgent agent = HookInput.ParseArgument(expected) ?? (envelope.Contains("\"apply_patch\"", StringComparison.Ordinal)
                 ? HookAgent.Codex
-                : HookAgent.Claude);
+                : HookAgent.ClaudeCode);
             var paths = HookInput.PathsToCopy(envelope, agent);
             log?.Add($"{HookInput.AgentName(agent)}: {paths.Count} file(s)");
             if (paths.Count > 0)
