@@ -177,7 +177,7 @@ public sealed class AboutForm : Form
                $"Windows user: {Environment.UserName}\r\n" +
                $"Machine: {Environment.MachineName}\r\n\r\n" +
                $"Database: {db.DatabasePath}\r\n" +
-               $"Database entries: {db.GetFileEventCount(null, null, null, showSystemEvents: true):N0}\r\n" +
+               $"Database entries: {db.GetFileEventCount(null, null, null):N0}\r\n" +
                $"Monitored folders: {enabledCount:N0} ({systemCount:N0} system)\r\n\r\n" +
                $"Queue capacity: {db.GetQueueCapacity():N0}\r\n" +
                $"Batch size: {db.GetBatchSize():N0}\r\n" +

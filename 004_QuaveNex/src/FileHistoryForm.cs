@@ -228,7 +228,7 @@ internal sealed class FileHistoryForm : Form
     {
         if (e.RowIndex < 0 || e.ColumnIndex != AgentColumn || e.Graphics is null) return;
         if (_grid.Rows[e.RowIndex].Tag is not FileHistoryEntry entry || entry.AgentName is not { } agent
-            || AgentColors.For(agent, allowSyntheticAi: false) is not { } tag) return;
+            || AgentColors.For(agent, false) is not { } tag) return;
         // The background has to be painted before the tag, and Handled stops the grid drawing the
         // text again on top of it.
         e.PaintBackground(e.ClipBounds, true);
@@ -380,7 +380,7 @@ internal sealed class FileHistoryForm : Form
             while (true)
             {
                 using var form = new UndoResultForm(result, description,
-                    showUndoThis: !isUndoRun, isResultOfUndo: isUndoRun);
+                    canUndoThisUndo: !isUndoRun, isUndoOfUndo: isUndoRun);
                 form.ShowDialog(this);
                 if (!form.UndoThisUndoRequested) break;
                 UseWaitCursor = true;

@@ -13,6 +13,9 @@ namespace QuaveNex;
 
 internal sealed class HomeView : UserControl
 {
+    // Mono's WinForms has no per-monitor DPI; see MonoDpi.
+    private new int LogicalToDeviceUnits(int value) => MonoDpi.LogicalToDeviceUnits(this, value);
+
     /// <summary>How many cards are stacked at most.</summary>
     private const int MaxCards = 30;
 
@@ -584,6 +587,9 @@ internal sealed class HomeView : UserControl
     /// panel with a coloured dot.</summary>
     private sealed class StatusLine : LinkLabel
     {
+        // Mono's WinForms has no per-monitor DPI; see MonoDpi.
+        private new int LogicalToDeviceUnits(int value) => MonoDpi.LogicalToDeviceUnits(this, value);
+
         private StatusLine.Kind _kind;
 
         public StatusLine()
@@ -658,6 +664,9 @@ internal sealed class HomeView : UserControl
     /// <summary>A panel with its own colours, so a session can be presented as a card.</summary>
     private sealed class Card : Panel, ThemeManager.ICardSurface
     {
+        // Mono's WinForms has no per-monitor DPI; see MonoDpi.
+        private new int LogicalToDeviceUnits(int value) => MonoDpi.LogicalToDeviceUnits(this, value);
+
         public AgentColors.Tag? Pill { get; init; }
         public bool Warning { get; init; }
         public string TagText { get; init; } = "";

@@ -31,7 +31,7 @@ public partial class MainForm : Form
 
     // Pro state.
     private ProStatus _pro = new ProStatus(ProState.Licensed, null, null, 30);
-    private BetaStatus _beta = new BetaStatus(BetaState.NotEnrolled, null, null, 0);
+    private BetaStatus _beta = new BetaStatus(BetaState.NotBeta, null, null, 0);
 
     // Only bursts that began after the form was created are eligible for alerts.
     private readonly DateTime _burstAlertsSinceUtc = DateTime.UtcNow;
@@ -208,7 +208,7 @@ public partial class MainForm : Form
         // busy folder is kept until the UI shows it; other decisions queue nothing.
         if (decision == ChangeAlertGate.Decision.Show)
             Interlocked.Exchange(ref _pendingTrayAlert, new FileChangeDetectedEventArgs(record, true));
-        else if (decision == ChangeAlertGate.Decision.PendingBusy)
+        else if (decision == ChangeAlertGate.Decision.Pause)
             Interlocked.Exchange(ref _pendingBusyFolder, folderKey);
     }
 

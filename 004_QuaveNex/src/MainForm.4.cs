@@ -85,7 +85,7 @@ namespace QuaveNex
 
         // System-recorded events (pause/resume, stop, exports) show the app's display name.
         internal static string FormatChangeType(FileEventRecord record) =>
-            record.ChangeType == FileChangeType.SystemEvent ? DisplayName : record.ChangeType.ToString();
+            record.ChangeType == FileChangeType.QuaveNex ? DisplayName : record.ChangeType.ToString();
 
         // Tooltip for a row's process: who changed the file and what started that program.
         internal static string? FormatProcessChainTooltip(FileEventRecord record)
@@ -154,7 +154,7 @@ namespace QuaveNex
         private static string GetEventGlyph(FileEventRecord record)
         {
             // The app's own pause/resume/stop/export records: a compact glyph per kind
-            if (record.ChangeType == FileChangeType.SystemEvent)
+            if (record.ChangeType == FileChangeType.QuaveNex)
             {
                 // The checks run in order and the first match wins. A comment is tested before the
                 // name keywords, and any name matching none of them gets the play glyph.
@@ -388,10 +388,10 @@ namespace QuaveNex
             }
             // The home view gets its state on every call, not only when the text changes, because
             // the Starting state covers both stopping and starting transitions.
-            _home?.SetMonitorState(!_monitoringModeDecided || _serviceTransition != ServiceTransition.Idle ? HomeView.MonitorState.Starting
-                : ServiceMode && !_service.Reachable ? HomeView.MonitorState.Unresponsive
+            _home?.SetMonitorState(!_monitoringModeDecided || _serviceTransition != ServiceTransition.None ? HomeView.MonitorState.Starting
+                : ServiceMode && !_service.Reachable ? HomeView.MonitorState.NotResponding
                 : !IsMonitoring ? HomeView.MonitorState.Paused
-                : ServiceMode ? HomeView.MonitorState.Active : HomeView.MonitorState.ActiveBasic);
+                : ServiceMode ? HomeView.MonitorState.Service : HomeView.MonitorState.Basic);
         }
 
         // The enabled folders that don't exist, whichever process is doing the watching. The service reports
@@ -501,6 +501,8 @@ namespace QuaveNex
             if (_monitor.IsRunning)
             {
                 _monitor.Stop();
+                // Kept, so a restart doesn't quietly resume what was paused.
+                DatabaseManager.Instance.SetMonitoringPaused(true);
                 UpdateMonitoringMenuText();
                 UpdateStatusBar();
                 LogQuaveNexEvent("Monitoring Paused", $"User: {Environment.UserName}");
@@ -521,7 +523,7 @@ namespace QuaveNex
             _pauseMonitoringMenuItem.Text = text;
             _trayPauseMonitoringMenuItem.Text = text;
             _trayIcon.Text = _stopped
-                ? (_beta.State == BetaState.Expired ? "QuaveNexAI - beta ended, not recording" : "QuaveNexAI - out of date, not recording")
+                ? (_beta.State == BetaState.Ended ? "QuaveNexAI - beta ended, not recording" : "QuaveNexAI - out of date, not recording")
                 : (IsMonitoring ? "QuaveNexAI - watching your files" : "QuaveNexAI - monitoring paused");
         }
 
@@ -548,11 +550,9 @@ namespace QuaveNex
                 if (ServiceMode)
                 {
                     var pipeline = ReadPipelineSettings();
-                    // The service is told whether the word, quiet or flash settings changed, by
-                    // comparing the pipeline settings before and after the dialog.
-                    ApplySettingsToServiceAsync(
-                        pipeline.Words != pipelineBefore.Words || pipeline.Quiet != pipelineBefore.Quiet
-                        || pipeline.Flash != pipelineBefore.Flash);
+                    // The service is told whether the pipeline settings changed, by comparing them
+                    // before and after the dialog.
+                    ApplySettingsToServiceAsync(pipeline != pipelineBefore);
                 }
                 else
                     StartMonitoring();   // restart so the newly-enabled folder list takes effect
@@ -682,12 +682,12 @@ namespace QuaveNex
             {
                 // The session entry reuses the current filter value, so picking it keeps the same
                 // session.
-                _agentFilterButton.DropDownItems.Add(Choice(_agentFilterSessionLabel ?? "One session", _agentFilter, null));
+                _agentFilterButton.DropDownItems.Add(AgentFilterItem(_agentFilterSessionLabel ?? "One session", _agentFilter, null));
                 _agentFilterButton.DropDownItems.Add(new ToolStripSeparator());
             }
-            _agentFilterButton.DropDownItems.Add(Choice("All rows", null, null));             // clear only this one
-            _agentFilterButton.DropDownItems.Add(Choice("Any agent", "*any agent*", null));   // every agent-attributed row
-            _agentFilterButton.DropDownItems.Add(Choice("No agent", "*no agent*", null));     // everything else
+            _agentFilterButton.DropDownItems.Add(AgentFilterItem("All rows", null, null));             // clear only this one
+            _agentFilterButton.DropDownItems.Add(AgentFilterItem("Any agent", "*any agent*", null));   // every agent-attributed row
+            _agentFilterButton.DropDownItems.Add(AgentFilterItem("No agent", "*no agent*", null));     // everything else
             List<string> names;
             // If the agent names can't be read, the menu still offers the fixed choices with no
             // agent names.
@@ -699,7 +699,7 @@ namespace QuaveNex
                 && !AgentFilter.TryGetSession(current, out _) && !names.Contains(current))
                 names.Add(current);                                                     // a current pick may outgrow the list
             if (names.Count > 0) _agentFilterButton.DropDownItems.Add(new ToolStripSeparator());
-            foreach (var name in names) _agentFilterButton.DropDownItems.Add(Choice(name, name, name));
+            foreach (var name in names) _agentFilterButton.DropDownItems.Add(AgentFilterItem(name, name, name));
         }
 
         // The menu's colour swatch: the exact fill/ring pair the grid cell paints

@@ -119,7 +119,7 @@ public partial class MainForm : Form
     private static bool IsComment(FileEventRecord? record)
     {
         return record != null &&
-            record.ChangeType == FileChangeType.Comment &&
+            record.ChangeType == FileChangeType.QuaveNex &&
             record.RelatedEventId != null &&
             (string.Equals(record.Extension, ".fscomment", StringComparison.OrdinalIgnoreCase) ||
              string.Equals(record.FileName, "Comment", StringComparison.OrdinalIgnoreCase));
@@ -380,7 +380,7 @@ public partial class MainForm : Form
         var id = _checkedIds.Single();
         // The record is read again from the database and not from the page cache, so an event
         // deleted since it was checked gives null.
-        var record = DatabaseManager.Instance.GetFileEventsByIds(new[] { id }, includeComments: false).FirstOrDefault();
+        var record = DatabaseManager.Instance.GetFileEventsByIds(new[] { id }, withComments: false).FirstOrDefault();
         if (record is null && showMessage)
         {
             MessageBox.Show(
@@ -456,7 +456,7 @@ public partial class MainForm : Form
                 Extension = ".fscomment",
                 Author = Environment.UserName,
                 RelatedEventId = relatedEventId,
-                ChangeType = FileChangeType.Comment,
+                ChangeType = FileChangeType.QuaveNex,
                 DetectedUtc = DateTime.UtcNow
             });
 
@@ -565,7 +565,7 @@ public partial class MainForm : Form
     {
         if (comment.RelatedEventId != null)
         {
-            var related = DatabaseManager.Instance.GetFileEventsByIds(new[] { comment.RelatedEventId.Value }, includeComments: false).FirstOrDefault();
+            var related = DatabaseManager.Instance.GetFileEventsByIds(new[] { comment.RelatedEventId.Value }, withComments: false).FirstOrDefault();
             if (related is not null)
             {
                 return related;
@@ -578,7 +578,7 @@ public partial class MainForm : Form
             FileName = string.IsNullOrWhiteSpace(comment.FullPath) ? "Original event no longer available" : Path.GetFileName(comment.FullPath),
             FullPath = comment.FullPath,
             Directory = Path.GetDirectoryName(comment.FullPath) ?? string.Empty,
-            ChangeType = FileChangeType.Comment,
+            ChangeType = FileChangeType.QuaveNex,
             DetectedUtc = comment.DetectedUtc
         };
     }

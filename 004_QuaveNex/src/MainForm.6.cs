@@ -170,7 +170,7 @@ public partial class MainForm : Form
         _nav.Add(HomePage, "\uE80F", "Home");
         _nav.Add(ActivityPage, "\uE8FD", "Activity");
         _nav.Add(SessionsItem, "\uE81C", "Agent Sessions");
-        _nav.Add(SettingsItem, "\uE713", "Settings", pushToBottom: true);
+        _nav.Add(SettingsItem, "\uE713", "Settings", bottom: true);
         _nav.ItemClicked += key =>
         {
             if (key == SettingsItem) OpenSettings();
@@ -458,7 +458,7 @@ public partial class MainForm : Form
         }
         else
         {
-            StartMonitoring(notify: true, journal: journalEvent);
+            StartMonitoring(logEvent: true, eventName: journalEvent);
             UpdateStartServiceMenuItem();
         }
     }
@@ -473,9 +473,9 @@ public partial class MainForm : Form
             // becomes null below.
             return controller.Status;
         }
-        catch (InvalidOperationException)
+        catch (Exception ex) when (ex is InvalidOperationException or NotImplementedException)
         {
-            return null; // the service isn't installed
+            return null; // the service isn't installed, or there is no service manager (Mono)
         }
     }
 

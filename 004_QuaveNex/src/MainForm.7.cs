@@ -377,7 +377,7 @@ public partial class MainForm : Form
     }
 
     /// <summary>One entry in the View menu that picks which agent's sessions to show. Carries a small swatch of that agent's colour when it has one.</summary>
-    private ToolStripMenuItem AgentFilterItem(string text, string value, string? agent = null)
+    private ToolStripMenuItem AgentFilterItem(string text, string? value, string? agent = null)
     {
         ToolStripMenuItem item = new(text, null, (_, _) => SetAgentFilter(value)) { Checked = _agentFilter == value };
         if (agent is not null && AgentColors.For(agent, false) is { } tone) item.Image = AgentSwatch(tone);
@@ -418,6 +418,4 @@ public partial class MainForm : Form
             SendMessage(control.Handle, WmSetRedraw, enabled ? (IntPtr)1 : IntPtr.Zero, IntPtr.Zero);
         }
     }
-
-    private enum ServiceTransition { None, Stopping, Starting }
 }

@@ -66,9 +66,9 @@ namespace QuaveNex
         private string? _filterColumn;
         private string? _filterValue;
 
-        // Which agent's activity the grid narrows to - empty for all; _agentFilterButton, _agentFilterRegularFont
+        // Which agent's activity the grid narrows to - null for all; _agentFilterButton, _agentFilterRegularFont
         // and _agentFilterBoldFont are the button for it.
-        private string _agentFilter = "";
+        private string? _agentFilter;
         private ToolStripDropDownButton? _agentFilterButton;
         private Font? _agentFilterRegularFont;
         private Font? _agentFilterBoldFont;
@@ -112,13 +112,13 @@ namespace QuaveNex
         private bool _maxRowsAlertShown = false;
         private bool _formShown = false;
         internal const string DisplayName = "QuaveNexAI";
-        private static readonly TimeSpan FlashTime;
+        private static readonly TimeSpan FlashTime = TimeSpan.FromSeconds(3);
         private long? _flashEventId;
         private DateTime _flashUntilUtc;
         private DateTime _lastGridPointerUtc;
-        private static readonly TimeSpan PointerRestTime;
+        private static readonly TimeSpan PointerRestTime = TimeSpan.FromSeconds(3);
         private bool _gridUpdatesHeld;
-        private static readonly float IconScale;
+        private static readonly float IconScale = SystemDpiScale();
         private int _newRowsAbove;
         private bool _scrollingByCode;
         private ToolStripStatusLabel? _newRowsLink;
@@ -140,8 +140,8 @@ namespace QuaveNex
         private long _lastAlertCheckedId;
         private bool _monitoringModeDecided;
         private bool _serviceCommandPending;
-        private static readonly TimeSpan ServiceLossGrace;
-        private static readonly TimeSpan BasicModeCheckInterval;
+        private static readonly TimeSpan ServiceLossGrace = TimeSpan.FromSeconds(15);
+        private static readonly TimeSpan BasicModeCheckInterval = TimeSpan.FromSeconds(30);
         private ToolStripMenuItem? _startServiceMenuItem;
         private ToolStripMenuItem? _stopServiceMenuItem;
         private DateTime? _serviceUnreachableSinceUtc;
@@ -150,15 +150,15 @@ namespace QuaveNex
         private ServiceControllerStatus? _installedServiceStatus;
         private ServiceTransition _serviceTransition;
         private DateTime _serviceTransitionDeadlineUtc;
-        private static readonly TimeSpan ServiceTransitionTimeout;
-        private static readonly TimeSpan StartingCheckInterval;
-        private static readonly TimeSpan SnapshotPromptCheckInterval;
+        private static readonly TimeSpan ServiceTransitionTimeout = TimeSpan.FromSeconds(60);
+        private static readonly TimeSpan StartingCheckInterval = TimeSpan.FromSeconds(2);
+        private static readonly TimeSpan SnapshotPromptCheckInterval = TimeSpan.FromSeconds(15);
         private bool _snapshotPromptCheckRunning;
         private SnapshotPrompt? _balloonSnapshotPrompt;
         private const int TourVersion = 1;
         private const string Paragraph = "\n\n";
         private TourOverlay? _tour;
-        private static readonly TimeSpan BalloonExpectedWithin;
+        private static readonly TimeSpan BalloonExpectedWithin = TimeSpan.FromSeconds(10);
         private const int MissedBalloonsBeforeRemake = 3;
         private bool _balloonsWork;
         private int _missedBalloons;
@@ -375,7 +375,7 @@ namespace QuaveNex
 
             // An ended beta takes precedence over an out-of-date build for the title and
             // stop-screen text.
-            bool beta = _beta.State == BetaState.Expired;
+            bool beta = _beta.State == BetaState.Ended;
             Text = DisplayName + (beta ? " (Beta Ended)" : _tooOld ? " (Out of Date)" : ReleaseInfo.TitleSuffix);
 
             bool shouldStop = beta || _tooOld;
@@ -407,9 +407,9 @@ namespace QuaveNex
             if (_beta.State == BetaState.Ending)
                 return ((_beta.DaysLeft == 1 ? "1 day" : _beta.DaysLeft + " days") + " left in your QuaveNexAI beta (it ends " + EndText() + "). Install the latest from www.product-site.example to carry on.", true, "Download", "download");
             // A Pro trial in its last days.
-            if (_pro.State == ProState.Ending)
+            if (_pro.State == ProState.TrialEnding)
                 return ((_pro.DaysLeft == 1 ? "1 day" : _pro.DaysLeft + " days") + " left in your QuaveNexAI Pro trial (it ends " + TrialEndText() + "). After that, the log and alerts go on, but new changes aren't protected.", true, "Get Pro ($19)", "pro");
-            if (_update != null && _update.Verdict == UpdateVerdict.NewVersionAvailable)
+            if (_update != null && _update.Verdict == UpdateVerdict.NewerAvailable)
                 return ("A new version of QuaveNexAI is available (v" + _update.LatestVersion + ")" + (_update.Notes != null ? ": " + _update.Notes : ".") , false, "Download", "download");
             return (null, false, "", "");
         }
@@ -425,7 +425,7 @@ namespace QuaveNex
         // Once a day while the trial is ending or has ended, unless the stop screen is up.
         private void ShowDailyTrialBalloon()
         {
-            if (_stopped || _pro.State is not (ProState.Ending or ProState.MonitoringOnly)) return;
+            if (_stopped || _pro.State is not (ProState.TrialEnding or ProState.MonitoringOnly)) return;
             // Keyed per Windows user, so each user sharing the database gets their own daily
             // balloon.
             string key = "TrialBalloonShownOn:" + Environment.UserName;
@@ -539,7 +539,7 @@ namespace QuaveNex
         {
             // Does nothing until the screen has been built.
             if (_stopScreen is not BetaStopScreen screen) return;
-            bool beta = _beta.State == BetaState.Expired;
+            bool beta = _beta.State == BetaState.Ended;
             screen.Show(
                 beta ? "Your QuaveNexAI beta has ended" : "This version of QuaveNexAI is out of date",
                 (beta ? "This beta build ended on " + EndText() + ", so QuaveNexAI has stopped recording changes and keeping copies. "
@@ -570,7 +570,7 @@ namespace QuaveNex
         {
             if (!_stopped) return false;
             MessageBox.Show(this,
-                (_beta.State == BetaState.Expired ? "This beta build has ended" : "This version is out of date")
+                (_beta.State == BetaState.Ended ? "This beta build has ended" : "This version is out of date")
                 + ", so QuaveNexAI can't record. Install the latest from www.product-site.example to carry on; your log and copies are safe.",
                 DisplayName, MessageBoxButtons.OK, MessageBoxIcon.Information);
             return true;
@@ -589,7 +589,7 @@ namespace QuaveNex
                 ProState.MonitoringOnly => "Pro trial: ended " + pro.TrialEndsUtc!.Value.ToLocalTime().ToString("d MMM yyyy", us) + " (Monitoring only: no new copies)",
                 _ => "Pro trial: " + pro.DaysLeft + " day" + (pro.DaysLeft == 1 ? "" : "s") + " left, ends " + pro.TrialEndsUtc!.Value.ToLocalTime().ToString("d MMM yyyy", us),
             });
-            if (beta.State != BetaState.NotApplicable)
+            if (beta.State != BetaState.NotBeta)
             {
                 // In every state except NotApplicable, this assumes start and end dates are set.
                 lines.Add("Beta: first used " + beta.StartedUtc!.Value.ToLocalTime().ToString("d MMM yyyy", us) + ", "

@@ -12,6 +12,9 @@ namespace QuaveNex;
 /// </summary>
 internal sealed class NavRail : Panel
 {
+    // Mono's WinForms has no per-monitor DPI; see MonoDpi.
+    private new int LogicalToDeviceUnits(int value) => MonoDpi.LogicalToDeviceUnits(this, value);
+
     /// <summary>
     /// Bottom items stack upward from the lower edge. All other items stack downward from the top.
     /// </summary>

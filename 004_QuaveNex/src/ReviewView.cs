@@ -9,6 +9,9 @@ using QuaveNex.Snapshots;
 
 /// <summary>A session opened up close: a recap, its files, and the handful of things worth doing. Whenever it's showing, the recap and file list stay current, so an agent's extra rows appear within a few seconds and an undo shows up here rather than on a stale copy.</summary>
 internal sealed partial class ReviewView : UserControl {
+  // Mono's WinForms has no per-monitor DPI; see MonoDpi.
+  private new int LogicalToDeviceUnits(int value) => MonoDpi.LogicalToDeviceUnits(this, value);
+
   /// <summary>
   /// This must stay equal to the index of _compareColumn, which is the sixth column added below.
   /// </summary>
@@ -68,8 +71,12 @@ internal sealed partial class ReviewView : UserControl {
     _grid.Columns.Add(Column("In folder", 200, fill: 35f));
     _grid.Columns.Add(Column("Last change", 110));
     _grid.Columns.Add(Column("Programs", 150, fill: 20f));
-    _compareColumn = new DataGridViewLinkColumn { HeaderText = "", Width = 96, UseColumnTextForLinkValue = true, Text = "Compare", TrackVisitedState = false, SortMode = DataGridViewColumnSortMode.NotSortable };
+    _compareColumn = new DataGridViewLinkColumn { HeaderText = "", Width = 96, SortMode = DataGridViewColumnSortMode.NotSortable };
     _grid.Columns.Add(_compareColumn);
+    // Set once the column is in its grid: Mono's WinForms needs the grid for these.
+    _compareColumn.UseColumnTextForLinkValue = true;
+    _compareColumn.Text = "Compare";
+    _compareColumn.TrackVisitedState = false;
     _grid.CellContentClick += GridCellClicked;
     _grid.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0 && e.ColumnIndex != CompareColumn && _grid.Rows[e.RowIndex].Tag is SessionFile f && _session is { } s) ShowInActivityRequested?.Invoke(s, f.Path); }; // The link column owns its cells, so double-clicking there is reserved for Compare.
     ContextMenuStrip menu = new ();
@@ -209,7 +216,7 @@ internal sealed partial class ReviewView : UserControl {
 
   bool IsSkipped(SessionFile file) => _policy.SkippedFolderOf(file.Path) is not null;
   /// <summary>Files in skipped folders and files that came and went are listed only with the box checked.</summary>
-  bool IsListed(SessionFile file) => _showAll.Checked || !IsSkipped(file) && file.Outcome != SessionFileOutcome.GoneAfter;
+  bool IsListed(SessionFile file) => _showAll.Checked || !IsSkipped(file) && file.Outcome != SessionFileOutcome.Temporary;
   void ShowFiles() {
     AgentSessionSummary? summary = _session;
     // The scroll position and selected path are taken before the rows are cleared, so a rebuild
@@ -226,7 +233,7 @@ internal sealed partial class ReviewView : UserControl {
       row.Cells[1].ToolTipText = file.Path;
       // Muted rows only appear while the box is checked, since IsListed filters them out
       // otherwise.
-      if (IsSkipped(file) || file.Outcome == SessionFileOutcome.GoneAfter) row.DefaultCellStyle.ForeColor = Theme.Current.TextMuted;
+      if (IsSkipped(file) || file.Outcome == SessionFileOutcome.Temporary) row.DefaultCellStyle.ForeColor = Theme.Current.TextMuted;
       // The selection is matched by path, because the SessionFile objects are new after every
       // reload.
       if (selected is not null && file.Path == selected) _grid.CurrentCell = row.Cells[1];
@@ -239,7 +246,7 @@ internal sealed partial class ReviewView : UserControl {
     if (summary is null) { _filesLabel.Text = _request > 0 ? "This session has no rows left in the log." : ""; return; }
     // Hidden is counted whatever the box says. For example, 10 files with 7 plainly listed gives 3
     // hidden; the hint is only added while the box is unchecked.
-    int hidden = _files.Count - _files.Count(f => !IsSkipped(f) && f.Outcome != SessionFileOutcome.GoneAfter);
+    int hidden = _files.Count - _files.Count(f => !IsSkipped(f) && f.Outcome != SessionFileOutcome.Temporary);
     _filesLabel.Text = $"{shown.Count:N0} file{(shown.Count == 1 ? "" : "s")}" + (!_showAll.Checked && hidden > 0 ? $"  ·  {hidden:N0} in skipped folders or temporary, hidden" : "") + "  ·  Compare shows a file before and after; double-click shows its rows in Activity";
   }
 

@@ -76,7 +76,7 @@ internal static class RunningProcesses
         var handle = OpenProcess(ProcessQueryLimitedInformation, false, pid);
         // Zero means access was refused or the process is gone; returning null makes Snapshot
         // leave it out of the list.
-        if (handle == nint.Zero)
+        if (handle == IntPtr.Zero)
         {
             return null;
         }
@@ -86,7 +86,7 @@ internal static class RunningProcesses
             int needed;
             // The first call passes no buffer so the status reports the size needed; any other
             // answer, or a size of zero, leaves nothing to read and the process is skipped.
-            if (NtQueryInformationProcess(handle, ProcessCommandLineInformation, nint.Zero, 0, out needed) != StatusInfoLengthMismatch
+            if (NtQueryInformationProcess(handle, ProcessCommandLineInformation, IntPtr.Zero, 0, out needed) != StatusInfoLengthMismatch
                 || needed <= 0)
             {
                 return null;
@@ -112,7 +112,7 @@ internal static class RunningProcesses
                 // Length is in bytes and the text is UTF-16, so halving gives characters: a length
                 // of 40 reads 20. The text need not end in a null, so the length is passed
                 // explicitly.
-                return data == nint.Zero ? string.Empty : Marshal.PtrToStringUni(data, length / 2);
+                return data == IntPtr.Zero ? string.Empty : Marshal.PtrToStringUni(data, length / 2);
             }
             finally
             {

@@ -146,7 +146,7 @@ internal static class SessionActions
         bool undoTheUndo;
         // The reversal button appears only for a plain undo; an undo of an undo is shown without
         // it, so the chain stops after one reversal.
-        using (var dialog = new UndoResultForm(result, description, offerReversal: !isUndoOfUndo, isUndoOfUndo: isUndoOfUndo))
+        using (var dialog = new UndoResultForm(result, description, canUndoThisUndo: !isUndoOfUndo, isUndoOfUndo: isUndoOfUndo))
         {
             dialog.ShowDialog(owner);
             undoTheUndo = dialog.UndoThisUndoRequested;

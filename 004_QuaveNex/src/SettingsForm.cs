@@ -891,7 +891,7 @@ public class SettingsForm : Form
 
         try
         {
-            DatabaseManager.Instance.AddMonitoredFolder(dialog.SelectedPath, sendAlerts: true);
+            DatabaseManager.Instance.AddMonitoredFolder(dialog.SelectedPath);
             DataChanged = true;
             LoadFolders();
         }
@@ -1481,7 +1481,7 @@ public class SettingsForm : Form
         {
             ProState.Licensed =>
                 $"QuaveNexAI Pro {pro.License!.Major}.x, licensed to {pro.License.Name} ({pro.License.Email}).",
-            ProState.TrialEnded =>
+            ProState.MonitoringOnly =>
                 "Monitoring only: your trial ended " + ends + ", so new changes aren't protected. The log and alerts go on, and copies already kept can still be " +
                 "restored. Pro is $19, one-time, at shop.example.",
             _ =>
@@ -1647,7 +1647,7 @@ public class SettingsForm : Form
     /// .venv;;build " becomes "dist;.venv;build".
     /// </summary>
     private static string Normalize(string list) =>
-        string.Join(";", list.Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+        string.Join(";", list.Split(';', ',').Select(entry => entry.Trim()).Where(entry => entry.Length > 0));
 
     private void CommitSnapshotSettings()
     {

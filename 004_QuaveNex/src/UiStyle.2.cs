@@ -61,7 +61,7 @@ internal static class UiStyle
                                   area.Top + (area.Height - form.Height) / 2);
     }
 
-    public static Button CreateButton(string text, int left, int top, int width = StandardButtonWidth)
+    public static Button CreateButton(string text, int left = 0, int top = 0, int width = StandardButtonWidth)
     {
         return new Button
         {
@@ -110,7 +110,7 @@ internal static class UiStyle
     public static void ScaleToDisplay(Form form)
     {
         // 96 DPI is 100%; at 144 DPI the factor is 1.5. Below 1.01 nothing is done.
-        float factor = form.DeviceDpi / 96f;
+        float factor = MonoDpi.DeviceDpi(form) / 96f;
         if (factor < 1.01f || Scaled.TryGetValue(form, out _))
         {
             return;

@@ -248,7 +248,7 @@ public sealed class UndoPreviewForm : Form
 		// Files in folders the snapshots skip are often many. One row per file would bury
 		// the files that matter, so each skipped folder collapses into one group row.
 		var skippedGroups = _plan.Items
-			.Where(i => i.Action == UndoAction.Uncovered && i.SkippedFolder is not null)
+			.Where(i => i.Action == UndoAction.NotCovered && i.SkippedFolder is not null)
 			.GroupBy(i => i.SkippedFolder!, StringComparer.OrdinalIgnoreCase)
 			.ToDictionary(
 				g => g.Key,
@@ -258,7 +258,7 @@ public sealed class UndoPreviewForm : Form
 				StringComparer.OrdinalIgnoreCase);
 
 		foreach (var entry in _plan.Items
-			.Where(i => !(i.Action == UndoAction.Uncovered && i.SkippedFolder is not null))
+			.Where(i => !(i.Action == UndoAction.NotCovered && i.SkippedFolder is not null))
 			// A file made and gone again within the session has nothing to restore:
 			// the summary counts them apart from the files that really changed.
 			.Where(i => !IsTemporary(i))
@@ -333,7 +333,7 @@ public sealed class UndoPreviewForm : Form
 		var count = group.Items.Count == 1 ? "1 file" : $"{group.Items.Count:N0} files";
 		var reason = "Snapshots skip " + name + " folders, so undo leaves these files as they are.";
 
-		var index = _grid.Rows.Add(null, Describe(UndoAction.Uncovered), $"{Arrow(group)} {name}  ({count})", Path.GetDirectoryName(group.Folder) ?? "", reason);
+		var index = _grid.Rows.Add(null, Describe(UndoAction.NotCovered), $"{Arrow(group)} {name}  ({count})", Path.GetDirectoryName(group.Folder) ?? "", reason);
 		var row = _grid.Rows[index];
 		row.Tag = group;
 		row.Cells[0] = new DataGridViewTextBoxCell { Value = "" };
@@ -382,7 +382,7 @@ public sealed class UndoPreviewForm : Form
 		// The staying count is the unticked changes, plus conflicts not forced, plus drifted
 		// files. For example, 2 unticked, 3 conflicts with 1 forced, and 1 drifted gives 2 + 3 - 1
 		// + 1 = 5.
-		var staying = unchanged + _plan.Count(UndoAction.Conflict) - forceCount + _plan.Count(UndoAction.Drifted);
+		var staying = unchanged + _plan.Count(UndoAction.Conflict) - forceCount + _plan.Count(UndoAction.CantRestore);
 
 		// A partial undo is legitimate, but it leaves some of the session's changes in
 		// place, so it gets a standing warning instead of surprising whoever ticked files
@@ -478,7 +478,7 @@ public sealed class UndoPreviewForm : Form
 	private bool CanCompare(UndoPlanItem? item) =>
 		_readCopy is not null && item is not null &&
 		// A stored copy that undo puts back, or a file the session created that still exists.
-		(item.RestoreHash is not null || (item.Action == UndoAction.Kept && File.Exists(item.Path)));
+		(item.RestoreHash is not null || (item.Action == UndoAction.Remove && File.Exists(item.Path)));
 
 	private void CompareSelected()
 	{
@@ -515,15 +515,15 @@ public sealed class UndoPreviewForm : Form
 
 	internal static string Describe(UndoAction action) => action switch
 	{
-		UndoAction.Restore => "Revert",
-		UndoAction.Absent => "Restore",
-		UndoAction.Kept => "Remove",
-		UndoAction.Moved => "Move back",
+		UndoAction.Revert => "Revert",
+		UndoAction.Restore => "Restore",
+		UndoAction.Remove => "Remove",
+		UndoAction.Move => "Move back",
 		UndoAction.RemoveFolder => "Remove folder",
 		UndoAction.Conflict => "Conflict",
-		UndoAction.Drifted => "Can't restore",
-		UndoAction.Uncovered => "Not covered",
-		UndoAction.Unchanged => "Already as before",
+		UndoAction.CantRestore => "Can't restore",
+		UndoAction.NotCovered => "Not covered",
+		UndoAction.AlreadyAsBefore => "Already as before",
 		_ => action.ToString()
 	};
 
@@ -532,22 +532,22 @@ public sealed class UndoPreviewForm : Form
 	private static string Summarize(UndoPlan plan)
 	{
 		var parts = new List<string>();
-		Add(plan.Count(UndoAction.Restore), "to revert");
-		Add(plan.Count(UndoAction.Absent), "to restore");
-		Add(plan.Count(UndoAction.Moved), "to move back");
-		Add(plan.Count(UndoAction.Kept), "to remove");
+		Add(plan.Count(UndoAction.Revert), "to revert");
+		Add(plan.Count(UndoAction.Restore), "to restore");
+		Add(plan.Count(UndoAction.Move), "to move back");
+		Add(plan.Count(UndoAction.Remove), "to remove");
 		Add(plan.Count(UndoAction.RemoveFolder), "folder(s) to remove");
 		Add(plan.Count(UndoAction.Conflict), "conflict(s)");
-		Add(plan.Count(UndoAction.Drifted), "can't be restored");
+		Add(plan.Count(UndoAction.CantRestore), "can't be restored");
 		// Uncovered files in skipped folders are reported separately and subtracted from the
 		// general uncovered count, so none is counted twice.
-		var uncovered = plan.Items.Count(i => i.Action == UndoAction.Uncovered && i.SkippedFolder is not null);
-		Add(plan.Count(UndoAction.Uncovered) - uncovered, "not covered by snapshots");
+		var uncovered = plan.Items.Count(i => i.Action == UndoAction.NotCovered && i.SkippedFolder is not null);
+		Add(plan.Count(UndoAction.NotCovered) - uncovered, "not covered by snapshots");
 		Add(uncovered, "in skipped folders");
 		var temporary = plan.Items.Count(IsTemporary);
 		// Temporary files are a subset of Unchanged, so they are subtracted here to avoid double
 		// counting.
-		Add(plan.Count(UndoAction.Unchanged) - temporary, "already as before");
+		Add(plan.Count(UndoAction.AlreadyAsBefore) - temporary, "already as before");
 		Add(temporary, temporary == 1 ? "temporary file (made and gone again)" : "temporary files (made and gone again)");
 
 		// The summary lists only non-zero counts, so an empty plan gets its own message.
@@ -564,7 +564,7 @@ public sealed class UndoPreviewForm : Form
 
 	// A file that was absent before the session and is absent again after it: created and
 	// removed within the session, so there is nothing to do.
-	private static bool IsTemporary(UndoPlanItem item) => item.Action == UndoAction.Unchanged && item.Expected == "absent";
+	private static bool IsTemporary(UndoPlanItem item) => item.Action == UndoAction.AlreadyAsBefore && item.Expected == "absent";
 
 	private static DataGridViewTextBoxColumn Column(string header, int width, float fill = 0f)
 	{
@@ -601,8 +601,8 @@ public sealed class UndoPreviewForm : Form
 	{
 		{ IsChange: true } => 0,
 		{ Action: UndoAction.Conflict } => 1,
-		{ Action: UndoAction.Drifted } => 2,
-		{ Action: UndoAction.Uncovered } => 3,
+		{ Action: UndoAction.CantRestore } => 2,
+		{ Action: UndoAction.NotCovered } => 3,
 		_ => 4,
 	};
 }

@@ -25,7 +25,7 @@ public sealed class UndoResultForm : Form
         ShowInTaskbar = false;
 
         int done = result.Count(UndoOutcome.Done);
-        int left = result.Count(UndoOutcome.Left);
+        int left = result.Count(UndoOutcome.Skipped);
         int failed = result.Count(UndoOutcome.Failed);
 
         Label summary = new()
@@ -55,7 +55,7 @@ public sealed class UndoResultForm : Form
         // Counts only files held back for one of these reasons, and only on a first undo; an undo
         // of an undo never shows the partial warning.
         int blocked = isUndoOfUndo ? 0 : result.Files.Count(f => f is { Outcome: not UndoOutcome.Done,
-            Action: UndoAction.ConflictSkipped or UndoAction.NotFoundSkipped or UndoAction.RemoteChangedKept or UndoAction.Unavailable or UndoAction.VerificationFailed });
+            Action: not (UndoAction.NotCovered or UndoAction.AlreadyAsBefore) });
         Label warning = new()
         {
             Text = UndoPreviewForm.PartialWarning(blocked, done),
@@ -87,12 +87,12 @@ public sealed class UndoResultForm : Form
 
         // Failures are listed first, then files left alone, then files done, each group sorted by
         // path without regard to case, so problems are seen before successes.
-        foreach (UndoFileResult file in result.Files.OrderBy(f => f.Outcome == UndoOutcome.Failed ? 0 : f.Outcome == UndoOutcome.Left ? 1 : 2).ThenBy(f => f.Path, StringComparer.OrdinalIgnoreCase))
+        foreach (UndoFileResult file in result.Files.OrderBy(f => f.Outcome == UndoOutcome.Failed ? 0 : f.Outcome == UndoOutcome.Skipped ? 1 : 2).ThenBy(f => f.Path, StringComparer.OrdinalIgnoreCase))
         {
             string outcome = file.Outcome switch
             {
                 UndoOutcome.Done => "Done",
-                UndoOutcome.Left => "Left",
+                UndoOutcome.Skipped => "Left",
                 _ => "Failed"
             };
             int i = grid.Rows.Add(outcome,
@@ -104,7 +104,7 @@ public sealed class UndoResultForm : Form
             row.Cells[2].ToolTipText = file.Path;
             row.Cells[3].ToolTipText = file.Detail;
             if (file.Outcome == UndoOutcome.Failed) row.Cells[0].Style.ForeColor = Theme.Current.Error;
-            else if (file.Outcome == UndoOutcome.Left) row.DefaultCellStyle.ForeColor = Theme.Current.TextMuted;
+            else if (file.Outcome == UndoOutcome.Skipped) row.DefaultCellStyle.ForeColor = Theme.Current.TextMuted;
         }
 
         FlowLayoutPanel buttons = new() { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, Height = 48, Padding = new Padding(0, 8, 0, 0) };

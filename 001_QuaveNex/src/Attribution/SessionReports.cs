@@ -133,7 +133,7 @@ public static class SessionReports
     /// RFC 4180, plus the formula guard spreadsheets merit: a value starting with = runs as a formula when
     /// opened, and these are paths a process chose, not the user.
     /// </summary>
-    private static string Csv(string value)
+    public static string Csv(string value)
     {
         // A leading tab or other character is not treated as risky. Only =, +, - and @ trigger the
         // guard.
