@@ -2,7 +2,8 @@
 // ETW) that the service's attribution calls. Windows has no equal here, so this takes the same
 // facts from Linux: file changes with the pid that made them from fanotify (root only: a
 // filesystem-wide mark, with each change named by its folder's handle and its own name), and
-// process starts and stops, with parent and command line, from /proc. The service builds against
+// process starts and stops, with parent and command line, from /proc and, as they happen, from the
+// kernel's process connector (a netlink socket, root only). The service builds against
 // this off Windows and against the real package on Windows.
 using System.Runtime.InteropServices;
 using System.Text;
@@ -50,7 +51,7 @@ namespace Microsoft.Diagnostics.Tracing.Session
 
 namespace Microsoft.Diagnostics.Tracing
 {
-    /// <summary>Reads fanotify and /proc, and raises what it finds as the kernel parser's events.</summary>
+    /// <summary>Reads fanotify, the process connector and /proc, and raises what it finds as the kernel parser's events.</summary>
     public sealed class KernelTraceSource
     {
         private const uint FanCloexec = 0x1, FanReportDfidName = 0xC00;
@@ -60,11 +61,13 @@ namespace Microsoft.Diagnostics.Tracing
         private const byte InfoDfidName = 2;
         private const int OPath = 0x200000, ODirectory = 0x10000, PollIn = 1, AtFdCwd = -100;
         private const int ClockTicksPerSecond = 100; // USER_HZ, fixed for /proc on Linux
+        private const int ConnectorFork = 1, ConnectorExec = 2, DontWait = 0x40;
 
         private readonly Dictionary<long, int> _mounts = []; // filesystem id -> an open folder on it
-        private readonly Dictionary<int, long> _known = [];  // pid -> start ticks
+        private readonly Dictionary<int, ProcessTraceData> _known = [];  // pid -> what it runs
         private DateTime _bootUtc;
         private int _fd = -1;
+        private int _processEvents = -1;
         private volatile bool _stopping;
         private long _renameKey;
         private readonly Dictionary<int, long> _pendingRename = [];
@@ -92,6 +95,7 @@ namespace Microsoft.Diagnostics.Tracing
 
             if (_mounts.Count == 0)
                 throw new IOException("fanotify could not mark any filesystem.");
+            OpenProcessEvents();
             var uptime = File.ReadAllText("/proc/uptime").Split(' ')[0];
             _bootUtc = DateTime.UtcNow - TimeSpan.FromSeconds(double.Parse(uptime, System.Globalization.CultureInfo.InvariantCulture));
         }
@@ -102,16 +106,21 @@ namespace Microsoft.Diagnostics.Tracing
             foreach (var pid in ProcessIds())
                 if (ReadProcess(pid) is { } p)
                 {
-                    _known[pid] = p.StartTicks;
-                    Kernel.RaiseDCStart(p.Data);
+                    _known[pid] = p;
+                    Kernel.RaiseDCStart(p);
                 }
 
             var buffer = new byte[64 * 1024];
             var lastScan = DateTime.UtcNow;
             while (!_stopping)
             {
-                var poll = new PollFd { Fd = _fd, Events = PollIn };
-                if (poll_(ref poll, 1, 100) > 0 && (poll.Revents & PollIn) != 0)
+                var polls = new[] { new PollFd { Fd = _fd, Events = PollIn }, new PollFd { Fd = _processEvents, Events = PollIn } };
+                var ready = poll_(polls, 2, 100) > 0;
+                // Process starts first: a change read next may come from a child that only they tell of.
+                int got;
+                while (_processEvents >= 0 && (got = (int)recv(_processEvents, buffer, buffer.Length, DontWait)) > 0)
+                    DispatchProcessEvent(buffer, got);
+                if (ready && (polls[0].Revents & PollIn) != 0)
                 {
                     var read = ReadEvents(buffer);
                     if (read <= 0)
@@ -128,6 +137,8 @@ namespace Microsoft.Diagnostics.Tracing
             }
 
             close(_fd);
+            if (_processEvents >= 0)
+                close(_processEvents);
             foreach (var mount in _mounts.Values)
                 close(mount);
             return true;
@@ -136,6 +147,62 @@ namespace Microsoft.Diagnostics.Tracing
         internal void Stop()
         {
             _stopping = true;
+        }
+
+        /// <summary>
+        /// Listens to the kernel's process connector, which tells of each fork and exec as it happens,
+        /// so that a child living a moment (an agent's rm) is known before its change is read.
+        /// Without it the /proc scan alone finds processes, and misses such children.
+        /// </summary>
+        private void OpenProcessEvents()
+        {
+            const int AfNetlink = 16, SockDgram = 2, NetlinkConnector = 11, ProcessIndex = 1, Listen = 1;
+            var fd = socket(AfNetlink, SockDgram, NetlinkConnector);
+            var address = new byte[12]; // sockaddr_nl: family, pad, port id (0: the kernel picks), groups
+            BitConverter.GetBytes((ushort)AfNetlink).CopyTo(address, 0);
+            BitConverter.GetBytes(ProcessIndex).CopyTo(address, 8);
+            // nlmsghdr (length, type NLMSG_DONE, flags, seq, port), cn_msg (index, value, seq, ack,
+            // length, flags), then the operation.
+            var listen = new byte[40];
+            BitConverter.GetBytes(listen.Length).CopyTo(listen, 0);
+            BitConverter.GetBytes((ushort)3).CopyTo(listen, 4);
+            BitConverter.GetBytes(ProcessIndex).CopyTo(listen, 16);
+            BitConverter.GetBytes(ProcessIndex).CopyTo(listen, 20);
+            BitConverter.GetBytes((ushort)4).CopyTo(listen, 32);
+            BitConverter.GetBytes(Listen).CopyTo(listen, 36);
+            if (fd >= 0 && bind(fd, address, address.Length) == 0 && send(fd, listen, listen.Length, 0) == listen.Length)
+                _processEvents = fd;
+            else if (fd >= 0)
+                close(fd);
+        }
+
+        /// <summary>One process connector message: a new process, or a process that now runs another program.</summary>
+        private void DispatchProcessEvent(byte[] buffer, int length)
+        {
+            // After nlmsghdr (16) and cn_msg (20): what, cpu, timestamp, then the event's pids.
+            if (length < 68)
+                return;
+            var what = BitConverter.ToInt32(buffer, 36);
+            if (what == ConnectorFork && BitConverter.ToInt32(buffer, 60) is var child && child == BitConverter.ToInt32(buffer, 64))
+            {
+                // A fork starts as a copy of its parent: the same program and command line until it execs.
+                var parent = BitConverter.ToInt32(buffer, 56);
+                if (_known.TryGetValue(parent, out var p))
+                    Start(new ProcessTraceData { ProcessID = child, ParentID = parent, ImageFileName = p.ImageFileName, CommandLine = p.CommandLine, TimeStamp = DateTime.Now });
+                else
+                    EnsureKnown(child);
+            }
+            else if (what == ConnectorExec && ReadProcess(BitConverter.ToInt32(buffer, 56)) is { } exec)
+            {
+                // The same pid, now running another program; one gone already keeps its fork's.
+                Start(exec);
+            }
+        }
+
+        private void Start(ProcessTraceData data)
+        {
+            _known[data.ProcessID] = data;
+            Kernel.ProcessStart?.Invoke(data);
         }
 
         private unsafe int ReadEvents(byte[] buffer)
@@ -251,12 +318,12 @@ namespace Microsoft.Diagnostics.Tracing
         {
             if (pid <= 0 || _known.ContainsKey(pid) || ReadProcess(pid) is not { } p)
                 return;
-            _known[pid] = p.StartTicks;
-            EnsureKnown(p.Data.ParentID);
-            Kernel.ProcessStart?.Invoke(p.Data);
+            _known[pid] = p;
+            EnsureKnown(p.ParentID);
+            Kernel.ProcessStart?.Invoke(p);
         }
 
-        private (ProcessTraceData Data, long StartTicks)? ReadProcess(int pid)
+        private ProcessTraceData? ReadProcess(int pid)
         {
             try
             {
@@ -267,14 +334,14 @@ namespace Microsoft.Diagnostics.Tracing
                 var commandLine = File.ReadAllText($"/proc/{pid}/cmdline").TrimEnd('\0').Replace('\0', ' ');
                 var image = ReadLink($"/proc/{pid}/exe") is { } exe ? Path.GetFileName(exe) : stat[(stat.IndexOf('(') + 1)..close];
                 var start = _bootUtc + TimeSpan.FromSeconds((double)startTicks / ClockTicksPerSecond);
-                return (new ProcessTraceData
+                return new ProcessTraceData
                 {
                     ProcessID = pid,
                     ParentID = int.Parse(fields[1]),
                     ImageFileName = image,
                     CommandLine = commandLine,
                     TimeStamp = start.ToLocalTime(),
-                }, startTicks);
+                };
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or FormatException or IndexOutOfRangeException or ArgumentOutOfRangeException)
             {
@@ -336,7 +403,19 @@ namespace Microsoft.Diagnostics.Tracing
         private static extern unsafe int statfs(string path, byte* buffer);
 
         [DllImport("libc", EntryPoint = "poll", SetLastError = true)]
-        private static extern int poll_(ref PollFd fds, nuint count, int timeout);
+        private static extern int poll_([In, Out] PollFd[] fds, nuint count, int timeout);
+
+        [DllImport("libc", SetLastError = true)]
+        private static extern int socket(int domain, int type, int protocol);
+
+        [DllImport("libc", SetLastError = true)]
+        private static extern int bind(int fd, byte[] address, int length);
+
+        [DllImport("libc", SetLastError = true)]
+        private static extern nint send(int fd, byte[] buffer, nint length, int flags);
+
+        [DllImport("libc", SetLastError = true)]
+        private static extern nint recv(int fd, byte[] buffer, nint length, int flags);
     }
 }
 
