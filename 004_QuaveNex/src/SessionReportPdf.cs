@@ -25,20 +25,23 @@ internal static class SessionReportPdf
     static readonly XFont Heading = new(FontName, 11.5, XFontStyleEx.Bold), Body = new(FontName, 9);
     static readonly XFont Bold = new(FontName, 9, XFontStyleEx.Bold), Small = new(FontName, 7.5);
 
-    // Finds Segoe UI in Windows' font folder, or Arial where Segoe UI is missing.
+    // Finds Segoe UI in Windows' font folder, or Arial where Segoe UI is missing, or off Windows
+    // DejaVu Sans where Debian's fonts-dejavu-core puts it.
     sealed class WindowsFontResolver : IFontResolver
     {
+        static readonly string[] Folders = [Environment.GetFolderPath(Environment.SpecialFolder.Fonts), "/usr/share/fonts/truetype/dejavu"];
+
         /// <summary>
         /// Every family name resolves to these two faces; italic requests get the upright face.
         /// </summary>
         public FontResolverInfo? ResolveTypeface(string familyName, bool bold, bool italic) =>
-            new(bold ? Face("segoeuib", "arialbd") : Face("segoeui", "arial"));
+            new(bold ? Face("segoeuib", "arialbd", "DejaVuSans-Bold") : Face("segoeui", "arial", "DejaVuSans"));
 
         public byte[] GetFont(string faceName) => File.ReadAllBytes(PathOf(faceName));
 
-        static string Face(string preferred, string fallback) => File.Exists(PathOf(preferred)) ? preferred : fallback;
+        static string Face(params string[] faces) => faces.FirstOrDefault(face => File.Exists(PathOf(face))) ?? faces[^1];
 
-        static string PathOf(string face) => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Fonts), face + ".ttf");
+        static string PathOf(string face) => Folders.Select(folder => Path.Combine(folder, face + ".ttf")).FirstOrDefault(File.Exists) ?? face + ".ttf";
     }
 
     static bool UseSegoeUi()
@@ -132,8 +135,8 @@ internal static class SessionReportPdf
     }
 
     // The file inside the folder the agent was working in, or the whole path when it wasn't.
-    static string Shown(string path, string? folder) => folder is { Length: > 0 } && path.StartsWith(folder.TrimEnd('\\') + '\\', StringComparison.OrdinalIgnoreCase)
-        ? path[folder.TrimEnd('\\').Length..] : path;
+    static string Shown(string path, string? folder) => folder is { Length: > 0 } && path.StartsWith(folder.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
+        ? path[folder.TrimEnd(Path.DirectorySeparatorChar).Length..] : path;
 
     // Lays the report down page by page, repeating the header row wherever a table runs on, and fitting
     // each cell into its column. Text that will not fit is shortened with an ellipsis on that side.

@@ -23,13 +23,7 @@ public class MainWindowTests
         try
         {
             var grid = Field<DataGridView>(form, "_grid");
-            Answer<FilterDialog>(dialog =>
-            {
-                All(dialog).OfType<ComboBox>().Single().SelectedItem = "Location";
-                All(dialog).OfType<TextBox>().Single().Text = root;
-                dialog.AcceptButton!.PerformClick();
-            });
-            MenuItem(form, "Edit", "Filter...").PerformClick();
+            FilterByLocation(form, root);
             Assert.True(PumpUntil(() => grid.RowCount == 3));
             Assert.Equal(["c.txt", "b.md", "a.txt"], Rows(grid));
 
@@ -93,11 +87,7 @@ public class MainWindowTests
     {
         var root = NewFolder();
         var agent = "Home Agent " + Guid.NewGuid().ToString("N")[..6];
-        var records = new[] { "one.cs", "two.cs" }.Select(n => Change(Path.Combine(root, n), FileChangeType.Created, DateTime.UtcNow)).ToList();
-        Db.InsertFileEvents(records);
-        var attribution = new FileAttribution(77, "agent.exe", "agent.exe(77)", agent, false, $"{agent}|77|x");
-        Db.ApplyAttributions([.. records.Select(r => new DatabaseManager.AttributionUpdate(r.Id, r.DetectedUtc, attribution))],
-            new Dictionary<string, DatabaseManager.AgentSessionRef?>());
+        Session(agent, [.. new[] { "one.cs", "two.cs" }.Select(n => Change(Path.Combine(root, n), FileChangeType.Created, DateTime.UtcNow))]);
         var form = OpenMainWindow();
         try
         {
@@ -133,13 +123,7 @@ public class MainWindowTests
         {
             var grid = Field<DataGridView>(form, "_grid");
             Call(form, "SetAgentFilter", (string?)null);
-            Answer<FilterDialog>(dialog =>
-            {
-                All(dialog).OfType<ComboBox>().Single().SelectedItem = "Location";
-                All(dialog).OfType<TextBox>().Single().Text = root;
-                dialog.AcceptButton!.PerformClick();
-            });
-            MenuItem(form, "Edit", "Filter...").PerformClick();
+            FilterByLocation(form, root);
             Assert.True(PumpUntil(() => grid.RowCount == 2));
             foreach (var row in new[] { 0, 1 })
             {
@@ -155,8 +139,7 @@ public class MainWindowTests
             string? shownPath = null;
             Answer<Form>(folders =>
             {
-                ((FolderBrowserDialog)folders.GetType().GetField("owner", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(folders)!).SelectedPath = exportTo;
-                ButtonIn(folders, "OK").PerformClick();
+                Choose(folders, exportTo);
                 Answer<ExportSuccessForm>(done =>
                 {
                     shownPath = All(done).OfType<TextBox>().Single().Text;

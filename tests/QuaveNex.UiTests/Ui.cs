@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using QuaveNex.Attribution;
 using QuaveNex.Data;
 using QuaveNex.Models;
 
@@ -23,6 +24,7 @@ internal static class Ui
     {
         Environment.SetEnvironmentVariable(DatabaseManager.DataDirectoryOverrideVariable, NewFolder());
         Environment.SetEnvironmentVariable(Ipc.ServiceProtocol.PipeNameOverrideVariable, "QuaveNex-UiTest-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", NewFolder());   // files an undo removes go to this Trash
         Db.Initialize();
         Db.SetSetupDone();
         Db.SetTourSeenVersion(1);
@@ -42,6 +44,16 @@ internal static class Ui
         DetectedUtc = utc,
         AgentName = agent,
     };
+
+    /// <summary>These logged changes, credited to the agent as attribution credits them: one session.</summary>
+    public static long Session(string agent, IReadOnlyList<FileEventRecord> records)
+    {
+        Db.InsertFileEvents(records);
+        var attribution = new FileAttribution(77, "agent.exe", "agent.exe(77)", agent, false, $"{agent}|77|x");
+        Db.ApplyAttributions([.. records.Select(r => new DatabaseManager.AttributionUpdate(r.Id, r.DetectedUtc, attribution))],
+            new Dictionary<string, DatabaseManager.AgentSessionRef?>());
+        return Db.GetFileEventsByIds([records[0].Id]).Single().AgentSessionId!.Value;
+    }
 
     /// <summary>The main window, shown, once it has decided how it monitors.</summary>
     public static MainForm OpenMainWindow()
@@ -84,15 +96,43 @@ internal static class Ui
     /// <summary>Answers the next modal window of type <typeparamref name="T"/> once it is open.</summary>
     public static void Answer<T>(Action<T> answer) where T : Form
     {
+        var before = Application.OpenForms.Cast<Form>().ToList();
         var timer = new System.Windows.Forms.Timer { Interval = 100 };
         timer.Tick += (_, _) =>
         {
-            if (Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && f.Modal) is not { } form) return;
+            if (Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && f.Modal && !before.Contains(f)) is not { } form) return;
             timer.Stop();
             timer.Dispose();
             answer(form);
         };
         timer.Start();
+    }
+
+    /// <summary>Picks this path in Mono's own folder or file dialog (the dialog's form keeps its dialog as "owner").</summary>
+    public static void Choose(Form dialog, string path)
+    {
+        var owner = dialog.GetType().GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(dialog);
+        if (owner is FolderBrowserDialog folders)
+        {
+            folders.SelectedPath = path;
+            ButtonIn(dialog, "OK").PerformClick();
+            return;
+        }
+
+        Field<ComboBox>(owner!, "fileNameComboBox", typeof(FileDialog)).Text = path;
+        Field<Button>(owner!, "openSaveButton", typeof(FileDialog)).PerformClick();
+    }
+
+    /// <summary>Edit > Filter..., Location contains this folder.</summary>
+    public static void FilterByLocation(MainForm form, string folder)
+    {
+        Answer<FilterDialog>(dialog =>
+        {
+            All(dialog).OfType<ComboBox>().Single().SelectedItem = "Location";
+            All(dialog).OfType<TextBox>().Single().Text = folder;
+            dialog.AcceptButton!.PerformClick();
+        });
+        MenuItem(form, "Edit", "Filter...").PerformClick();
     }
 
     public static IEnumerable<Control> All(Control root)
@@ -113,13 +153,13 @@ internal static class Ui
     public static object? Call(object target, string method, params object?[] arguments) =>
         target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!.Invoke(target, arguments);
 
-    public static T Field<T>(object target, string name) =>
-        (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(target)!;
+    public static T Field<T>(object target, string name, Type? declaredBy = null) =>
+        (T)(declaredBy ?? target.GetType()).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(target)!;
 
     public static T Property<T>(object target, string name) =>
         (T)target.GetType().GetProperty(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!.GetValue(target)!;
 
-    /// <summary>The file names the Activity grid shows, top to bottom.</summary>
-    public static List<string> Rows(DataGridView grid) =>
-        Enumerable.Range(0, grid.RowCount).Select(i => (string)grid.Rows[i].Cells[6].Value).ToList();
+    /// <summary>One column of a grid, top to bottom: by default the file names the Activity grid shows.</summary>
+    public static List<string> Rows(DataGridView grid, int column = 6) =>
+        Enumerable.Range(0, grid.RowCount).Select(i => Convert.ToString(grid.Rows[i].Cells[column].Value)).ToList();
 }
