@@ -4,6 +4,12 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 
+# PowerShell, which the service's self-test modes run their scripted agents in, as powershell.exe.
+if [ ! -x .tools/pwsh ]; then
+  dotnet tool install PowerShell --version 7.6.10 --tool-path .tools
+fi
+ln -sf pwsh .tools/powershell.exe
+
 dotnet test QuaveNex.slnx
 dotnet build tests/QuaveNex.UiTests
 packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')

@@ -55,6 +55,14 @@ public static class AttributionBenchmark
 
     private static (long Idle, long Total) SystemTimes()
     {
+        if (!OperatingSystem.IsWindows())
+        {
+            // The same totals off Windows: /proc/stat's cpu line counts user, nice, system, idle,
+            // iowait, irq, softirq and steal time.
+            var ticks = File.ReadLines("/proc/stat").First().Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1).Take(8).Select(long.Parse).ToList();
+            return (ticks[3] + ticks[4], ticks.Sum());
+        }
+
         GetSystemTimes(out var idle, out var kernel, out var user);
         return (idle, kernel + user);
     }

@@ -27,12 +27,12 @@ public static class AttributionSelfTest
                                        Add-Content -Path (Join-Path $Dir 'a.txt') -Value 'more'
                                        Rename-Item -Path (Join-Path $Dir 'a.txt') -NewName 'b.txt'
                                        Remove-Item -Path (Join-Path $Dir 'b.txt')
-                                       cmd.exe /d /c "echo grandchild> `"$Dir\c.txt`""
+                                       cmd.exe /d /c "echo grandchild> `"$Dir/c.txt`""
                                        Set-Content -Path (Join-Path $Dir 'd-old.txt') -Value 'renamed and kept'
                                        Rename-Item -Path (Join-Path $Dir 'd-old.txt') -NewName 'd-new.txt'
                                        New-Item -ItemType Directory -Path (Join-Path $Dir 'sub') | Out-Null
                                        Set-Content -Path (Join-Path $Dir 'e.txt') -Value 'moved into a subfolder'
-                                       Move-Item -Path (Join-Path $Dir 'e.txt') -Destination (Join-Path $Dir 'sub\e-moved.txt')
+                                       Move-Item -Path (Join-Path $Dir 'e.txt') -Destination (Join-Path $Dir 'sub/e-moved.txt')
                                        """;
 
     /// <summary>
@@ -160,7 +160,7 @@ public static class AttributionSelfTest
         var createdInside = Attribute("sub", QuaveNex.Models.FileChangeType.Created, null);
         Check("a folder the agent created is credited", createdInside?.AgentName == "SelfTest Agent", Describe(createdInside));
 
-        var movedIn = Attribute("sub\\e-moved.txt", QuaveNex.Models.FileChangeType.Created, null);
+        var movedIn = Attribute(Path.Combine("sub", "e-moved.txt"), QuaveNex.Models.FileChangeType.Created, null);
         // A move to another folder reaches the watcher as Created at the new path, so it is looked
         // up without an old name.
         Check("a file moved into another folder: its new name is credited (the watcher reports Created)",
@@ -169,7 +169,7 @@ public static class AttributionSelfTest
         var own = Attribute("control.txt", QuaveNex.Models.FileChangeType.Created, null);
         Check("this program's own write: found, but no agent",
               own is not null && own.AgentName is null &&
-              own.ProcessName.Equals("QuaveNex.Service.exe", StringComparison.OrdinalIgnoreCase), Describe(own));
+              own.ProcessName.Equals(Path.GetFileName(Environment.ProcessPath), StringComparison.OrdinalIgnoreCase), Describe(own));
 
         Check("QuaveNex's own data folder is ignored",
               etw.Attribute(Path.Combine(dataFolder, "QuaveNex.db-journal"), null,

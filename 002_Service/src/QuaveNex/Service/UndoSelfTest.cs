@@ -41,7 +41,7 @@ public static class UndoSelfTest
         Add-Content -Path (Join-Path $Dir 'agent-created.txt') -Value 'more'
         Rename-Item -Path (Join-Path $Dir 'agent-created.txt') -NewName 'agent-renamed.txt'
         Remove-Item -Path (Join-Path $Dir 'agent-renamed.txt')
-        cmd.exe /d /c "echo grandchild> `"$Dir\grandchild.txt`""
+        cmd.exe /d /c "echo grandchild> `"$Dir/grandchild.txt`""
         Add-Content -Path (Join-Path $Dir 'existing.txt') -Value 'agent was here'
         $e = Join-Path $Dir 'existing-atomic.txt'
         Set-Content -Path "$e.tmp9" -Value 'agent version'
@@ -53,10 +53,10 @@ public static class UndoSelfTest
             Add-Content -Path (Join-Path $Dir $n) -Value 'agent line'
         }
         Add-Content -Path (Join-Path $Dir 'huge.bin') -Value 'agent'
-        Add-Content -Path (Join-Path $Dir 'node_modules\lib.js') -Value 'agent'
+        Add-Content -Path (Join-Path $Dir 'node_modules/lib.js') -Value 'agent'
         $b = Join-Path $Dir 'burst'
         New-Item -ItemType Directory -Path $b | Out-Null
-        foreach ($i in 1..500) { [IO.File]::WriteAllText("$b\f$i.txt", "x$i") }
+        foreach ($i in 1..500) { [IO.File]::WriteAllText("$b/f$i.txt", "x$i") }
         """;
 
     /// <summary>Changes a file the first agent already changed, afterwards.</summary>
@@ -125,7 +125,7 @@ public static class UndoSelfTest
         foreach (var f in new[] { "conflict.txt", "conflict-forced.txt", "shared.txt", "keep-agent.txt", "unrecorded.txt", "locked.txt", "tampered.txt", "later-undone.txt", "later-kept.txt" })
             WriteFile(f, "base " + f);                          // each changed by the first agent
         WriteFile("huge.bin", new string('h', 100 * 1024));     // over the copy limit
-        WriteFile(@"node_modules\lib.js", "skipped folder");    // under a build folder, so never copied
+        WriteFile(Path.Combine("node_modules", "lib.js"), "skipped folder");    // under a build folder, so never copied
         WriteFile("control.txt", "not part of the session");    // the control: the agent never touches it
         var folder = db.AddMonitoredFolder(workspace, includeSubfolders: true);
         db.SetMonitoredFolderSnapshots(folder.Id, on: true);
@@ -358,10 +358,10 @@ public static class UndoSelfTest
             Check("9. that file was made by the agent's grandchild process (agent > PowerShell > cmd), and was credited",
                 db.GetSessionEventRows(session.Id).Any(r => r.FullPath.EndsWith("grandchild.txt", StringComparison.OrdinalIgnoreCase)),
                 "in the session");
-            var burstFolderFiles = recycled.Count(p => p.Contains(@"\burst\"));
+            var burstFolderFiles = recycled.Count(p => p.Contains($"{Path.DirectorySeparatorChar}burst{Path.DirectorySeparatorChar}"));
             Check("10. a folder the agent created (a 500-file burst) is removed",
                 !Directory.Exists(Ws("burst")) && burstFolderFiles == 500,
-                $"{recycled.Count(p => p.Contains(@"\burst\"))} files out; folder {(Directory.Exists(Ws("burst")) ? "STILL THERE" : "gone")}; " +
+                $"{recycled.Count(p => p.Contains($"{Path.DirectorySeparatorChar}burst{Path.DirectorySeparatorChar}"))} files out; folder {(Directory.Exists(Ws("burst")) ? "STILL THERE" : "gone")}; " +
                 $"{(result.Files.FirstOrDefault(f => f.Path.Equals(Ws("burst"), StringComparison.OrdinalIgnoreCase)) is { } bf ? $"{bf.Outcome}: {bf.Detail}" : "not in the plan (its folder row wasn't credited to the session in time?)")}");
 
             Check("11. a file a person edited afterwards is left alone",
@@ -372,8 +372,8 @@ public static class UndoSelfTest
             Check("14. a file whose earlier version was too large is reported, not touched",
                 Item("huge.bin").Action == UndoAction.CantRestore && Read("huge.bin")!.EndsWith("agent"), Item("huge.bin").Detail);
             Check("15. a file in a skipped folder is reported, not touched",
-                Item(@"node_modules\lib.js") is { Action: UndoAction.NotCovered, SkippedFolder: not null } && Read(@"node_modules\lib.js")!.EndsWith("agent"),
-                Item(@"node_modules\lib.js").Detail);
+                Item(Path.Combine("node_modules", "lib.js")) is { Action: UndoAction.NotCovered, SkippedFolder: not null } && Read(Path.Combine("node_modules", "lib.js"))!.EndsWith("agent"),
+                Item(Path.Combine("node_modules", "lib.js")).Detail);
             Check("16. a file the agent didn't touch is untouched",
                 Read("control.txt") == "not part of the session", "unchanged");
             Check("26. that file is reverted; the kept one is left alone",
