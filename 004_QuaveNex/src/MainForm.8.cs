@@ -108,12 +108,8 @@ public partial class MainForm : Form
         }
 
         ShowActivity();
-        _followNewest = true;
-        _newRowsAbove = 0;
         _lastCheckedJumpId = null;
-        RefreshGrid();
-        ScrollGridTo(NewRowsArriveOnTop ? 0 : _grid!.RowCount - 1);
-        UpdateNewRowsLink();
+        ShowNewest();
     }
 
     /// <summary>Back to the newest rows, following them again.</summary>
@@ -308,12 +304,10 @@ public partial class MainForm : Form
     }
 
     /// <summary>The checked rows, in the grid's order, for checked-only mode.</summary>
-    private void LoadCheckedOnlyRecords() =>
-        _checkedOnlyRecords = FileEventSort.Sort(
-            DatabaseManager.Instance.GetFileEventsByIds(_checkedIds.Take(MaxCheckedOnly), withComments: true), _sortColumn, _sortAscending);
+    private void LoadCheckedOnlyRecords() => _checkedOnlyRecords = CheckedRecords(withComments: true, MaxCheckedOnly);
 
-    private List<FileEventRecord> CheckedRecords(bool withComments) =>
-        FileEventSort.Sort(DatabaseManager.Instance.GetFileEventsByIds(_checkedIds, withComments), _sortColumn, _sortAscending);
+    private List<FileEventRecord> CheckedRecords(bool withComments, int limit = int.MaxValue) =>
+        FileEventSort.Sort(DatabaseManager.Instance.GetFileEventsByIds(_checkedIds.Take(limit), withComments), _sortColumn, _sortAscending);
 
     /// <summary>The checked rows' details to the clipboard, one row a line, tab-separated.</summary>
     private void CopyChecked()
