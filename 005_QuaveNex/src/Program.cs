@@ -79,7 +79,8 @@ internal class Program
                 // QuaveNex\hook.log under local application data.
                 string sink = trace is not null && Path.IsPathFullyQualified(trace)
                     ? trace
-                    : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                    : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
+                            Environment.SpecialFolderOption.DoNotVerify),
                         "QuaveNex", "hook.log");
                 Directory.CreateDirectory(Path.GetDirectoryName(sink)!);
                 // Only the first line of each run carries the timestamp and elapsed time, so the

@@ -43,6 +43,40 @@ public class EngineTests
     }
 
     [Fact]
+    public void Files_written_into_just_made_folders_are_each_logged_once()
+    {
+        using var engine = new Engine(("a.txt", "a"));
+        for (var i = 1; i <= 20; i++)
+        {
+            Directory.CreateDirectory(engine.PathOf($"d{i}/x"));
+            File.WriteAllText(engine.PathOf($"d{i}/x/f.txt"), "hi");
+        }
+
+        engine.Settle();
+        var files = engine.Rows().Where(r => r.FileName == "f.txt").Select(r => r.FullPath).ToList();
+        Assert.Equal(Enumerable.Range(1, 20).Select(i => engine.PathOf($"d{i}/x/f.txt")).Order(), files.Order());
+    }
+
+    [Fact]
+    public void A_session_report_says_a_created_file_goes_to_the_recycle_bin_and_a_deleted_one_comes_back_from_its_copy()
+    {
+        using var engine = new Engine(("del.txt", "deleted by the agent"));
+        Assert.True(engine.BaselineTaken());
+        var before = engine.Rows().Count;
+        File.WriteAllText(engine.PathOf("new.txt"), "made by the agent");
+        File.Delete(engine.PathOf("del.txt"));
+        engine.Settle();
+        var session = Attribute(engine.Rows().Skip(before), "Report Agent " + Guid.NewGuid().ToString("N"));
+
+        var report = SessionReports.ForSession(Db, Db.GetAgentSession(session)!);
+        var csv = Path.Combine(engine.Folder, "..", Path.GetFileName(engine.Folder) + ".csv");
+        SessionReports.WriteCsv(report, csv);
+        Assert.Equal(["Yes (to the Recycle Bin)", "Yes"],
+            File.ReadAllLines(csv).Skip(1).OrderBy(l => l.Contains("del.txt")).Select(l => l.Split(',')[^1]));
+        File.Delete(csv);
+    }
+
+    [Fact]
     public void A_sessions_changes_are_undone_back_to_the_files_as_they_were_and_the_undo_undoes()
     {
         using var engine = new Engine(("keep.txt", "before"), ("del.txt", "deleted by the agent"), ("ren.txt", "renamed by the agent"));

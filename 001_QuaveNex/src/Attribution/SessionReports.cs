@@ -59,8 +59,8 @@ public static class SessionReports
     /// <summary>"Yes" where reverting can reproduce what the file contained when the session began.</summary>
     private static string UndoOf(DatabaseManager db, SessionFile file)
     {
-        // A deleted file is answered without a version lookup.
-        if (file.Outcome == SessionFileOutcome.Deleted)
+        // A created file is answered without a version lookup: undo sends it to the Recycle Bin.
+        if (file.Outcome == SessionFileOutcome.Created)
             return "Yes (to the Recycle Bin)";
         // A renamed file's earlier copies are filed under its old path.
         var earlier = db.GetFileVersionBefore(file.RenamedFrom ?? file.Path, file.FirstUtc);

@@ -26,11 +26,12 @@ public sealed partial class DatabaseManager
 
     /// <summary>
     /// The agents recognised out of the box, seeded in this order. QuaveNex's own rule labels the
-    /// app's own writes (an undo putting files back), so they are never taken for an agent's.
+    /// app's own writes (an undo putting files back), so they are never taken for an agent's. It
+    /// matches by command line, as under Mono the app's process is the runtime, not QuaveNexAI.exe.
     /// </summary>
     private static readonly AgentRule[] BuiltInAgentRules =
     [
-        new() { RuleKey = OwnRuleKey, Agent = OwnAgentName, Image = "QuaveNexAI.exe" },
+        new() { RuleKey = OwnRuleKey, Agent = OwnAgentName, CommandLineContains = "QuaveNexAI.exe" },
         new() { RuleKey = "claude-code", Agent = "Claude Code", Image = "claude.exe" },
         new() { RuleKey = "claude-code-npm", Agent = "Claude Code", CommandLineContains = "@anthropic-ai/claude-code" },
         new() { RuleKey = "codex", Agent = "OpenAI Codex", Image = "codex.exe" },

@@ -80,6 +80,8 @@ public sealed class FileMonitorService
                 if (Watch(folder) is { } failure)
                 {
                     _failures.Add(failure);
+                    // As the app's message says: Watch is turned off until the person turns it back on.
+                    db.SetMonitoredFolderEnabled(folder.Id, false);
                 }
             }
 
@@ -152,7 +154,8 @@ public sealed class FileMonitorService
         bool log;
         lock (_gate)
         {
-            log = type != FileChangeType.Modified
+            // A Created is debounced too: a new folder's scan below may already have logged it.
+            log = type is not (FileChangeType.Modified or FileChangeType.Created)
                 || !_lastLogged.TryGetValue(path, out var last) || now - last >= DebounceWindow;
             if (log && type is FileChangeType.Created or FileChangeType.Modified)
             {
@@ -183,6 +186,27 @@ public sealed class FileMonitorService
         }
 
         Touched?.Invoke(new FileTouch(path, oldPath, type, now));
+
+        // inotify watches a new folder only once it has seen it, so what was written into it
+        // before then is never reported; it is logged here instead. Windows' watcher has no such gap.
+        if (log && type == FileChangeType.Created && folder.IncludeSubfolders && !OperatingSystem.IsWindows()
+            && Directory.Exists(path))
+        {
+            string[] entries;
+            try
+            {
+                entries = Directory.GetFileSystemEntries(path);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                return;
+            }
+
+            foreach (var entry in entries)
+            {
+                OnChange(folder, entry, null, FileChangeType.Created);
+            }
+        }
     }
 
     /// <summary>
@@ -254,6 +278,7 @@ public sealed class FileMonitorService
                     if (Watch(folder) is { } failure)
                     {
                         _failures = [.. _failures, failure];
+                        DatabaseManager.Instance.SetMonitoredFolderEnabled(folder.Id, false);
                     }
 
                     changes.Add(new FolderAvailabilityChange(folder.Path, true));

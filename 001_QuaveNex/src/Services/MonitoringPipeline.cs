@@ -58,8 +58,10 @@ public sealed class MonitoringPipeline : IAsyncDisposable
     /// <summary>Queued counts what was taken in and is not yet stored or failed, so 0 means drained.</summary>
     public MonitoringPipelineStatistics GetStatistics()
     {
-        long received = Interlocked.Read(ref _received), written = Interlocked.Read(ref _written),
-            dropped = Interlocked.Read(ref _dropped), failed = Interlocked.Read(ref _failed);
+        // The outcomes first and what was taken in last: everything counted out was counted in
+        // before, so Queued never reads below zero.
+        long written = Interlocked.Read(ref _written), dropped = Interlocked.Read(ref _dropped),
+            failed = Interlocked.Read(ref _failed), received = Interlocked.Read(ref _received);
         return new MonitoringPipelineStatistics(received, received - dropped - written - failed, written, dropped, failed);
     }
 
