@@ -501,8 +501,6 @@ namespace QuaveNex
             if (_monitor.IsRunning)
             {
                 _monitor.Stop();
-                // Kept, so a restart doesn't quietly resume what was paused.
-                DatabaseManager.Instance.SetMonitoringPaused(true);
                 UpdateMonitoringMenuText();
                 UpdateStatusBar();
                 LogQuaveNexEvent("Monitoring Paused", $"User: {Environment.UserName}");

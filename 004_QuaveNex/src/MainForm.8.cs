@@ -218,7 +218,7 @@ public partial class MainForm : Form
         ShowNewView(keep: true);
     }
 
-    /// <summary>The keys the toolbar's tooltips name, and Space to tick the current row.</summary>
+    /// <summary>The keys the toolbar's tooltips name.</summary>
     private void Grid_KeyDown(object? sender, KeyEventArgs e)
     {
         Action? command = e.KeyData switch
@@ -227,21 +227,11 @@ public partial class MainForm : Form
             Keys.Delete => DeleteChecked,
             Keys.Control | Keys.E => ExportChecked,
             Keys.Control | Keys.M => AddCommentToCheckedEvent,
-            Keys.Space => ToggleCurrentRow,
             _ => null,
         };
         if (command is null) return;
         e.Handled = e.SuppressKeyPress = true;
         command();
-    }
-
-    private void ToggleCurrentRow()
-    {
-        if (_grid!.CurrentRow is not { Index: >= 0 } row || _pageCache.GetRow(row.Index) is not { } record) return;
-        if (!_checkedIds.Remove(record.Id)) _checkedIds.Add(record.Id);
-        StopFollowing();
-        _grid.InvalidateCell(_selectColumn!.Index, row.Index);
-        UpdateStatusBar();
     }
 
     /// <summary>Opens the folder of the selected row's file, with the file selected where the file manager can.</summary>

@@ -10,7 +10,7 @@ namespace QuaveNex;
 internal sealed class ServiceConnection : IDisposable
 {
     private readonly CancellationTokenSource _stop = new();
-    private readonly ServiceClient _client = new(timeoutMilliseconds: 300, autoStartService: false);
+    private readonly ServiceClient _client = new(connectTimeoutMilliseconds: 300, autoStartService: false);
     private readonly Func<int> _pollIntervalMilliseconds;
     private volatile ServiceStatus _latest;
     private volatile bool _reachable = true;
@@ -35,7 +35,7 @@ internal sealed class ServiceConnection : IDisposable
     {
         return Task.Run(() =>
         {
-            using var client = new ServiceClient(timeoutMilliseconds: 300, autoStartService: false);
+            using var client = new ServiceClient(connectTimeoutMilliseconds: 300, autoStartService: false);
             return client.GetStatus();
         });
     }

@@ -36,7 +36,7 @@ internal static class SessionActions
     /// </summary>
     public static async Task UndoAsync(Form owner, AgentSessionSummary session)
     {
-        using var service = new ServiceClient(timeoutMilliseconds: 2000, autoStartService: true);
+        using var service = new ServiceClient(connectTimeoutMilliseconds: 2000, autoStartService: true);
 
         // The service builds the plan: what undo writes back and what it removes.
         var response = await Task.Run(() => service.PlanUndo(session.Id));
@@ -113,7 +113,7 @@ internal static class SessionActions
             return;
         }
 
-        using var service = new ServiceClient(timeoutMilliseconds: 2000, autoStartService: true);
+        using var service = new ServiceClient(connectTimeoutMilliseconds: 2000, autoStartService: true);
 
         owner.UseWaitCursor = true;
 
@@ -186,7 +186,7 @@ internal static class SessionActions
         {
             data = await Task.Run(() =>
             {
-                using var client = new ServiceClient(timeoutMilliseconds: 2000, autoStartService: true);
+                using var client = new ServiceClient(connectTimeoutMilliseconds: 2000, autoStartService: true);
 
                 CompareSide before;
                 if (file.Outcome != SessionFileOutcome.Created)

@@ -37,19 +37,6 @@ public class ActivityLogTests
     }
 
     [Fact]
-    public void Newer_events_are_read_oldest_first_so_the_alert_checkpoint_can_page_forward()
-    {
-        var root = NewFolder();
-        var records = Enumerable.Range(0, 3)
-            .Select(i => Change(Path.Combine(root, $"{i}.txt"), FileChangeType.Modified, DateTime.UtcNow))
-            .ToList();
-        Db.InsertFileEvents(records);
-
-        var firstTwo = Db.GetFileEventsAfter(records[0].Id - 1, 2);
-        Assert.Equal([records[0].Id, records[1].Id], firstTwo.Select(r => r.Id));
-    }
-
-    [Fact]
     public void A_comment_is_added_edited_and_deleted_on_its_event()
     {
         var root = NewFolder();

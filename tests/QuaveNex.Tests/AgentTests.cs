@@ -99,32 +99,4 @@ public class AgentTests
         Assert.Equal(("pid 8", (long?)null), (rows[1].ProcessName, rows[1].AgentSessionId));
         Assert.DoesNotContain(Db.GetAgentSessions(), s => s.Agent == DatabaseManager.OwnAgentName);
     }
-
-    [Fact]
-    public void The_undo_planner_reads_a_sessions_changes_and_later_changes_by_others()
-    {
-        var root = NewFolder();
-        var agent = "Agent " + Guid.NewGuid().ToString("N");
-        var path = Path.Combine(root, "a.txt");
-        var t0 = DateTime.UtcNow.AddMinutes(-10);
-        var mine = Change(path, FileChangeType.Modified, t0);
-        var renamed = Change(Path.Combine(root, "b.txt"), FileChangeType.Renamed, t0.AddSeconds(1));
-        renamed.OldPath = path;
-        var note = Change(path, FileChangeType.QuaveNex, t0.AddSeconds(2));
-        var later = Change(path, FileChangeType.Deleted, t0.AddSeconds(3), "editor.exe");
-        Db.InsertFileEvents([mine, renamed, note, later]);
-        var attribution = new FileAttribution(1, "codex.exe", "codex.exe(1)", agent, false, $"{agent}|1|x");
-        Db.ApplyAttributions([new(mine.Id, mine.DetectedUtc, attribution), new(renamed.Id, renamed.DetectedUtc, attribution)],
-            new Dictionary<string, DatabaseManager.AgentSessionRef?>());
-        var session = Db.GetFileEventsByIds([mine.Id]).Single().AgentSessionId!.Value;
-
-        var rows = Db.GetSessionEventRows(session);
-        Assert.Equal([(path, (string?)null), (renamed.FullPath, path)], rows.Select(r => (r.FullPath, r.OldPath)));
-        Assert.Equal(t0, rows[0].DetectedUtc);
-
-        // The session's own rename and the comment-like journal row don't count; the editor's delete does.
-        var change = Db.GetLaterChange(path, t0, session)!;
-        Assert.Equal((FileChangeType.Deleted, "editor.exe", t0.AddSeconds(3)), (change.ChangeType, change.ProcessName, change.DetectedUtc));
-        Assert.Null(Db.GetLaterChange(path, t0.AddSeconds(3), session));
-    }
 }

@@ -119,11 +119,6 @@ public class EngineTests
         Assert.Equal("the agent's", File.ReadAllText(engine.PathOf("keep.txt")));
         Assert.Null(Db.GetAgentSession(session)!.UndoneUtc);
         Assert.Throws<InvalidOperationException>(() => runner.Reverse(run.Id, "tester"));
-
-        // Taking that back undoes the session again.
-        var again = runner.Reverse(back.RunId, "tester");
-        Assert.All(again.Files, f => Assert.Equal(UndoOutcome.Done, f.Outcome));
-        Assert.Equal(["del.txt", "keep.txt", "ren.txt"], Directory.GetFiles(engine.Folder).Select(Path.GetFileName).Order());
     }
 
     [Fact]

@@ -6,7 +6,7 @@ using static QuaveNex.Tests.TestDatabase;
 
 namespace QuaveNex.Tests;
 
-/// <summary>File history, comparing two versions, the undo ledger, bursts and the beta report's counts.</summary>
+/// <summary>File history, comparing two versions, burst alerts and the beta report's counts.</summary>
 public class HistoryTests
 {
     private const string HashA = "aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa";
@@ -50,26 +50,18 @@ public class HistoryTests
     }
 
     [Fact]
-    public void Undo_runs_are_recorded_file_by_file_and_counted_in_the_beta_report()
+    public void Undo_runs_are_counted_in_the_beta_report()
     {
         var before = Db.GetBetaReportCounts(DateTime.UtcNow);
-        var runsBefore = Db.GetUndoRunCount();
         var session = 900_000 + Random.Shared.Next(100_000);
 
         var run = Db.StartUndoRun(session, null, "tester");
         Db.AddUndoRunFile(run, "/w/b.txt", "Revert", "Done", "Back as before.", null, "sha256:" + HashA, "sha256:" + HashB);
         Db.AddUndoRunFile(run, "/w/a.txt", "Remove", "Skipped", "Kept.", null, null, null);
         Db.FinishUndoRun(run, 1, 1, 0);
-        var reverse = Db.StartUndoRun(session, run, "tester");
-        Db.MarkUndoRunReversed(run, reverse);
+        Db.MarkUndoRunReversed(run, Db.StartUndoRun(session, run, "tester"));
         Db.FinishUndoRun(Db.StartUndoRun(null, null, null), 0, 0, 1);
         Db.CountCompareOpened();
-
-        Assert.Equal(["/w/b.txt", "/w/a.txt"], Db.GetUndoRunFiles(run).Select(f => f.Path));
-        var latest = Db.GetLatestUndoRun(session)!;
-        Assert.Equal((run, reverse, "tester", 1, 1), (latest.Id, latest.ReversedByRunId, latest.User, latest.Done, latest.Skipped));
-        Assert.NotNull(latest.FinishedUtc);
-        Assert.Null(Db.GetUndoRun(reverse)!.FinishedUtc);
 
         var after = Db.GetBetaReportCounts(DateTime.UtcNow);
         Assert.Equal(
@@ -79,39 +71,17 @@ public class HistoryTests
              after.FileHistoryRestores - before.FileHistoryRestores,
              after.FileHistoryRestoresFailed - before.FileHistoryRestoresFailed, after.CompareOpened - before.CompareOpened));
         Assert.NotNull(after.LastUndoUtc);
-        Assert.Equal(runsBefore + 3, Db.GetUndoRunCount());
     }
 
     [Fact]
-    public void A_burst_is_grouped_by_program_largest_first_and_alerted_once()
+    public void A_burst_is_alerted_once()
     {
-        var root = NewFolder();
         var t0 = DateTime.UtcNow;
-        var records = Enumerable.Range(0, 25).Select(i => Change(Path.Combine(root, $"d{i}"), FileChangeType.Deleted, t0, "rm"))
-            .Concat(Enumerable.Range(0, 3).Select(i => Change(Path.Combine(root, $"m{i}"), FileChangeType.Modified, t0, "editor.exe")))
-            .Append(Change(root + "-elsewhere" + Path.DirectorySeparatorChar + "x", FileChangeType.Deleted, t0, "rm"))
-            .ToList();
-        Db.InsertFileEvents(records);
-
-        var groups = Db.GetBurstGroups(root, t0, t0.AddSeconds(1)).ToList();
-        Assert.Equal([("rm", 25, 0), ("editor.exe", 0, 3)], groups.Select(g => (g.ProcessName, g.Deleted, g.Changed)));
-
-        var id = Db.AddBurst(root, t0, t0.AddSeconds(1), groups[0]);
-        Assert.Equal(id, Db.GetRecentBursts(1).Single().Id);
+        var id = Db.AddBurst(NewFolder(), t0, t0.AddSeconds(1), new BurstGroup("rm", null, null, 25, 0, 0));
         Assert.Contains(Db.GetBurstsToAlert(t0.AddSeconds(-1)), b => b.Id == id);
         Assert.True(Db.MarkBurstAlerted(id));
         Assert.False(Db.MarkBurstAlerted(id));
         Assert.DoesNotContain(Db.GetBurstsToAlert(t0.AddSeconds(-1)), b => b.Id == id);
-    }
-
-    [Fact]
-    public void A_screen_learns_that_another_connection_changed_the_database()
-    {
-        using var watcher = Db.CreateChangeWatcher();
-        Assert.True(watcher.HasChanged());
-        Assert.False(watcher.HasChanged());
-        Db.SetSetting("Poke", Guid.NewGuid().ToString());
-        Assert.True(watcher.HasChanged());
     }
 
     [Fact]

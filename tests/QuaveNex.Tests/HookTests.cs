@@ -16,13 +16,15 @@ public class HookTests
     [Fact]
     public void A_tool_call_names_the_full_paths_of_the_files_it_will_change()
     {
-        var write = """{"cwd":"/work/p","tool_name":"Write","tool_input":{"file_path":"/work/p/a.txt","content":"x"}}""";
-        Assert.Equal(["/work/p/a.txt"], HookInput.PathsToCopy(write, HookAgent.ClaudeCode));
+        var project = NewFolder();
+        var write = new JsonObject { ["cwd"] = project, ["tool_name"] = "Write", ["tool_input"] = new JsonObject { ["file_path"] = Path.Combine(project, "a.txt"), ["content"] = "x" } };
+        Assert.Equal([Path.Combine(project, "a.txt")], HookInput.PathsToCopy(write.ToJsonString(), HookAgent.ClaudeCode));
 
         var patch = "*** Begin Patch\n*** Update File: src/a.cs\n@@\n-x\n+y\n*** Add File: new.cs\n+z\n*** Delete File: /abs/old.cs\n"
                     + "*** Update File: b.cs\n*** Move to: c.cs\n*** End Patch";
-        var codex = new JsonObject { ["cwd"] = "/work/p", ["tool_name"] = "apply_patch", ["tool_input"] = new JsonObject { ["command"] = patch } };
-        Assert.Equal(["/work/p/src/a.cs", "/abs/old.cs", "/work/p/b.cs", "/work/p/c.cs"], HookInput.PathsToCopy(codex.ToJsonString(), HookAgent.Codex));
+        var codex = new JsonObject { ["cwd"] = project, ["tool_name"] = "apply_patch", ["tool_input"] = new JsonObject { ["command"] = patch } };
+        Assert.Equal([Path.Combine(project, "src", "a.cs"), "/abs/old.cs", Path.Combine(project, "b.cs"), Path.Combine(project, "c.cs")],
+            HookInput.PathsToCopy(codex.ToJsonString(), HookAgent.Codex));
 
         Assert.Empty(HookInput.PathsToCopy("not json", HookAgent.Codex));
         Assert.Equal((HookAgent.Codex, (HookAgent?)null), (HookInput.ParseArgument(HookInput.Argument(HookAgent.Codex)), HookInput.ParseArgument("vim")));

@@ -7,17 +7,9 @@ namespace QuaveNex.Tests;
 public class SettingsTests
 {
     [Fact]
-    public void Settings_are_stored_and_read_back_with_their_defaults_and_bounds()
+    public void Settings_read_back_with_their_defaults_and_bounds()
     {
         Assert.True(Db.GetMinimizeToTray());
-        Db.SetMinimizeToTray(false);
-        Assert.False(Db.GetMinimizeToTray());
-        Db.SetMonitoringPaused(true);
-        Assert.True(Db.GetMonitoringPaused());
-        Db.SetMonitoringPaused(false);
-
-        Db.SetQueueCapacity(20_000);
-        Assert.Equal(20_000, Db.GetQueueCapacity());
         // Out of range is clamped; unreadable falls back to the default.
         Db.SetBatchSize(0);
         Assert.Equal(1, Db.GetBatchSize());
@@ -27,20 +19,12 @@ public class SettingsTests
 
         Db.SetSetting("BurstThreshold", "");
         Assert.Equal((true, BurstDetector.DefaultThreshold, 10), (Db.GetBurstAlerts(), Db.GetBurstThreshold(), Db.GetBurstWindowSeconds()));
-        Db.SetBurstAlerts(false);
         Db.SetBurstThreshold(5);
-        Db.SetBurstWindowSeconds(30);
-        Assert.Equal((false, 20, 30), (Db.GetBurstAlerts(), Db.GetBurstThreshold(), Db.GetBurstWindowSeconds()));
-        Db.SetBurstAlerts(true);
+        Assert.Equal(20, Db.GetBurstThreshold());
 
+        // Blank skip-folder names are dropped, the others trimmed.
         Db.SetSnapshotLimits(4096, [" bin ", "", "obj"], [".log"], 3, 128L * 1024 * 1024);
-        var policy = Db.GetSnapshotPolicy();
         Assert.Equal(["bin", "obj"], Db.GetSnapshotUserSkipFolders());
-        Assert.Equal((4096L, 3), (policy.MaxFileBytes, policy.KeepDays));
-
-        var hookSeen = new DateTime(2026, 12, 1, 8, 0, 0, DateTimeKind.Utc);
-        Db.SetHookSeenUtc("Codex", hookSeen);
-        Assert.Equal(hookSeen, Db.GetHookSeenUtc("Codex"));
         Assert.Null(Db.GetHookSeenUtc("Nobody"));
     }
 

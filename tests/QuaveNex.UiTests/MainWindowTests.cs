@@ -70,10 +70,10 @@ public class MainWindowTests
             var pause = Field<ToolStripMenuItem>(form, "_pauseMonitoringMenuItem");
             pause.PerformClick();
             Assert.False(monitor.IsRunning);
-            Assert.Equal(("Resume Monitoring", true), (pause.Text, Db.GetMonitoringPaused()));
+            Assert.Equal("Resume Monitoring", pause.Text);
             pause.PerformClick();
             Assert.True(monitor.IsRunning);
-            Assert.Equal(("Pause Monitoring", false), (pause.Text, Db.GetMonitoringPaused()));
+            Assert.Equal("Pause Monitoring", pause.Text);
         }
         finally
         {
@@ -125,11 +125,9 @@ public class MainWindowTests
             Call(form, "SetAgentFilter", (string?)null);
             FilterByLocation(form, root);
             Assert.True(PumpUntil(() => grid.RowCount == 2));
+            var select = Field<DataGridViewCheckBoxColumn>(form, "_selectColumn").Index;
             foreach (var row in new[] { 0, 1 })
-            {
-                grid.CurrentCell = grid.Rows[row].Cells[1];
-                Call(form, "Grid_KeyDown", grid, new KeyEventArgs(Keys.Space));
-            }
+                grid.Rows[row].Cells[select].Value = true;
 
             Assert.Equal(2, Field<HashSet<long>>(form, "_checkedIds").Count);
             Call(form, "Grid_KeyDown", grid, new KeyEventArgs(Keys.Control | Keys.C));

@@ -14,6 +14,5 @@ public interface IFileAttributor
     /// <param name="oldPath">The rename's source path for <see cref="FileChangeType.Renamed"/> changes; otherwise null.</param>
     /// <param name="changeType">What kind of change the driver detected.</param>
     /// <param name="detectedUtc">When the driver detected the change, in UTC.</param>
-    /// <returns>Null when nothing is known yet; the caller asks again a little later.</returns>
-    FileAttribution? Attribute(string path, string? oldPath, FileChangeType changeType, DateTime detectedUtc);
+    FileAttribution Attribute(string path, string? oldPath, FileChangeType changeType, DateTime detectedUtc);
 }

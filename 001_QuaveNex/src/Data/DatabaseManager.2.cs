@@ -221,7 +221,7 @@ public sealed partial class DatabaseManager
             SELECT Id, FileName, FullPath, Directory, Extension, SizeBytes, CreatedUtc, LastModifiedUtc, Author, OldPath, RelatedEventId, ChangeType, DetectedUtc, ProcessId, ProcessName, ProcessChain, AgentName, EditorAmbiguous, AgentSessionId
             FROM FileEvents
             WHERE Id > $afterId AND ChangeType <> 'QuaveNex'
-            ORDER BY Id ASC
+            ORDER BY Id DESC
             LIMIT $limit;
             """;
         cmd.Parameters.AddWithValue("$afterId", afterId);

@@ -46,7 +46,7 @@ public sealed partial class DatabaseManager
 	/// </summary>
 	public sealed record AgentSessionRef( long Id, DateTime LastUtc );
 
-	public readonly record struct DatabaseLocation( string DatabasePath, string? Note );
+	public readonly record struct DatabaseLocation( string DatabasePath, string Note );
 
 	public sealed record SnapshotStats( long Versions, long Copies, long StoredBytes, long OriginalBytes, int FoldersOn );
 }

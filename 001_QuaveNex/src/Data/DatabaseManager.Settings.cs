@@ -480,7 +480,7 @@ public sealed partial class DatabaseManager
     /// </summary>
     public List<QuaveNex.Models.FileVersion> GetLatestFileVersionsUnder(string folder)
     {
-        // A trailing backslash is trimmed first so that "C:\Data\" and "C:\Data" build the same
+        // A trailing separator is trimmed first so that "C:\Data\" and "C:\Data" build the same
         // bounds instead of "C:\Data\\".
         var prefix = folder.TrimEnd(Path.DirectorySeparatorChar);
         using var conn = OpenConnection();

@@ -8,10 +8,10 @@ namespace QuaveNex.Data;
 /// </summary>
 public sealed record FileHistoryEntry(
     FileVersion Version,
-    string? Source,
-    string? ChangeType,
-    string? ProcessName,
-    string? AgentName);
+    string Source,
+    string ChangeType,
+    string ProcessName,
+    string AgentName);
 
 /// <summary>
 /// One AI agent session with its time range, change counts, folder and note. AlertedUtc and UndoneUtc
@@ -29,8 +29,8 @@ public sealed record AgentSessionSummary(
     int Deleted,
     int Temporary,
     int Rows,
-    string? Folder,
-    string? Note,
+    string Folder,
+    string Note,
     DateTime? AlertedUtc,
     DateTime? UndoneUtc = null,
     int InSkippedFolders = 0,
@@ -42,7 +42,7 @@ public sealed record AgentSessionSummary(
 public sealed record SessionEventRow(
     long Id,
     string FullPath,
-    string? OldPath,
+    string OldPath,
     FileChangeType ChangeType,
     DateTime DetectedUtc);
 
@@ -53,5 +53,5 @@ public sealed record SessionEventRow(
 public sealed record LaterChange(
     DateTime DetectedUtc,
     FileChangeType ChangeType,
-    string? AgentName,
-    string? ProcessName);
+    string AgentName,
+    string ProcessName);

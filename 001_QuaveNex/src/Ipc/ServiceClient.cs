@@ -26,11 +26,11 @@ public sealed class ServiceClient : IDisposable
 
     /// <param name="autoStartService">When the service doesn't answer, ask the Service Control Manager
     /// to start it, and connect once it runs.</param>
-    public ServiceClient(string? pipeName = null, int timeoutMilliseconds = 300, bool allowImpersonation = false,
+    public ServiceClient(string? pipeName = null, int connectTimeoutMilliseconds = 300, bool allowImpersonation = false,
         bool autoStartService = false)
     {
         _pipeName = pipeName ?? ServiceProtocol.PipeName;
-        _connectTimeoutMilliseconds = timeoutMilliseconds;
+        _connectTimeoutMilliseconds = connectTimeoutMilliseconds;
         _allowImpersonation = allowImpersonation;
         _autoStartService = autoStartService;
     }

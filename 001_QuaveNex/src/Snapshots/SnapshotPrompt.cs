@@ -60,7 +60,7 @@ public static class SnapshotPromptFinder
         folders
             .Where(f =>
             {
-                // The trailing backslash is trimmed before one is appended, so "C:\\Work\\"
+                // The trailing separator is trimmed before one is appended, so "C:\\Work\\"
                 // matches "C:\\Work\\a.txt" but never "C:\\Workbench\\a.txt".
                 var trimmed = f.Path.TrimEnd(Path.DirectorySeparatorChar);
                 return path.StartsWith(trimmed + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)

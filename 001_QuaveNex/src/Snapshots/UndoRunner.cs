@@ -154,27 +154,15 @@ public sealed partial class UndoRunner
         {
             var (result, after, movedTo) = ReverseStep(step);
             results.Add(result);
-            // Each step is recorded as the step that takes it back in turn, at the place the file
-            // now is, so this run can itself be undone.
-            var moved = step.Action == nameof(UndoAction.Move);
-            _db.AddUndoRunFile(fwd, moved ? step.MovedFrom! : step.Path, TakenBackAs(step), result.Outcome.ToString(), result.Detail,
-                moved ? step.Path : null, after, movedTo);
+            _db.AddUndoRunFile(fwd, step.Path, "Reverse" + step.Action, result.Outcome.ToString(), result.Detail,
+                step.Action == nameof(UndoAction.Move) ? step.Path : null, after, movedTo);
         }
 
         // Marking the run as reversed lets a second reverse of the same undo be refused above.
         _db.MarkUndoRunReversed(runId, fwd);
         var fwdRun = run.AgentSessionId is { } s ? _db.GetAgentSession(s) : null;
-        // Taking back a run that took back an undo does the undo again.
-        return Finish(fwd, run.AgentSessionId, fwdRun?.Agent ?? "agent", userName, results, undone: run.UndoesRunId is not null);
+        return Finish(fwd, run.AgentSessionId, fwdRun?.Agent ?? "agent", userName, results, undone: false);
     }
-
-    /// <summary>The action whose reversal takes back what reversing this step did.</summary>
-    private static string TakenBackAs(UndoRunFileRecord step) => step.Action switch
-    {
-        nameof(UndoAction.Remove) => nameof(UndoAction.Restore),
-        nameof(UndoAction.Revert) or nameof(UndoAction.Restore) when step.Before == "absent" => nameof(UndoAction.Remove),
-        _ => step.Action,
-    };
 
     /// <summary>Carries out one step of a plan, if the file is still as the preview saw it.</summary>
     private (UndoFileResult Result, string? After, string? MovedTo) Apply(UndoPlanItem item, UndoAction action)

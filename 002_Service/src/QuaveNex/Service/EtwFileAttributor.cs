@@ -85,7 +85,7 @@ public sealed class EtwFileAttributor : IFileAttributor, IDisposable
         _log = log;
         _clock.Realigned += change => _log(
             $"Kernel trace clock re-aligned by {change:c} (the PC slept or its clock changed).");
-        // The trailing backslash keeps a sibling folder with a longer name from matching the data
+        // The trailing separator keeps a sibling folder with a longer name from matching the data
         // directory prefix.
         _ownDataDirectory = Path.GetFullPath(ownDataDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
     }
@@ -415,8 +415,8 @@ public sealed class EtwFileAttributor : IFileAttributor, IDisposable
     private string? Normalize(string? rawPath)
     {
         if (string.IsNullOrEmpty(rawPath)) return null;
-        // Trailing backslashes are removed so a folder and its entries compare the same way
-        // against roots that end in a backslash.
+        // Trailing separators are removed so a folder and its entries compare the same way
+        // against roots that end in a separator.
         var path = _paths.ToDosPath(rawPath).TrimEnd(Path.DirectorySeparatorChar);
 
         // Our own log, state and cache directories churn constantly
@@ -426,7 +426,7 @@ public sealed class EtwFileAttributor : IFileAttributor, IDisposable
         var roots = _roots;
         foreach (var root in roots)
         {
-            // Roots end in a backslash, so C:\data\ does not match C:\database.
+            // Roots end in a separator, so C:\data\ does not match C:\database.
             if (path.StartsWith(root, StringComparison.OrdinalIgnoreCase))
                 return path;
         }

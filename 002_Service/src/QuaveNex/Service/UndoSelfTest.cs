@@ -246,7 +246,7 @@ public static class UndoSelfTest
         var server = new CommandServer(handler, pipeName);
         server.Start();
 
-        var client = new ServiceClient(pipeName, timeoutMilliseconds: 3000);
+        var client = new ServiceClient(pipeName, connectTimeoutMilliseconds: 3000);
         try
         {
             // Undo the third agent's session in part: only one of its two files.
