@@ -521,7 +521,8 @@ internal sealed class HomeView : UserControl
             Text = text,
             AutoSize = false,
             Height = LogicalToDeviceUnits(30),
-            TextAlign = System.Drawing.ContentAlignment.MiddleLeft,
+            // The text stays top-left: Mono's LinkLabel clips its text to areas measured off by
+            // the centring, so a centred line drew as stray pixels.
             Margin = new Padding(4, 2, 0, 12),
             ForeColor = Theme.Current.TextMuted,
             LinkArea = new LinkArea(text.Length - seeThem.Length, seeThem.Length),
@@ -585,21 +586,36 @@ internal sealed class HomeView : UserControl
 
     /// <summary>One line of text with an optional link at its end, drawn on a tinted rounded
     /// panel with a coloured dot.</summary>
-    private sealed class StatusLine : LinkLabel
+    private sealed class StatusLine : Panel
     {
         // Mono's WinForms has no per-monitor DPI; see MonoDpi.
         private new int LogicalToDeviceUnits(int value) => MonoDpi.LogicalToDeviceUnits(this, value);
 
         private StatusLine.Kind _kind;
 
+        // The text is a label of its own, as tall as its text and placed past the dot: Mono's
+        // LinkLabel clips its text to areas measured off by its padding and centring, so a
+        // padded, centred line drew as stray pixels.
+        private readonly LinkLabel _text = new() { AutoSize = false, BackColor = Color.Transparent };
+
+        public event LinkLabelLinkClickedEventHandler? LinkClicked { add => _text.LinkClicked += value; remove => _text.LinkClicked -= value; }
+
         public StatusLine()
         {
-            AutoSize = false;
             Height = 38;
-            TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
-            Padding = new Padding(30, 0, 12, 0);
             DoubleBuffered = true;
             ResizeRedraw = true;
+            UiStyle.FitHeightToText(_text);
+            Controls.Add(_text);
+        }
+
+        protected override void OnLayout(LayoutEventArgs levent)
+        {
+            base.OnLayout(levent);
+            // 30 logical pixels on the left hold the dot and 12 are kept on the right; a long line
+            // wraps and stays centred.
+            _text.Width = Width - LogicalToDeviceUnits(42);
+            _text.Location = new Point(LogicalToDeviceUnits(30), (Height - _text.Height) / 2);
         }
 
         public void Show(Kind kind, string text, string? link, string? action)
@@ -608,18 +624,18 @@ internal sealed class HomeView : UserControl
             var full = link is { Length: > 0 } ? text + "  " + link : text;
             // Called on every watcher tick: redrawing when nothing changed is what made the line
             // flicker.
-            if (_kind == kind && Text == full && LinkColor == theme.Accent &&
-                ForeColor == (kind == Kind.Warning ? theme.WarnText : theme.Text)) return;
+            if (_kind == kind && _text.Text == full && _text.LinkColor == theme.Accent &&
+                _text.ForeColor == (kind == Kind.Warning ? theme.WarnText : theme.Text)) return;
             _kind = kind;
-            Text = full;
-            Links.Clear();
+            _text.Text = full;
+            _text.Links.Clear();
             if (link is { Length: > 0 })
-                Links.Add(full.Length - link.Length, link.Length, action);
+                _text.Links.Add(full.Length - link.Length, link.Length, action);
             // The background is transparent so that the parent's colour shows past the rounded
             // corners.
             BackColor = Color.Transparent; // the shape is drawn in the parent's colour, past the corners
-            ForeColor = kind == Kind.Warning ? theme.WarnText : theme.Text;
-            LinkColor = ActiveLinkColor = theme.Accent;
+            _text.ForeColor = kind == Kind.Warning ? theme.WarnText : theme.Text;
+            _text.LinkColor = _text.ActiveLinkColor = theme.Accent;
             Invalidate();
         }
 
@@ -641,7 +657,7 @@ internal sealed class HomeView : UserControl
                 g.DrawPath(line, shape);
             }
             var diameter = LogicalToDeviceUnits(10);
-            // The dot sits in the left padding, which is 30 logical pixels, and is centred
+            // The dot sits in the 30 logical pixels left of the text, and is centred
             // vertically.
             var dot = new Rectangle(LogicalToDeviceUnits(12), (Height - diameter) / 2, diameter, diameter);
             using (var ink = new SolidBrush(_kind switch
