@@ -227,7 +227,8 @@ internal sealed partial class ReviewView : UserControl {
     _grid.Rows.Clear();
     List<SessionFile> shown = _files.Where(IsListed).ToList();
     foreach (SessionFile file in shown) {
-      _grid.Rows.Add(SessionActions.FormatOutcome(file), Path.GetFileName(file.Path), SessionActions.RelativeFolder(file.Path, summary?.Folder), file.LastUtc.ToLocalTime().ToString("h:mm:ss tt", CultureInfo.CurrentCulture), string.Join(", ", file.Programs));
+      // The link's text is its cell's value too: Mono's link cells don't take the column's text, so they'd show no link to click.
+      _grid.Rows.Add(SessionActions.FormatOutcome(file), Path.GetFileName(file.Path), SessionActions.RelativeFolder(file.Path, summary?.Folder), file.LastUtc.ToLocalTime().ToString("h:mm:ss tt", CultureInfo.CurrentCulture), string.Join(", ", file.Programs), "Compare");
       DataGridViewRow row = _grid.Rows[^1];
       row.Tag = file;
       row.Cells[1].ToolTipText = file.Path;
