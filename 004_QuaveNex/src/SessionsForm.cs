@@ -103,7 +103,8 @@ internal sealed class SessionsForm : Form
 
     private Button Action(string text, Action run)
     {
-        var button = UiStyle.CreateButton(text, width: UiStyle.WideButtonWidth);
+        // Widened to its text where that needs more: Mono's font runs wider than Segoe UI.
+        var button = UiStyle.CreateButton(text, width: Math.Max(UiStyle.WideButtonWidth, TextRenderer.MeasureText(text, Font).Width + 16));
         button.Click += (_, _) => run();
         return button;
     }
