@@ -47,7 +47,10 @@ internal static class RunningProcesses
             {
                 try
                 {
-                    var commandLine = ReadCommandLine(process.Id);
+                    // Off Windows there is no kernel32 or ntdll: the kernel keeps each command line
+                    // in /proc, its arguments ended by NULs.
+                    var arguments = OperatingSystem.IsWindows() ? null : File.ReadAllText($"/proc/{process.Id}/cmdline").TrimEnd('\0').Split('\0');
+                    var commandLine = arguments == null ? ReadCommandLine(process.Id) : string.Join(" ", arguments);
                     if (commandLine == null)
                     {
                         continue;
@@ -57,7 +60,9 @@ internal static class RunningProcesses
                     {
                         Pid = process.Id,
                         ParentPid = 0,
-                        Image = process.ProcessName + ".exe",
+                        // Off Windows the name is that of the file the command line starts: Mono's
+                        // ProcessName isn't it, so adding ".exe" misnamed the program.
+                        Image = arguments == null ? process.ProcessName + ".exe" : Path.GetFileName(arguments[0]),
                         CommandLine = commandLine
                     });
                 }

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using QuaveNex.Models;
 using static QuaveNex.UiTests.Ui;
 
@@ -109,6 +110,38 @@ public class WindowTests
             Close(form);
             foreach (var watched in Db.GetMonitoredFolders().Where(f => f.Path == folder)) Db.RemoveMonitoredFolder(watched.Id);
             foreach (var rule in Db.GetAgentRules().Where(r => r.Agent == agent)) Db.DeleteAgentRule(rule.Id);
+        }
+    }
+
+    [Fact]
+    public void An_agent_rule_s_Test_finds_a_running_program_by_its_name_and_by_its_command_line()
+    {
+        // A copy of sleep named like an agent; its folder's unique name is in its command line.
+        var folder = NewFolder();
+        Directory.CreateDirectory(folder);
+        var program = Path.Combine(folder, "myagent.exe");
+        File.Copy("/bin/sleep", program);
+        using var agent = Process.Start(new ProcessStartInfo(program, "30") { UseShellExecute = false })!;
+        try
+        {
+            foreach (var (name, commandLine) in new[] { ("myagent.exe", ""), ("", Path.GetFileName(folder)) })
+            {
+                using var rule = new AgentRuleForm();
+                rule.Show();
+                var boxes = All(rule).OfType<TextBox>().ToList();
+                (boxes[0].Text, boxes[1].Text, boxes[2].Text) = ("My Agent", name, commandLine);
+                var result = Field<Label>(rule, "_testResult");
+                // Tested again until the child has started sleep, which takes it a moment.
+                Assert.True(PumpUntil(() =>
+                {
+                    ButtonIn(rule, "Test").PerformClick();
+                    return result.Text.Contains($"myagent.exe (process {agent.Id})");
+                }), result.Text);
+            }
+        }
+        finally
+        {
+            agent.Kill();
         }
     }
 
