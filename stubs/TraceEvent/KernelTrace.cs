@@ -318,9 +318,8 @@ namespace Microsoft.Diagnostics.Tracing
         {
             if (pid <= 0 || _known.ContainsKey(pid) || ReadProcess(pid) is not { } p)
                 return;
-            _known[pid] = p;
             EnsureKnown(p.ParentID);
-            Kernel.ProcessStart?.Invoke(p);
+            Start(p);
         }
 
         private ProcessTraceData? ReadProcess(int pid)

@@ -80,8 +80,6 @@ public sealed class FileMonitorService
                 if (Watch(folder) is { } failure)
                 {
                     _failures.Add(failure);
-                    // As the app's message says: Watch is turned off until the person turns it back on.
-                    db.SetMonitoredFolderEnabled(folder.Id, false);
                 }
             }
 
@@ -133,6 +131,8 @@ public sealed class FileMonitorService
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or PlatformNotSupportedException)
         {
+            // As the app's message says: Watch is turned off until the person turns it back on.
+            DatabaseManager.Instance.SetMonitoredFolderEnabled(folder.Id, false);
             return new FolderStartFailure(folder.Path, ex.GetType().Name, ex.Message);
         }
     }
@@ -278,7 +278,6 @@ public sealed class FileMonitorService
                     if (Watch(folder) is { } failure)
                     {
                         _failures = [.. _failures, failure];
-                        DatabaseManager.Instance.SetMonitoredFolderEnabled(folder.Id, false);
                     }
 
                     changes.Add(new FolderAvailabilityChange(folder.Path, true));
