@@ -209,6 +209,37 @@ public class EngineTests
         }
     }
 
+    [Fact]
+    public void Changes_lost_in_a_parent_folder_rescan_every_covered_folder_below_it()
+    {
+        var parent = NewFolder();
+        var paths = new[] { "one", "two" }.Select(name => Path.Combine(parent, name, "f.txt")).ToList();
+        var folders = paths.Select(path =>
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.WriteAllText(path, "before");
+            var folder = Db.AddMonitoredFolder(Path.GetDirectoryName(path)!);
+            Db.SetMonitoredFolderSnapshots(folder.Id, true);
+            return folder.Id;
+        }).ToList();
+        using var capturer = new SnapshotCapturer(Db, SnapshotStore.ForDatabase(Db.DatabasePath));
+        try
+        {
+            capturer.Start();
+            capturer.SetFolders(Db.GetMonitoredFolders(), true);
+            Assert.True(WaitUntil(() => Db.GetMonitoredFolders().Where(f => folders.Contains(f.Id)).All(f => f.SnapshotsFromUtc is not null)));
+
+            // Nothing watches these folders, so only a rescan learns of the writes.
+            paths.ForEach(path => File.WriteAllText(path, "after"));
+            capturer.OnChangesLost(parent);
+            Assert.True(WaitUntil(() => paths.All(path => Db.GetLatestFileVersion(path)?.Hash == SnapshotStore.HashOf("after"u8.ToArray()))));
+        }
+        finally
+        {
+            folders.ForEach(id => Db.RemoveMonitoredFolder(id));
+        }
+    }
+
     /// <summary>Credits the rows to one agent, as the attribution backfill does, and returns its session.</summary>
     private static long Attribute(IEnumerable<FileEventRecord> rows, string agent)
     {

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO.Pipes;
 using QuaveNex.Ipc;
 using QuaveNex.Models;
 using QuaveNex.Snapshots;
@@ -72,5 +73,24 @@ public class ServiceTests
             Db.RemoveMonitoredFolder(watched.Id);
             Db.DeleteAgentRule(rule);
         }
+    }
+
+    [Fact]
+    public void A_connection_that_breaks_before_the_reply_gives_no_answer()
+    {
+        var name = "QuaveNex-Test-Broken-" + Guid.NewGuid().ToString("N");
+        // Each connection closes with the request unread, so the client's read fails.
+        var server = Task.Run(() =>
+        {
+            for (var attempt = 0; attempt < 2; attempt++)
+            {
+                using var pipe = new NamedPipeServerStream(name);
+                pipe.WaitForConnection();
+                Thread.Sleep(200);
+            }
+        });
+        using var client = new ServiceClient(name, connectTimeoutMilliseconds: 3_000);
+        Assert.Null(client.Send(ServiceCommands.Status));
+        Assert.True(server.Wait(5_000));
     }
 }

@@ -101,8 +101,14 @@ public sealed class AttributionBackfill : IDisposable
     }
 
     /// <summary>
-    /// The timer is stopped first, then a final pass attributes or gives up on everything still
-    /// pending.
+    /// The timer is stopped first, and a pass it is running ends, then a final pass attributes or
+    /// gives up on everything still pending.
     /// </summary>
-    public void Dispose() { _timer?.Dispose(); ProcessDue(true); }
+    public void Dispose()
+    {
+        using (var ticked = new ManualResetEvent(false))
+            if (_timer?.Dispose(ticked) == true)
+                ticked.WaitOne();
+        ProcessDue(true);
+    }
 }

@@ -149,7 +149,7 @@ public sealed class ProcessTracker
             process.Image,
             string.Join(" <- ", chain),
             agent?.Agent,
-            agent?.EditorAmbiguous ?? false,
+            editorAmbiguous || (agent?.EditorAmbiguous ?? false),
             agent is null || ascribedTo is null ? null : SessionKey(agent, ascribedTo));
     }
 

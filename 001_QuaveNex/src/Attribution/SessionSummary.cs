@@ -156,7 +156,7 @@ public static class SessionSummarizer
                         // the session itself brought in keeps no origin.
                         RenamedFrom = target is not null ? target.RenamedFrom : source.ExistedBefore ? source.RenamedFrom ?? source.Path : null,
                         FirstUtc = target is null ? source.FirstUtc : Min(target.FirstUtc, source.FirstUtc),
-                        LastUtc = change.DetectedUtc,
+                        LastUtc = target is null || source.LastUtc > target.LastUtc ? source.LastUtc : target.LastUtc,
                         Changes = source.Changes + (target?.Changes ?? 0),
                     };
                     // Programs are unioned case-insensitively so a program seen under both names

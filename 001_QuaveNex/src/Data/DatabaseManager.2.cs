@@ -273,8 +273,9 @@ public sealed partial class DatabaseManager
             while (reader.Read())
                 records.Add(MapReaderToRecord(reader));
         }
-        catch (SqliteException)
+        catch (SqliteException ex)
         {
+            ReportDatabaseError("QuaveNexAI couldn't load the log from the database:\n\n" + ex.Message);
         }
 
         return records;

@@ -143,7 +143,9 @@ public sealed class ServiceClient : IDisposable
     private string? ReadReply(TimeSpan timeout)
     {
         Task<string?> reading = _reader!.ReadLineAsync();
-        if (!reading.Wait(timeout))
+        // WaitAny doesn't throw for a failed read, so its IOException comes out of GetResult below
+        // as itself rather than wrapped in an AggregateException.
+        if (Task.WaitAny([reading], timeout) < 0)
         {
             reading.ContinueWith(t => t.Exception, TaskContinuationOptions.OnlyOnFaulted);
             throw new TimeoutException("The QuaveNexAI Monitor service did not reply.");

@@ -196,24 +196,24 @@ public sealed partial class SnapshotCapturer : IDisposable
     /// </summary>
     public void OnChangesLost(string folderPath)
     {
-        Root? root;
+        List<Root> roots;
 
         lock (_gate)
         {
             var full = Path.GetFullPath(folderPath).TrimEnd(Path.DirectorySeparatorChar);
             // A root matches when it equals the lost folder, contains it, or lies inside it, so
-            // losing a parent folder rescans the covered folder below it.
-            root = _roots.FirstOrDefault(r =>
+            // losing a parent folder rescans every covered folder below it.
+            roots = _roots.Where(r =>
                 r.Path.Equals(full, StringComparison.OrdinalIgnoreCase) ||
                 full.StartsWith(r.Path + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
-                r.Path.StartsWith(full + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
+                r.Path.StartsWith(full + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)).ToList();
         }
 
-        if (root is null)
-            return;
-
-        _log($"Changes were lost in {folderPath}; re-scanning {root.Path} for snapshots.");
-        _scanRequests.Add(root);
+        foreach (var root in roots)
+        {
+            _log($"Changes were lost in {folderPath}; re-scanning {root.Path} for snapshots.");
+            _scanRequests.Add(root);
+        }
     }
 
     /// <summary>Remembers which change each captured version should be attributed to.</summary>
@@ -963,7 +963,9 @@ public sealed partial class SnapshotCapturer : IDisposable
         // Cancelling first ends the scan thread's wait, and the timers are disposed before the
         // queue is drained here so no tick runs alongside.
         _stopping.Cancel();
-        _tickTimer?.Dispose();
+        using (var ticked = new ManualResetEvent(false))
+            if (_tickTimer?.Dispose(ticked) == true)
+                ticked.WaitOne(); // a tick already running ends first
         _cleanupTimer?.Dispose();
         _scanRequests.CompleteAdding();
         _scanThread?.Join(TimeSpan.FromSeconds(5));
