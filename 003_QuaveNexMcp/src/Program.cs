@@ -1,3 +1,4 @@
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Data.Sqlite;
@@ -19,12 +20,15 @@ internal static class Program
     private static int Main(string[] args)
     {
         var reader = new LogReader(args.Length > 0 ? args[0] : LogReader.DefaultDatabasePath());
-        while (Console.In.ReadLine() is { } line)
+        // Clients speak UTF-8 whatever the console's code page, which would garble a path.
+        var input = new StreamReader(Console.OpenStandardInput(), new UTF8Encoding(false));
+        var output = new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false));
+        while (input.ReadLine() is { } line)
         {
             if (line.Trim().Length > 0 && Answer(reader, line) is { } reply)
             {
-                Console.Out.WriteLine(reply.ToJsonString(Plain));
-                Console.Out.Flush();
+                output.WriteLine(reply.ToJsonString(Plain));
+                output.Flush();
             }
         }
 

@@ -32,7 +32,8 @@ internal class Program
             // Takes the word after --agent; with no flag, or nothing after it, this is null and
             // the agent is guessed from the envelope.
             string? expected = args.SkipWhile(a => a != "--agent").Skip(1).FirstOrDefault();
-            string envelope = Console.In.ReadToEnd();
+            // Editors send UTF-8 whatever the console's code page, which would garble a path.
+            string envelope = new StreamReader(Console.OpenStandardInput(), new System.Text.UTF8Encoding(false)).ReadToEnd();
             // An explicit --agent wins; otherwise an envelope naming "apply_patch" is read as
             // Codex and anything else as Claude.
             HookAgent agent = HookInput.ParseArgument(expected) ?? (envelope.Contains("\"apply_patch\"", StringComparison.Ordinal)

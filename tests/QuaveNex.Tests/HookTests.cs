@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text.Encodings.Web;
 using System.Text.Json.Nodes;
 using QuaveNex.Attribution;
 using QuaveNex.Data;
@@ -35,11 +36,12 @@ public class HookTests
     {
         var folder = NewFolder();
         Directory.CreateDirectory(folder);
-        var path = Path.Combine(folder, "edited.txt");
+        var path = Path.Combine(folder, "edité.txt");
         File.WriteAllText(path, "as it was");
         var watched = Db.AddMonitoredFolder(folder);
         Db.SetMonitoredFolderSnapshots(watched.Id, true);
-        var envelope = new JsonObject { ["cwd"] = folder, ["tool_name"] = "Edit", ["tool_input"] = new JsonObject { ["file_path"] = "edited.txt" } }.ToJsonString();
+        var envelope = new JsonObject { ["cwd"] = folder, ["tool_name"] = "Edit", ["tool_input"] = new JsonObject { ["file_path"] = "edité.txt" } }
+            .ToJsonString(new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
         try
         {
             using (var service = new ServiceHost())
@@ -73,7 +75,7 @@ public class HookTests
         var folder = NewFolder();
         var agent = "Mcp Agent " + Guid.NewGuid().ToString("N");
         var made = Change(Path.Combine(folder, "made.txt"), FileChangeType.Created, DateTime.UtcNow, "agent.exe");
-        var moved = Change(Path.Combine(folder, "moved.txt"), FileChangeType.Renamed, DateTime.UtcNow, "agent.exe");
+        var moved = Change(Path.Combine(folder, "movéd.txt"), FileChangeType.Renamed, DateTime.UtcNow, "agent.exe");
         moved.OldPath = Path.Combine(folder, "old.txt");
         Db.InsertFileEvents([made, moved]);
         var attribution = new FileAttribution(5, "agent.exe", "agent.exe(5)", agent, false, $"{agent}|5|x");
@@ -142,6 +144,9 @@ public class HookTests
         Assert.Equal("{ not json", File.ReadAllText(settings));
     }
 
+    /// <summary>A console whose code page isn't UTF-8, while what goes over the pipes is.</summary>
+    private const string Latin1Console = "en_US.ISO-8859-1";
+
     private static int RunHook(string envelope, string pipeName)
     {
         var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "QuaveNexHook"), ["--agent", "claude-code"])
@@ -150,6 +155,7 @@ public class HookTests
             RedirectStandardOutput = true,
         };
         start.Environment[ServiceProtocol.PipeNameOverrideVariable] = pipeName;
+        start.Environment["LC_ALL"] = Latin1Console;
         using var hook = Process.Start(start)!;
         hook.StandardInput.Write(envelope);
         hook.StandardInput.Close();
@@ -165,6 +171,7 @@ public class HookTests
             RedirectStandardInput = true,
             RedirectStandardOutput = true,
         };
+        start.Environment["LC_ALL"] = Latin1Console;
         using var server = Process.Start(start)!;
         foreach (var line in lines)
             server.StandardInput.WriteLine(line);
