@@ -403,10 +403,10 @@ public static class AttributionBenchmark
             if (steady)
             {
                 // Hold the rate: steady editing, not a burst.
-                var due = TimeSpan.FromSeconds(performed / (double)SteadyRate);
-                if (due > clock.Elapsed)
+                var wait = TimeSpan.FromSeconds(performed / (double)SteadyRate) - clock.Elapsed;
+                if (wait > TimeSpan.Zero)
                 {
-                    Thread.Sleep(due - clock.Elapsed);
+                    Thread.Sleep(wait);
                 }
             }
         }

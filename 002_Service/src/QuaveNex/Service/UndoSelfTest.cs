@@ -285,6 +285,7 @@ public static class UndoSelfTest
                 $"{plan?.Items.Count} paths, {plan?.Changes} changes");
             if (plan == null)
             {
+                server.DisposeAsync().AsTask().Wait();
                 Shutdown();
                 Save(resultFile, lines);
                 return 1;
@@ -402,7 +403,7 @@ public static class UndoSelfTest
                 !File.Exists(Ws("existing-to-delete.txt")) &&
                 Read("renamed-by-agent.txt") == "rename me back" &&
                 Read("grandchild.txt") == "grandchild" &&
-                Directory.GetFiles(Ws("burst")).Length == 500 &&
+                Directory.Exists(Ws("burst")) && Directory.GetFiles(Ws("burst")).Length == 500 &&
                 reversal.Count(UndoOutcome.Failed) == 0,
                 $"existing '{Read("existing.txt")?.Replace("\r\n", " / ")}', grandchild '{Read("grandchild.txt")}', burst {(Directory.Exists(Ws("burst")) ? Directory.GetFiles(Ws("burst")).Length : 0)} files");
 
