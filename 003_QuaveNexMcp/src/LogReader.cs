@@ -205,7 +205,7 @@ public sealed class LogReader
         var all = SessionSummarizer.Summarize(SessionChanges(conn, session),
             (path, utc) => DatabaseManager.PathExistedBefore(conn, path, utc));
         // The filter runs before Take, so the MaxRows cap applies to the files that will be shown.
-        // The note below, however, compares the cap against all files, skipped ones included.
+        // The note below compares the cap against the same files.
         var files = all
             .Where(f => includeSkipped || policy.SkippedFolderOf(f.Path) == null)
             .Take(MaxRows)
@@ -238,8 +238,8 @@ public sealed class LogReader
                     ? $"{hidden} file(s) in skipped folders (.git, bin, obj...) left out; " +
                       "ask with include_skipped_folders to see them. "
                     : "")
-                + (all.Count > MaxRows
-                    ? $"Only the first {MaxRows} of {all.Count} files are listed."
+                + (all.Count - hidden > MaxRows
+                    ? $"Only the first {MaxRows} of {all.Count - hidden} files are listed."
                     : ""),
         };
     }
