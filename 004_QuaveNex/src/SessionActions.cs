@@ -159,13 +159,25 @@ internal static class SessionActions
 
         owner.UseWaitCursor = true;
 
-        var reversed = await Task.Run(() =>
+        UndoRunResult reversed;
+        try
         {
-            var runner = new UndoRunner(DatabaseManager.Instance, (folder, path) => service.ReadCopy(folder, path));
-            // The reversal targets the run just shown, identified by result.RunId, not the
-            // session's latest run.
-            return runner.Reverse(result.RunId, Environment.UserName);
-        });
+            reversed = await Task.Run(() =>
+            {
+                var runner = new UndoRunner(DatabaseManager.Instance, (folder, path) => service.ReadCopy(folder, path));
+                // The reversal targets the run just shown, identified by result.RunId, not the
+                // session's latest run.
+                return runner.Reverse(result.RunId, Environment.UserName);
+            });
+        }
+        catch (Exception exception)
+        {
+            // As in ReverseAsync: the failure is shown, and the wait cursor doesn't stay on.
+            owner.UseWaitCursor = false;
+            MessageBox.Show(owner, "Couldn't undo the undo: " + exception.Message,
+                "Undo This Undo", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            return;
+        }
 
         owner.UseWaitCursor = false;
         await ShowResultAsync(owner, session, reversed, description, isUndoOfUndo: true, service);
