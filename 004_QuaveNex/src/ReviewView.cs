@@ -208,8 +208,12 @@ internal sealed partial class ReviewView : UserControl {
         UpdateCommands();
         // A queued undo runs only for the session it was queued for, and only once that session
         // has actually loaded. It is cleared before the await, so a reload finishing during the
-        // undo can't start it a second time.
-        if (_pendingUndo is var (reverse, pendingId) && pendingId == id && summary is not null) { _pendingUndo = null; await UndoAsync(reverse); }
+        // undo can't start it a second time. A failure is shown as the Undo button shows it,
+        // since nothing outside this callback would catch it.
+        if (_pendingUndo is var (reverse, pendingId) && pendingId == id && summary is not null) {
+          _pendingUndo = null;
+          try { await UndoAsync(reverse); } catch (Exception exc) { MessageBox.Show(this, (reverse ? "Couldn't undo the undo: " : "Couldn't undo this session: ") + exc.Message, reverse ? "Undo This Undo" : "Undo Session", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
+        }
       });
     }, TaskScheduler.Default);
   }
