@@ -294,7 +294,8 @@ internal sealed partial class ReviewView : UserControl {
   }
 
   async void NoteLinkClicked() {
-    if (_session?.UndoneUtc is not null) await UndoAsync(reverse: true);
+    // Caught as the Undo button catches it: out of this async void handler it would end the app.
+    if (_session?.UndoneUtc is not null) { try { await UndoAsync(reverse: true); } catch (Exception exc) { MessageBox.Show(this, "Couldn't undo the undo: " + exc.Message, "Undo This Undo", MessageBoxButtons.OK, MessageBoxIcon.Warning); } }
     else if (_undoOffFolder is { } folder) TurnOnUndoRequested?.Invoke(folder);
   }
 
