@@ -130,7 +130,17 @@ internal sealed class SessionsForm : Form
 
     private async Task Undo(AgentSessionSummary session)
     {
-        await SessionActions.RunAsync(this, session, reverse: session.UndoneUtc is not null);
+        // Shown as Review's Undo button shows it: the button discards this task, so a failure
+        // would otherwise go unseen.
+        try
+        {
+            await SessionActions.RunAsync(this, session, reverse: session.UndoneUtc is not null);
+        }
+        catch (Exception exc)
+        {
+            MessageBox.Show(this, (session.UndoneUtc is not null ? "Couldn't undo the undo: " : "Couldn't undo this session: ") + exc.Message,
+                "Undo Session", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        }
         Reload();
     }
 
