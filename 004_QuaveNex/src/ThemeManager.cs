@@ -435,9 +435,11 @@ namespace QuaveNex
         /// </summary>
         private static Color RoleFore(Color c, Theme t)
         {
-            // A foreground that equals a Window or Surface colour is a background role worn as
-            // text, so it falls back to t.Text instead of becoming invisible.
-            return Remap(c, t) is { } fore && RoleOf(c)?.Name is not (nameof(Theme.Window) or nameof(Theme.Surface))
+            // A colour with no role is art and is kept. A foreground that equals a Window or
+            // Surface colour is a background role worn as text, so it falls back to t.Text
+            // instead of becoming invisible.
+            if (Remap(c, t) is not { } fore) return c;
+            return RoleOf(c)?.Name is not (nameof(Theme.Window) or nameof(Theme.Surface))
                 ? fore
                 : t.Text;
         }

@@ -186,4 +186,14 @@ public class WindowTests
             Close(form);
         }
     }
+
+    [Fact]
+    public void Theming_a_window_keeps_a_label_s_own_colour_that_is_no_theme_s()
+    {
+        using var form = new Form();
+        var label = new Label { Text = "Custom", ForeColor = Color.FromArgb(0, 128, 96) };
+        form.Controls.Add(label);
+        ThemeManager.Apply(form);
+        Assert.Equal(Color.FromArgb(0, 128, 96), label.ForeColor);
+    }
 }
