@@ -51,7 +51,9 @@ public sealed record CompareSide(string Label, string? Text, string? Note)
                 "Its copy couldn't be fetched from the QuaveNexAI Monitor service.");
         }
 
-        return FromContent(label, bytes);
+        // A version with no recorded size is only known to fit once fetched, so the limit is
+        // checked on the bytes too.
+        return bytes.Length <= MaxBytes ? FromContent(label, bytes) : new CompareSide(label, null, TooLarge(bytes.Length));
     }
 
     /// <summary>
