@@ -194,7 +194,9 @@ internal static class SessionReportPdf
         {
             var brush = new XSolidBrush(color ?? XColors.Black);
             double height = font.Size * 1.35;
-            foreach (string line in Wrap(text, font, Width))
+            // Each line of the text (a note can hold several) is wrapped on its own, since Wrap
+            // breaks only at spaces and DrawString draws one line, whatever the text holds.
+            foreach (string line in text.Split('\n').SelectMany(part => Wrap(part.TrimEnd('\r'), font, Width)))
             {
                 Room(height);
                 G.DrawString(line, font, brush, new XRect(Margin, _y, Width, height), XStringFormats.TopLeft);
