@@ -467,7 +467,8 @@ public class SettingsForm : Form
         KeyPreview = true;
         KeyDown += (s, e) =>
         {
-            if (e.Control && e.KeyCode == Keys.C)
+            // In a box with text, Ctrl+C is left to copy its selection.
+            if (e.Control && e.KeyCode == Keys.C && ActiveControl is not (TextBoxBase or UpDownBase))
             {
                 e.Handled = true;
                 Close();
