@@ -214,13 +214,16 @@ internal static class UiStyle
 
         foreach (DataGridViewColumn column in grid.Columns)
         {
+            // Taken before the minimum rises, which can widen the column: scaling that width
+            // again would scale it twice.
+            int width = column.Width;
             // Kept at 2 or more, the smallest MinimumWidth a DataGridViewColumn accepts.
             column.MinimumWidth = Math.Max(2, Scaled(column.MinimumWidth));
             // Only fixed-width columns are scaled; fill and auto-size modes compute their own
             // widths.
             if (column.AutoSizeMode is DataGridViewAutoSizeColumnMode.None or DataGridViewAutoSizeColumnMode.NotSet)
             {
-                column.Width = Scaled(column.Width);
+                column.Width = Scaled(width);
             }
         }
     }
