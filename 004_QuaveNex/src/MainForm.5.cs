@@ -311,13 +311,16 @@ public partial class MainForm : Form
     private void RedrawCommandIcons()
     {
         // New bitmaps are built on each call, so the icons take the current Theme.Current.Text pen
-        // colour after a theme change.
+        // colour after a theme change. The old ones are disposed once replaced, not before, since
+        // laying out the bar can still read them while the new ones go in.
+        var old = new[] { _addCommentButton.Image, _copyCheckedButton.Image, _deleteCheckedButton.Image, _exportCheckedButton.Image, _clearCheckedButton.Image, _checkedOnlyButton.Image };
         _addCommentButton.Image = CreateCommentIcon();
         _copyCheckedButton.Image = CreateCopyIcon();
         _deleteCheckedButton.Image = CreateDeleteIcon();
         _exportCheckedButton.Image = CreateExportIcon();
         _clearCheckedButton.Image = CreateClearCheckedIcon();
         _checkedOnlyButton.Image = CreateCheckedOnlyIcon();
+        foreach (var image in old) image?.Dispose();
     }
 
     private static Pen CreateIconPen()
