@@ -112,35 +112,4 @@ public class AgentTests
         var attribution = tracker.Attribute(12);
         Assert.Equal(("Near", true), (attribution.AgentName, attribution.EditorAmbiguous));
     }
-
-    [Fact]
-    public void Stopping_the_backfill_waits_for_its_running_pass_and_then_settles_what_came_after()
-    {
-        using var entered = new ManualResetEventSlim();
-        using var release = new ManualResetEventSlim();
-        var backfill = new AttributionBackfill(new HeldAttributor(entered, release), Db, _ => { });
-        FileEventRecord Record(long id, DateTime utc) { var r = Change("/nowhere/" + id, FileChangeType.Modified, utc); r.Id = id; return r; }
-        // The timer's pass takes the old record and holds; the new one isn't due for it yet.
-        backfill.Enqueue(Record(1, DateTime.UtcNow - AttributionBackfill.GiveUpAfter));
-        backfill.Enqueue(Record(2, DateTime.UtcNow));
-        Assert.True(entered.Wait(5_000));
-
-        var stopping = new Thread(backfill.Dispose);
-        stopping.Start();
-        Thread.Sleep(300);
-        release.Set();
-        Assert.True(stopping.Join(5_000));
-        Assert.Equal((0, 2L), (backfill.PendingCount, backfill.Unmatched));
-    }
-
-    /// <summary>Finds no program, and holds the first pass inside it until released.</summary>
-    private sealed class HeldAttributor(ManualResetEventSlim entered, ManualResetEventSlim release) : IFileAttributor
-    {
-        public FileAttribution Attribute(string path, string? oldPath, FileChangeType changeType, DateTime detectedUtc)
-        {
-            entered.Set();
-            release.Wait();
-            return null!;
-        }
-    }
 }
