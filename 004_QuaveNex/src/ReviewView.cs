@@ -208,12 +208,8 @@ internal sealed partial class ReviewView : UserControl {
         UpdateCommands();
         // A queued undo runs only for the session it was queued for, and only once that session
         // has actually loaded. It is cleared before the await, so a reload finishing during the
-        // undo can't start it a second time. A failure is shown as the Undo button shows it,
-        // since nothing outside this callback would catch it.
-        if (_pendingUndo is var (reverse, pendingId) && pendingId == id && summary is not null) {
-          _pendingUndo = null;
-          try { await UndoAsync(reverse); } catch (Exception exc) { MessageBox.Show(this, (reverse ? "Couldn't undo the undo: " : "Couldn't undo this session: ") + exc.Message, reverse ? "Undo This Undo" : "Undo Session", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
-        }
+        // undo can't start it a second time.
+        if (_pendingUndo is var (reverse, pendingId) && pendingId == id && summary is not null) { _pendingUndo = null; await UndoShowingFailureAsync(reverse); }
       });
     }, TaskScheduler.Default);
   }
@@ -294,9 +290,17 @@ internal sealed partial class ReviewView : UserControl {
   }
 
   async void NoteLinkClicked() {
-    // Caught as the Undo button catches it: out of this async void handler it would end the app.
-    if (_session?.UndoneUtc is not null) { try { await UndoAsync(reverse: true); } catch (Exception exc) { MessageBox.Show(this, "Couldn't undo the undo: " + exc.Message, "Undo This Undo", MessageBoxButtons.OK, MessageBoxIcon.Warning); } }
+    if (_session?.UndoneUtc is not null) await UndoShowingFailureAsync(reverse: true);
     else if (_undoOffFolder is { } folder) TurnOnUndoRequested?.Invoke(folder);
+  }
+
+  /// <summary>
+  /// <see cref="UndoAsync"/> for a caller with nothing above it to catch a failure (an async void
+  /// handler, a queued callback): the failure is shown as the Undo button shows it, rather than
+  /// ending the app or going unseen.
+  /// </summary>
+  async Task UndoShowingFailureAsync(bool reverse) {
+    try { await UndoAsync(reverse); } catch (Exception exc) { MessageBox.Show(this, (reverse ? "Couldn't undo the undo: " : "Couldn't undo this session: ") + exc.Message, reverse ? "Undo This Undo" : "Undo Session", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
   }
 
   /// <summary>Runs <see cref="SessionActions"/>' undo and reloads the session afterwards.</summary>
