@@ -15,7 +15,7 @@ internal sealed class ServiceHost : IDisposable
     {
         var root = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
         while (!File.Exists(Path.Combine(root.FullName, "QuaveNex.slnx"))) root = root.Parent!;
-        var program = Path.Combine(root.FullName, "002_Service", "bin", "Debug", "net10.0", "QuaveNex.Service");
+        var program = Path.Combine(root.FullName, "QuaveNex.Service", "bin", "Debug", "net10.0", "QuaveNex.Service");
         Assert.True(File.Exists(program), "build the solution first: " + program);
         _process = Process.Start(new ProcessStartInfo(program) { UseShellExecute = false, RedirectStandardOutput = true })!;
         _process.OutputDataReceived += (_, _) => { };
