@@ -19,20 +19,20 @@ public sealed class AboutForm : Form
 
         // The text is built once and shared by the box and the copy button, so what is copied is
         // exactly what is shown, not a fresh read.
-        var settings = Diagnostics(monitoring);
+        var diagnosticsText = Diagnostics(monitoring);
         var title = new Label { Text = "QuaveNexAI", AutoSize = true, Font = new Font(Font.FontFamily, 18, FontStyle.Bold), Location = new Point(24, 22) };
         var subtitle = new Label { Text = "A chronological journal of file and QuaveNexAI activity", AutoSize = true, ForeColor = Theme.Current.TextMuted, Location = new Point(27, 62) };
         var diagnostics = new TextBox
         {
             Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, WordWrap = false,
-            Font = new Font("Consolas", 9), Location = new Point(24, 100), Size = new Size(572, 430), Text = settings
+            Font = new Font("Consolas", 9), Location = new Point(24, 100), Size = new Size(572, 430), Text = diagnosticsText
         };
         var copyButton = UiStyle.CreateButton("Copy Diagnostics", 326, 548, 140);
         copyButton.Click += (_, _) =>
         {
             // Clipboard access can fail while another program holds it open; the failure is shown
             // rather than thrown out of the click handler.
-            try { Clipboard.SetText(settings); copyButton.Text = "Copied"; }
+            try { Clipboard.SetText(diagnosticsText); copyButton.Text = "Copied"; }
             catch (Exception exception) { MessageBox.Show(this, "Diagnostics could not be copied.\n\n" + exception.Message, "QuaveNexAI", MessageBoxButtons.OK, MessageBoxIcon.Error); }
         };
         var close = UiStyle.CreateButton("Close", 476, 548, 104);
