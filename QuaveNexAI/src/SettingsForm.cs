@@ -310,7 +310,7 @@ public class SettingsForm : Form
             }
         };
 
-        var sampleLabel = new Label
+        var maxRowsHintLabel = new Label
         {
             Text = "Leave blank or enter 0 for no limit.",
             Location = new Point(302, 94),
@@ -371,7 +371,7 @@ public class SettingsForm : Form
             burstSecondsLabel,
             _maxRowsLabel,
             _maxRowsTextBox,
-            sampleLabel,
+            maxRowsHintLabel,
             _autoTrimCheckBox,
             appearanceLabel,
             appearanceCombo,
