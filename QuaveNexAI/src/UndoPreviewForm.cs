@@ -377,8 +377,8 @@ public sealed class UndoPreviewForm : Form
 
 	private void UpdateChoice()
 	{
-		var (keepCount, forceCount, unchanged) = Choices();
-		var undone = keepCount + forceCount;
+		var (tickedChanges, forceCount, unchanged) = Choices();
+		var undone = tickedChanges + forceCount;
 		// The staying count is the unticked changes, plus conflicts not forced, plus drifted
 		// files. For example, 2 unticked, 3 conflicts with 1 forced, and 1 drifted gives 2 + 3 - 1
 		// + 1 = 5.
