@@ -35,7 +35,7 @@ public sealed class AboutForm : Form
             try { Clipboard.SetText(diagnosticsText); copyButton.Text = "Copied"; }
             catch (Exception exception) { MessageBox.Show(this, "Diagnostics could not be copied.\n\n" + exception.Message, "QuaveNexAI", MessageBoxButtons.OK, MessageBoxIcon.Error); }
         };
-        var close = UiStyle.CreateButton("Close", 476, 548, 104);
+        var close = UiStyle.CreateButton("Close", 476, 548, UiStyle.StandardButtonWidth);
         close.DialogResult = DialogResult.OK;
         Controls.AddRange([title, subtitle, diagnostics, copyButton, close]);
         // Close is both accept and cancel, so Enter and Esc both dismiss the dialog.

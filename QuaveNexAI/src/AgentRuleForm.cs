@@ -80,7 +80,7 @@ public sealed class AgentRuleForm : Form
             Checked = Rule.EditorAmbiguous
         };
 
-        var testButton = UiStyle.CreateButton("Test", 16, 284, 104);
+        var testButton = UiStyle.CreateButton("Test", 16, 284, UiStyle.StandardButtonWidth);
         testButton.Click += (_, _) => TestRule();
         _testResult = new Label
         {
@@ -90,9 +90,9 @@ public sealed class AgentRuleForm : Form
             ForeColor = Theme.Current.TextMuted
         };
 
-        var save = UiStyle.CreateButton("Save", 370, 424, 104);
+        var save = UiStyle.CreateButton("Save", 370, 424, UiStyle.StandardButtonWidth);
         save.Click += (_, _) => Save();
-        var cancel = UiStyle.CreateButton("Cancel", 480, 424, 104);
+        var cancel = UiStyle.CreateButton("Cancel", 480, 424, UiStyle.StandardButtonWidth);
         cancel.DialogResult = DialogResult.Cancel;
         AcceptButton = save;
         CancelButton = cancel;

@@ -53,14 +53,14 @@ public sealed class BetaReportForm : Form
             Text = _report.ReplaceLineEndings("\r\n")
         };
 
-        var copyButton = UiStyle.CreateButton("Copy", 0, 0, 104);
+        var copyButton = UiStyle.CreateButton("Copy", 0, 0, UiStyle.StandardButtonWidth);
         copyButton.Click += (_, _) => { if (TryCopy()) copyButton.Text = "Copied"; };
 
-        var emailButton = UiStyle.CreateButton("Email It", 0, 0, 104);
+        var emailButton = UiStyle.CreateButton("Email It", 0, 0, UiStyle.StandardButtonWidth);
         emailButton.Click += (_, _) => EmailIt();
         ThemeManager.SetPrimary(emailButton);
 
-        var close = UiStyle.CreateButton("Close", 0, 0, 104);
+        var close = UiStyle.CreateButton("Close", 0, 0, UiStyle.StandardButtonWidth);
         close.DialogResult = DialogResult.OK;
         AcceptButton = close;
         CancelButton = close;

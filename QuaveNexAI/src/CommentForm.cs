@@ -107,11 +107,11 @@ public sealed class CommentForm : Form
             Anchor = AnchorStyles.Left | AnchorStyles.Bottom
         };
 
-        var cancelButton = UiStyle.CreateButton(readOnly ? "Close" : "Cancel", 518, 456, 104);
+        var cancelButton = UiStyle.CreateButton(readOnly ? "Close" : "Cancel", 518, 456, UiStyle.StandardButtonWidth);
         cancelButton.Anchor = AnchorStyles.Right | AnchorStyles.Bottom;
         cancelButton.DialogResult = DialogResult.Cancel;
 
-        _saveButton = UiStyle.CreateButton(existingComment is null ? "Save Comment" : "Save Changes", 386, 456, 120);
+        _saveButton = UiStyle.CreateButton(existingComment is null ? "Save Comment" : "Save Changes", 386, 456, UiStyle.WideButtonWidth);
         _saveButton.Anchor = AnchorStyles.Right | AnchorStyles.Bottom;
         _saveButton.DialogResult = DialogResult.OK;
         _saveButton.Visible = !readOnly;

@@ -66,9 +66,9 @@ public sealed class CompareForm : Form
 				bar.Controls.Add(option);
 			}
 		}
-		_previous = UiStyle.CreateButton("Previous Change", 0, 0, 120);
+		_previous = UiStyle.CreateButton("Previous Change", 0, 0, UiStyle.WideButtonWidth);
 		_previous.Click += (_, _) => GoToChange(false);
-		_next = UiStyle.CreateButton("Next Change", 0, 0, 120);
+		_next = UiStyle.CreateButton("Next Change", 0, 0, UiStyle.WideButtonWidth);
 		_next.Click += (_, _) => GoToChange(true);
 		_previous.Margin = new Padding(rights.Count > 1 ? 24 : 0, 0, 8, 0);
 		_next.Margin = new Padding(0, 0, 8, 0);
@@ -100,11 +100,11 @@ public sealed class CompareForm : Form
 		_grid.CellClick += (_, e) => { if (e.RowIndex >= 0 && e.RowIndex < _shown.Count && _shown[e.RowIndex].Row is null) Unfold(e.RowIndex); };
 
 		// what can be done, kept apart from what is there now
-		_copyLeft = UiStyle.CreateButton("Copy Left", 0, 0, 104);
+		_copyLeft = UiStyle.CreateButton("Copy Left", 0, 0, UiStyle.StandardButtonWidth);
 		_copyLeft.Click += (_, _) => CopyLeft();
-		_saveLeft = UiStyle.CreateButton("Save Left As...", 0, 0, 120);
+		_saveLeft = UiStyle.CreateButton("Save Left As...", 0, 0, UiStyle.WideButtonWidth);
 		_saveLeft.Click += (_, _) => SaveLeft(path);
-		var close = UiStyle.CreateButton("Close", 0, 0, 104);
+		var close = UiStyle.CreateButton("Close", 0, 0, UiStyle.StandardButtonWidth);
 		close.DialogResult = DialogResult.Cancel;
 		CancelButton = close;
 		var footer = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, Height = 48, Padding = new Padding(0, 8, 0, 0) };

@@ -40,10 +40,10 @@ internal sealed class ExportSuccessForm : Form
             ReadOnly = true
         };
 
-        var open = UiStyle.CreateButton("Open File", 364, 125, 104);
+        var open = UiStyle.CreateButton("Open File", 364, 125, UiStyle.StandardButtonWidth);
         open.Click += OpenButton_Click;
 
-        var done = UiStyle.CreateButton("Done", 472, 125, 104);
+        var done = UiStyle.CreateButton("Done", 472, 125, UiStyle.StandardButtonWidth);
         done.DialogResult = DialogResult.OK;
 
         Controls.Add(icon);

@@ -95,7 +95,7 @@ internal sealed class FileHistoryForm : Form
         _restoreButton.Click += async (_, _) => await RestoreAsync();
         ThemeManager.SetPrimary(_restoreButton);
 
-        var close = UiStyle.CreateButton("Close", width: 104);
+        var close = UiStyle.CreateButton("Close", width: UiStyle.StandardButtonWidth);
         close.DialogResult = DialogResult.Cancel;
         CancelButton = close;
 

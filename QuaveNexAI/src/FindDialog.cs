@@ -36,10 +36,10 @@ namespace QuaveNex
                 }
             };
 
-            _findNextButton = UiStyle.CreateButton("Find Next", 274, 39, 104);
+            _findNextButton = UiStyle.CreateButton("Find Next", 274, 39, UiStyle.StandardButtonWidth);
             _findNextButton.Click += (s, e) => FindNextRequested?.Invoke(this, _searchBox.Text);
 
-            var closeButton = UiStyle.CreateButton("Close", 274, 75, 104);
+            var closeButton = UiStyle.CreateButton("Close", 274, 75, UiStyle.StandardButtonWidth);
             closeButton.DialogResult = DialogResult.Cancel;
             closeButton.Click += (s, e) => Close();
 

@@ -63,9 +63,9 @@ public sealed class SessionNoteForm : Form
         // note's length.
         UpdateCharacterCount();
 
-        var ok = UiStyle.CreateButton("Save", 330, 284, 104);
+        var ok = UiStyle.CreateButton("Save", 330, 284, UiStyle.StandardButtonWidth);
         ok.DialogResult = DialogResult.OK;
-        var cancel = UiStyle.CreateButton("Cancel", 440, 284, 104);
+        var cancel = UiStyle.CreateButton("Cancel", 440, 284, UiStyle.StandardButtonWidth);
         cancel.DialogResult = DialogResult.Cancel;
         // Because the note box accepts Return for new lines, Enter adds a line there and does not
         // press Save.

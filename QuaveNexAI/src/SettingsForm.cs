@@ -450,7 +450,7 @@ public class SettingsForm : Form
         {
             Text = "Close",
             Location = new Point(646, 698),
-            Size = new Size(104, 32),
+            Size = new Size(UiStyle.StandardButtonWidth, UiStyle.ButtonHeight),
             DialogResult = DialogResult.Cancel
         };
 
@@ -478,7 +478,7 @@ public class SettingsForm : Form
 
     private static Button MakeButton(string text, int x, int y, EventHandler handler)
     {
-        var button = UiStyle.CreateButton(text, x, y, 120);
+        var button = UiStyle.CreateButton(text, x, y, UiStyle.WideButtonWidth);
         button.Click += handler;
         return button;
     }
@@ -1012,7 +1012,7 @@ public class SettingsForm : Form
             Size = new Size(400, 44),
             ForeColor = Theme.Current.TextMuted
         };
-        var button = UiStyle.CreateButton("Add Hook", 548, y, 120);
+        var button = UiStyle.CreateButton("Add Hook", 548, y, UiStyle.WideButtonWidth);
         button.Click += (s, e) => ToggleHook(agent);
 
         group.Controls.AddRange(new Control[] { name, status, button });

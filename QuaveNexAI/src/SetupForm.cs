@@ -79,9 +79,9 @@ internal sealed class SetupForm : Form
         _skipLink = new LinkLabel { Text = "Skip setup", Location = new Point(28, 428), AutoSize = true };
         // Skipping closes without setting Finished or DialogResult, so nothing chosen is applied.
         _skipLink.LinkClicked += (_, _) => Close();
-        _backButton = UiStyle.CreateButton("Back", 360, 420, 104);
+        _backButton = UiStyle.CreateButton("Back", 360, 420, UiStyle.StandardButtonWidth);
         _backButton.Click += (_, _) => ShowStep(_step - 1);
-        _nextButton = UiStyle.CreateButton("Next", 472, 420, 104);
+        _nextButton = UiStyle.CreateButton("Next", 472, 420, UiStyle.StandardButtonWidth);
         _nextButton.Click += (_, _) => Next();
         ThemeManager.SetPrimary(_nextButton);
 

@@ -155,20 +155,20 @@ public sealed class UndoPreviewForm : Form
 		// An agent's changes usually span several files that refer to each other, so
 		// undoing part of a session leaves those files disagreeing with everything else:
 		// undoing all of it is the safe default.
-		_undoButton = UiStyle.CreateButton("Undo", 0, 0, 120);
+		_undoButton = UiStyle.CreateButton("Undo", 0, 0, UiStyle.WideButtonWidth);
 		_undoButton.AutoSize = true;
 		_undoButton.AutoSizeMode = AutoSizeMode.GrowAndShrink;
-		_undoButton.MinimumSize = new Size(120, 32);
+		_undoButton.MinimumSize = new Size(UiStyle.WideButtonWidth, UiStyle.ButtonHeight);
 		_undoButton.Padding = new Padding(8, 0, 8, 0);
 		_undoButton.Click += (_, _) => Confirm();
 		ThemeManager.SetPrimary(_undoButton);
 
-		var cancelButton = UiStyle.CreateButton("Cancel", 0, 0, 104);
+		var cancelButton = UiStyle.CreateButton("Cancel", 0, 0, UiStyle.StandardButtonWidth);
 		cancelButton.DialogResult = DialogResult.Cancel;
 		CancelButton = cancelButton;
 
 		// Compare sits left of the confirmation buttons, set apart by a wider margin.
-		_compareButton = UiStyle.CreateButton("Compare...", 0, 0, 104);
+		_compareButton = UiStyle.CreateButton("Compare...", 0, 0, UiStyle.StandardButtonWidth);
 		_compareButton.Click += (_, _) => CompareSelected();
 		// It starts disabled and is enabled only when a comparable row is selected.
 		_compareButton.Visible = readCopy != null;

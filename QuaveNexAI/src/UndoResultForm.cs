@@ -108,13 +108,13 @@ public sealed class UndoResultForm : Form
         }
 
         FlowLayoutPanel buttons = new() { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, Height = 48, Padding = new Padding(0, 8, 0, 0) };
-        Button close = UiStyle.CreateButton("Close", 0, 0, 104);
+        Button close = UiStyle.CreateButton("Close", 0, 0, UiStyle.StandardButtonWidth);
         close.DialogResult = DialogResult.OK;
         // Close serves as both the Cancel and Accept button, so Escape and Enter each dismiss the
         // report.
         CancelButton = close;
         AcceptButton = close;
-        Button copy = UiStyle.CreateButton("Copy", 0, 0, 104);
+        Button copy = UiStyle.CreateButton("Copy", 0, 0, UiStyle.StandardButtonWidth);
         copy.Click += (_, _) => CopyResult(result, sessionDescription);
         // RightToLeft flow places the first control added at the far right, so Close sits at the
         // edge with Copy to its left and Undo This Undo further left.
