@@ -1583,7 +1583,7 @@ public class SettingsForm : Form
         var restoreDefaults = UiStyle.CreateButton("Restore Defaults", 162, 112, 130);
         restoreDefaults.Click += (s, e) =>
         {
-            _maxFileMegabytes.Value = 25; _keepDays.Value = 7; _maxStoreGigabytes.Value = 2;
+            _maxFileMegabytes.Value = 25; _keepDays.Value = SnapshotPolicy.DefaultKeepDays; _maxStoreGigabytes.Value = 2;
             _skipFolders.Text = _skipTypes.Text = "";
         };
         store.Controls.AddRange(new Control[] { _storeReadout, clear, restoreDefaults });
