@@ -519,10 +519,8 @@ namespace QuaveNex
         {
             // Colours that are not theme roles stay as they are, so custom cell highlights
             // survive.
-            Color fore = Remap(style.ForeColor, t) ?? style.ForeColor;
-            Color back = Remap(style.BackColor, t) ?? style.BackColor;
-            style.ForeColor = fore;
-            style.BackColor = back;
+            style.ForeColor = Remap(style.ForeColor, t) ?? style.ForeColor;
+            style.BackColor = Remap(style.BackColor, t) ?? style.BackColor;
         }
 
 
