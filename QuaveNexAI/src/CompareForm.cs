@@ -148,7 +148,7 @@ public sealed class CompareForm : Form
 			ShowNote(_left.Text is null && right.Text is null && _left.Note == right.Note
 				? "Neither side: " + _left.Note
 				: string.Join("  ", new[] { _left.Text is null ? "Left: " + _left.Note : null, right.Text is null ? "Right: " + right.Note : null }.OfType<string>()));
-			_next.Enabled = _previous.Enabled = anything = false;
+			_next.Enabled = _previous.Enabled = false;
 			return;
 		}
 		_result = TextDiff.Compare(_left.Text, right.Text);
@@ -165,7 +165,7 @@ public sealed class CompareForm : Form
 				: $"{Count(_result.Changed, "changed")} · {Count(_result.Added, "added")} · {Count(_result.Removed, "removed")}, " +
 					$"in {_result.ChangeStarts.Count:N0} place{(_result.ChangeStarts.Count == 1 ? "" : "s")}";
 		ShowNote(string.Join("  ", new[] { _left.Note, right.Note, _result.LineEndingsNote, _result.FinalNewlineNote }.OfType<string>()));
-		_next.Enabled = _previous.Enabled = anything = _result.ChangeStarts.Count > 0;
+		_next.Enabled = _previous.Enabled = _result.ChangeStarts.Count > 0;
 		// Before the handle exists, the Shown handler does the first jump, so it isn't done here.
 		if (IsHandleCreated) GoToChange(true, fromTop: true);
 	}
