@@ -1519,7 +1519,7 @@ public class SettingsForm : Form
         ShowLicense();
     }
 
-    // ----- Snapshots (agent undo, Release 2) -----
+    // ----- Snapshots (agent undo) -----
 
     private NumericUpDown _maxFileMegabytes = null!;
     private NumericUpDown _keepDays = null!;
