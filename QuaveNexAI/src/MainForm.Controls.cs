@@ -117,7 +117,7 @@ public partial class MainForm : Form
         {
             Alignment = ToolStripItemAlignment.Right,
             AutoSize = true,
-            Margin = new Padding(8, 0, AgentColumnIndex, 0),
+            Margin = new Padding(8, 0, 10, 0),
             TextAlign = ContentAlignment.MiddleRight,
         };
 
@@ -392,7 +392,7 @@ public partial class MainForm : Form
             AutoSize = true,
             BorderSides = ToolStripStatusLabelBorderSides.Left,
             BorderStyle = Border3DStyle.Etched,
-            Padding = new Padding(AgentColumnIndex, 0, 8, 0),
+            Padding = new Padding(10, 0, 8, 0),
             ToolTipText = "Background monitoring pipeline activity"
         };
         _folderStatusLabel = new ToolStripStatusLabel("0 folders")
@@ -400,7 +400,7 @@ public partial class MainForm : Form
             AutoSize = true,
             BorderSides = ToolStripStatusLabelBorderSides.Left,
             BorderStyle = Border3DStyle.Etched,
-            Padding = new Padding(AgentColumnIndex, 0, 4, 0),
+            Padding = new Padding(10, 0, 4, 0),
             ToolTipText = "Enabled monitored folders"
         };
         _statusStrip.Items.AddRange(new ToolStripItem[]
