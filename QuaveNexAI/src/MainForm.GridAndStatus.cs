@@ -66,8 +66,8 @@ namespace QuaveNex
                         7 => record.Directory,
                         8 => record.SizeBytes?.ToString() ?? "",
                         9 => record.Author ?? "",
-                        10 => FormatAgent(record),
-                        11 => record.ProcessName ?? "",
+                        AgentColumnIndex => FormatAgent(record),
+                        ProgramColumnIndex => record.ProcessName ?? "",
                         _ => ""
                     };
                 }

@@ -278,7 +278,7 @@ public partial class MainForm : Form
         {
             // The tour counts as seen once it has started, not when it is finished; a failed write
             // means it can be offered again.
-            try { DatabaseManager.Instance.SetTourSeenVersion(1); }
+            try { DatabaseManager.Instance.SetTourSeenVersion(TourVersion); }
             catch (Exception) { }
         }
         else
@@ -294,7 +294,7 @@ public partial class MainForm : Form
     private void OfferTourIfNew()
     {
         if (!Visible || WindowState == FormWindowState.Minimized || _tour != null) return;
-        try { if (DatabaseManager.Instance.GetTourSeenVersion() >= 1) return; }
+        try { if (DatabaseManager.Instance.GetTourSeenVersion() >= TourVersion) return; }
         catch (Exception) { return; }
         // The conditions are checked again when the queued call runs, because the window may have
         // hidden, or a tour may have started, in the meantime.
@@ -352,7 +352,7 @@ public partial class MainForm : Form
     {
         // Misses count only after a balloon has appeared at least once; three misses in a row
         // remake the icon, and the count starts again.
-        if (!_balloonsWork || ++_missedBalloons < 3) return;
+        if (!_balloonsWork || ++_missedBalloons < MissedBalloonsBeforeRemake) return;
         _missedBalloons = 0;
         RemakeTrayIcon();
     }

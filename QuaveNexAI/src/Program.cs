@@ -32,7 +32,7 @@ internal static class Program
 
         // One instance per user session: a second normal launch wakes the running
         // one instead of piling up processes; a second minimized launch just exits.
-        using var mutex = new Mutex(initiallyOwned: true, @"Local\QuaveNexAI.App", out bool firstInstance);
+        using var mutex = new Mutex(initiallyOwned: true, SingleInstance.MutexName, out bool firstInstance);
         // The "Local\" prefix scopes the mutex to the user session. The using keeps it held until
         // Main returns, after Application.Run ends.
         if (!firstInstance)
