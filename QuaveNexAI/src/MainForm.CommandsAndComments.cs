@@ -741,7 +741,7 @@ public partial class MainForm : Form
                 return;
             }
 
-            var index = match.Value.Item2;
+            var index = match.Value.rowIndex;
             // An index outside the current row count, for example after the grid changed since the
             // query, is ignored and no message is shown.
             if (index < 0 || index >= _grid.RowCount)

@@ -37,7 +37,7 @@ public partial class MainForm : Form
                 // is already its grid row and no database lookup is needed.
                 positions = _checkedOnlyRecords.Select((r, i) => (r.Id, i))
                     .Where(p => _checkedIds.Contains(p.Id))
-                    .ToDictionary(p => p.Id, p => p.Item2);
+                    .ToDictionary(p => p.Id, p => p.i);
             }
             else
             {
