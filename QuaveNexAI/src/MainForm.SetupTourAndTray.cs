@@ -44,8 +44,8 @@ public partial class MainForm : Form
         // In service mode the numbers come from the service's last status, so when it stops
         // answering no stale counts are shown.
         if (!_service!.Reachable) return "Monitor service not responding";
-        ServiceStatus s2 = _service.Latest;
-        return $"Queue {s2.Queued:N0}   Written {s2.Written:N0}   Dropped {s2.Dropped:N0}";
+        ServiceStatus status = _service.Latest;
+        return $"Queue {status.Queued:N0}   Written {status.Written:N0}   Dropped {status.Dropped:N0}";
     }
 
     /// <summary>A brand-new install has nothing to monitor. Offers the setup screen once, on the first run, after the window is up (it's a modal dialog).</summary>

@@ -61,9 +61,9 @@ internal sealed partial class ReviewView : UserControl {
     _showAll = new CheckBox { Text = "Show skipped folders and temporary files", AutoSize = true, Dock = DockStyle.Right };
     _showAll.CheckedChanged += (_, _) => ShowFiles();
     new ToolTip().SetToolTip(_showAll, "Files in folders snapshots skip (" + string.Join(", ", SnapshotPolicy.BuiltInSkipFolders) + " and any you added in Settings), and files that came and went within the session. Undo leaves them as they are.");
-    Panel can = new () { Dock = DockStyle.Top, Height = 38, Padding = new Padding(0, 8, 0, 4) };
-    can.Controls.Add(_filesLabel);
-    can.Controls.Add(_showAll);
+    Panel filesBar = new () { Dock = DockStyle.Top, Height = 38, Padding = new Padding(0, 8, 0, 4) };
+    filesBar.Controls.Add(_filesLabel);
+    filesBar.Controls.Add(_showAll);
 
     _grid = new BufferedDataGridView { Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, AllowUserToDeleteRows = false, AllowUserToResizeRows = false, RowHeadersVisible = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect, MultiSelect = false, ShowCellToolTips = true, RowTemplate = { Height = 30 } };
     _grid.Columns.Add(Column("What happened", 150));
@@ -105,7 +105,7 @@ internal sealed partial class ReviewView : UserControl {
     foreach (Button button in new[] { _undoButton, _noteButton, _copyButton, _activityButton }) { button.Margin = new Padding(0, 0, 8, 0); buttons.Controls.Add(button); }
 
     Controls.Add(_grid);
-    Controls.Add(can);
+    Controls.Add(filesBar);
     Controls.Add(_note);
     Controls.Add(_header);
     Controls.Add(backBar);

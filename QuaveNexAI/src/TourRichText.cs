@@ -64,9 +64,9 @@ internal static class TourRichText
             var current = new TextLine { Height = lineHeight };
             int lineWidth = 0;
 
-            foreach (var (word, bold2, directlyFollows) in Words(paragraph))
+            foreach (var (word, wordBold, directlyFollows) in Words(paragraph))
             {
-                Font font = bold2 ? bold : regular;
+                Font font = wordBold ? bold : regular;
                 int wordWidth = TextRenderer.MeasureText(word, font, new Size(int.MaxValue, 0), Flags).Width;
 
                 // The space goes between words, but not where a `**` marker split the
@@ -81,7 +81,7 @@ internal static class TourRichText
                     x = 0;
                 }
 
-                current.Runs.Add(new PositionedRun(word, bold2, x));
+                current.Runs.Add(new PositionedRun(word, wordBold, x));
                 // lineWidth tracks the right edge of the last run, not the sum of widths, because
                 // x already includes any space.
                 lineWidth = x + wordWidth;
