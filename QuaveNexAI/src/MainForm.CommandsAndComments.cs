@@ -201,7 +201,7 @@ public partial class MainForm : Form
 
     private static ToolStripButton CreateCommandButton(string text, Image? image, string toolTip, EventHandler clickHandler)
     {
-        var button = new ToolStripButton(text, image, clickHandler)
+        return new ToolStripButton(text, image, clickHandler)
         {
             DisplayStyle = ToolStripItemDisplayStyle.ImageAndText,
             ImageTransparentColor = Color.Magenta,
@@ -214,8 +214,6 @@ public partial class MainForm : Form
             Padding = new Padding(2, 0, 2, 0),
             Margin = new Padding(1, 0, 1, 0),
         };
-
-        return button;
     }
 
     private static Bitmap CreateCommentIcon()

@@ -314,8 +314,7 @@ public partial class MainForm : Form
     private async Task DecideMonitoringModeAsync()
     {
         var status = await ServiceConnection.ProbeAsync();
-        var service = await Task.Run(GetInstalledServiceStatus);
-        _installedServiceStatus = service;
+        _installedServiceStatus = await Task.Run(GetInstalledServiceStatus);
         // The window may have closed during the awaits, so nothing is touched on a disposed form.
         if (IsDisposed)
             return;
