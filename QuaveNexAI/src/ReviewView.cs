@@ -46,7 +46,7 @@ internal sealed partial class ReviewView : UserControl {
     Visible = false;
     _headlineFont = new Font(SystemFonts.MessageBoxFont!.FontFamily, 13f);
 
-    Button back = UiStyle.CreateButton("←  Back", width: 104);
+    Button back = UiStyle.CreateButton("←  Back", width: UiStyle.StandardButtonWidth);
     back.Click += (_, _) => BackRequested?.Invoke();
     FlowLayoutPanel backBar = new () { Dock = DockStyle.Top, AutoSize = true, WrapContents = false, Margin = Padding.Empty };
     backBar.Controls.Add(back);
@@ -92,10 +92,10 @@ internal sealed partial class ReviewView : UserControl {
 
     _undoButton = UiStyle.CreateButton("Undo This Session...", width: 190);
     _undoButton.Click += async (_, _) => { try { await UndoAsync(reverse: false); } catch (Exception exc) { MessageBox.Show(this, "Couldn't undo this session: " + exc.Message, "All Report", MessageBoxButtons.OK, MessageBoxIcon.Warning); } };
-    _noteButton = UiStyle.CreateButton("Add Note...", width: 120);
+    _noteButton = UiStyle.CreateButton("Add Note...", width: UiStyle.WideButtonWidth);
     // The view reloads only when the note was saved, which picks up the new note in the header.
     _noteButton.Click += (_, _) => { if (_session is { } s && SessionActions.EditNote(FindForm(), s)) Reload(); };
-    _copyButton = UiStyle.CreateButton("Copy", width: 104);
+    _copyButton = UiStyle.CreateButton("Copy", width: UiStyle.StandardButtonWidth);
     // Copy uses the same filter as the grid, so it copies exactly the rows on screen.
     _copyButton.Click += (_, _) => { if (_session is { } s) SessionActions.Copy(FindForm(), s, _files.Where(IsListed)); };
     _activityButton = UiStyle.CreateButton("Show in Activity", width: 150);
