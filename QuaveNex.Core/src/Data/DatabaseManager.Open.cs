@@ -216,21 +216,21 @@ CREATE INDEX IF NOT EXISTS IX_UndoRunFiles_RunId ON UndoRunFiles(RunId);
 
     public readonly partial struct AttributionUpdate
     {
-        private readonly long abn;
-        private readonly DateTime abo;
-        private readonly FileAttribution abp;
+        private readonly long _fileEventId;
+        private readonly DateTime _detectedUtc;
+        private readonly FileAttribution _attribution;
 
         public AttributionUpdate(long fileEventId, DateTime detectedUtc, FileAttribution attribution)
         {
-            abn = fileEventId;
-            abo = detectedUtc;
-            abp = attribution;
+            _fileEventId = fileEventId;
+            _detectedUtc = detectedUtc;
+            _attribution = attribution;
         }
 
-        public long FileEventId => abn;
-        public DateTime DetectedUtc => abo;
-        public FileAttribution Attribution => abp;
+        public long FileEventId => _fileEventId;
+        public DateTime DetectedUtc => _detectedUtc;
+        public FileAttribution Attribution => _attribution;
 
-        public override int GetHashCode() => (abn, abo, abp).GetHashCode();
+        public override int GetHashCode() => (_fileEventId, _detectedUtc, _attribution).GetHashCode();
     }
 }

@@ -24,9 +24,9 @@ public sealed partial class DatabaseManager
 		{
 			// Equality is field by field over all three stored values, so two updates for the same
 			// event and time with different attributions are not equal.
-			return EqualityComparer<long>.Default.Equals( abn, other.abn )
-				&& EqualityComparer<DateTime>.Default.Equals( abo, other.abo )
-				&& EqualityComparer<QuaveNex.Attribution.FileAttribution>.Default.Equals( abp, other.abp );
+			return EqualityComparer<long>.Default.Equals( _fileEventId, other._fileEventId )
+				&& EqualityComparer<DateTime>.Default.Equals( _detectedUtc, other._detectedUtc )
+				&& EqualityComparer<QuaveNex.Attribution.FileAttribution>.Default.Equals( _attribution, other._attribution );
 		}
 
 		/// <summary>
