@@ -92,8 +92,8 @@ public static class TextDiff
             (int x, int y, int u, int v) = MiddleSnake(a, aStart, aMid, b, bStart, bMid);
             // A snake at either corner would not shrink the problem: the rest is emitted as
             // removed and added instead of recursing.
-            bool optimal = x == aMid && y == bMid || u == aStart && v == bStart;
-            if (optimal)
+            bool atCorner = x == aMid && y == bMid || u == aStart && v == bStart;
+            if (atCorner)
             {
                 for (int k = aStart; k < aMid; k++) script.Add((DiffKind.Removed, k, -1));
                 for (int k = bStart; k < bMid; k++) script.Add((DiffKind.Added, -1, k));
@@ -138,13 +138,13 @@ public static class TextDiff
             // forward search has reached.
             if (d > budget)
             {
-                int bestK = 0, between = -1, bestX;
+                int bestK = 0, furthest = -1, bestX;
                 for (int k = -(d - 1); k <= d - 1; k += 2)
                 {
                     // Positions are clamped to the region and diagonals leaving it are skipped, so
                     // the split point is a valid cell.
                     int cx = Math.Min(forward[origin + k], n), cy = cx - k;
-                    if (cy >= 0 && cy <= m && cx + cy > between) { between = cx + cy; bestK = k; }
+                    if (cy >= 0 && cy <= m && cx + cy > furthest) { furthest = cx + cy; bestK = k; }
                 }
                 bestX = Math.Min(forward[origin + bestK], n);
                 int bestY = bestX - bestK;
@@ -219,8 +219,8 @@ public static class TextDiff
             for (int k = 0; k < pairs; k++)
             {
                 int al = dels[k], bl = ins[k];
-                var (x, m1, m2, y) = ChangedSpan(a[al], b[bl]);
-                rows.Add(new DiffRow(DiffKind.Changed, al + 1, a[al], bl + 1, b[bl], x, m1, m2, y));
+                var (leftStart, leftLength, rightStart, rightLength) = ChangedSpan(a[al], b[bl]);
+                rows.Add(new DiffRow(DiffKind.Changed, al + 1, a[al], bl + 1, b[bl], leftStart, leftLength, rightStart, rightLength));
             }
             foreach (int al in dels.Skip(pairs)) rows.Add(new DiffRow(DiffKind.Removed, al + 1, a[al], null, null, 0, 0, 0, 0));
             foreach (int bl in ins.Skip(pairs)) rows.Add(new DiffRow(DiffKind.Added, null, null, bl + 1, b[bl], 0, 0, 0, 0));
@@ -234,7 +234,7 @@ public static class TextDiff
 
     /// <summary>The common prefix and suffix of a changed pair, so the view can shade only the part
     /// that differs while keeping a plain line gutter.</summary>
-    public static (int Start, int LeftEnd, int RightStart, int End) ChangedSpan(string left, string right)
+    public static (int LeftStart, int LeftLength, int RightStart, int RightLength) ChangedSpan(string left, string right)
     {
         int prefix = 0;
         while (prefix < left.Length && prefix < right.Length && left[prefix] == right[prefix]) prefix++;
