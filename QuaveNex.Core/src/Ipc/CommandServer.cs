@@ -310,8 +310,8 @@ public sealed class CommandServer : IAsyncDisposable
             {
                 try
                 {
-                    using IEnumerator<string> _ = Directory.EnumerateFileSystemEntries(folder).GetEnumerator();
-                    _.MoveNext();
+                    using IEnumerator<string> entries = Directory.EnumerateFileSystemEntries(folder).GetEnumerator();
+                    entries.MoveNext();
                     allowed = true;
                 }
                 catch (Exception ex) when (ex is UnauthorizedAccessException or IOException or System.Security.SecurityException)
