@@ -12,7 +12,7 @@ public sealed partial class DatabaseManager
     /// </summary>
     private static FileEventRecord MapReaderToRecord(SqliteDataReader reader)
     {
-        var record = new FileEventRecord
+        return new FileEventRecord
         {
             Id = reader.GetInt64(0),
             FileName = reader.GetString(1),
@@ -40,8 +40,6 @@ public sealed partial class DatabaseManager
                 ? reader.GetString(CommentPreviewOrdinal)
             : null
         };
-
-        return record;
     }
 
     private static string MapSortColumnToSqlColumn(string propertyName)

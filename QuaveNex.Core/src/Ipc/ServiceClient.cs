@@ -41,8 +41,7 @@ public sealed class ServiceClient : IDisposable
     /// </summary>
     public ServiceStatus? GetStatus()
     {
-        ServiceResponse? response = Send(ServiceCommands.Status);
-        return response?.Status;
+        return Send(ServiceCommands.Status)?.Status;
     }
 
     /// <summary>Sends a command and returns the response, or null if the service couldn't be reached.</summary>
