@@ -1,6 +1,6 @@
 namespace QuaveNex.Data;
 
-/// <summary>The single beta usage report — recording window, agents, session counts (FR-G4, FR-I1).</summary>
+/// <summary>The single beta usage report — recording window, agents, session counts.</summary>
 public sealed record BetaReportCounts(
     System.DateTime? RecordingSinceUtc,
     IReadOnlyList<BetaReportFolder> Folders,

@@ -1,7 +1,7 @@
 namespace QuaveNex.Data;
 
 /// <summary>
-/// One stored burst window (FR-C7) — the persisted detail of a window of
+/// One stored burst window — the persisted detail of a window of
 /// changes in a watched folder.
 /// </summary>
 public sealed record BurstRecord(
@@ -22,7 +22,7 @@ public sealed record BurstRecord(
 }
 
 /// <summary>
-/// One (process, agent, session) sub-group of a burst window (FR-C10) — used
+/// One (process, agent, session) sub-group of a burst window — used
 /// by the details step-out to break a big burst down by which tool/session
 /// actually did the changing.
 /// </summary>

@@ -233,7 +233,7 @@ public sealed partial class DatabaseManager
 
     private static void EnsureSnapshotSchema(SqliteConnection conn)
     {
-        // Snapshot columns (3.14), added in place so an upgrading install keeps its
+        // Snapshot columns, added in place so an upgrading install keeps its
         // history: FileVersions rows gain file facts, and MonitoredFolders gains
         // the per-folder Snapshots switch (opt-in, default off).
         EnsureColumnExists(conn, "FileVersions", "SizeBytes", "INTEGER");
@@ -572,7 +572,7 @@ public sealed partial class DatabaseManager
         using var tx = conn.BeginTransaction();
         using var cmd = conn.CreateCommand();
         cmd.Transaction = tx;
-        // Every file-version capture is an undo snapshot (3.14), so clearing the
+        // Every file-version capture is an undo snapshot, so clearing the
         // undo history also clears the capture rows and the store accounting.
         // SnapshotsFromUtc resets so the promise restarts from here.
         cmd.CommandText = "DELETE FROM FileVersions;\n" +
@@ -744,7 +744,7 @@ public sealed partial class DatabaseManager
 
     private static void EnsureUndoSchema(SqliteConnection conn)
     {
-        // Landmark window (3.19): when this folder's undo promise started.
+        // Landmark window: when this folder's undo promise started.
         EnsureColumnExists(conn, "MonitoredFolders", "SnapshotsFromUtc", "TEXT");
 
         using var index = conn.CreateCommand();

@@ -1,7 +1,7 @@
 namespace QuaveNex.Models;
 
 /// <summary>
-/// One process-name-to-agent mapping (#87).
+/// One process-name-to-agent mapping.
 /// </summary>
 public class AgentRule
 {
@@ -38,7 +38,7 @@ public class AgentRule
     public bool Enabled { get; set; } = true;
 
     /// <summary>
-    /// #69: marks an image that alone cannot identify the responsible program.
+    /// Marks an image that alone cannot identify the responsible program.
     /// </summary>
     public bool EditorAmbiguous { get; set; }
 

@@ -40,13 +40,13 @@ public class FileEventRecord
     public string? ProcessChain { get; set; }
 
     /// <summary>
-    /// #87: the AI coding agent the blamed process belongs to (e.g. "Claude Code"), null for
+    /// The AI coding agent the blamed process belongs to (e.g. "Claude Code"), null for
     /// any non-agent change. Resolved against the editable <c>AgentRule</c> table.
     /// </summary>
     public string? AgentName { get; set; }
 
     /// <summary>
-    /// #69: true means more than one enabled catalogue rule matches the process image, so the
+    /// True means more than one enabled catalogue rule matches the process image, so the
     /// responsible program cannot be identified from the image name alone.
     /// </summary>
     public bool EditorAmbiguous { get; set; }

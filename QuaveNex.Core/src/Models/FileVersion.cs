@@ -1,7 +1,7 @@
 namespace QuaveNex.Models;
 
 /// <summary>
-/// One archived state of a file (PRD-3). A manifest row - a thin pointer into the
+/// One archived state of a file. A manifest row - a thin pointer into the
 /// content-addressed blob store (<see cref="Hash"/> is a reference, NEVER a path).
 /// Append-only; denormalised path/times so the version list reads off the manifest
 /// without a blob read. The DB's <c>file_versions</c> keyset contract.
@@ -26,14 +26,14 @@ public sealed record FileVersion(
     public const string Absent  = "absent";
     public const string Skipped = "skipped";
     /// <summary>
-    /// PRD-12: a version <see cref="QuaveNex.Services.IVersionRetention"/> pruned
+    /// A version <see cref="QuaveNex.Services.IVersionRetention"/> pruned
     /// because it exceeded the plan's per-file keepMax cap. Like 'skipped' it has NO
     /// content (its hash was dereffed; the orphaned blob is swept) but it is NOT a
     /// read-side restore fallback - its content is gone on purpose.
     /// </summary>
     public const string Evicted = "evicted";
     /// <summary>
-    /// A recorded directory (PRD-12) - the archive marks a folder so the dual-save file
+    /// A recorded directory - the archive marks a folder so the dual-save file
     /// view can list the folders that live beside the time-shot content. NO content,
     /// exactly like 'skipped'/'evicted' ('folder' is in NEITHER is-present kind);
     /// FirstHashForPath already filters Kind<>Version, so a folder row can never be a

@@ -22,7 +22,7 @@ public class MonitoredFolder
     public bool IsSystemAutoAdded { get; set; }
 
     /// <summary>
-    /// Phase-2b (PRD): per-folder time-shot switch (v4 column). OFF by default - a folder is
+    /// Per-folder time-shot switch. OFF by default - a folder is
     /// only archived once the user turns this on (the consented default for NetworkHome;
     /// Public is forced OFF by the watcher). Distinct from <see cref="SendAlerts"/>: a folder
     /// can alert on change without being archived/versioned.
@@ -30,14 +30,14 @@ public class MonitoredFolder
     public bool Snapshots { get; set; }
 
     /// <summary>
-    /// Phase-2b (PRD): per-folder time-shot cutoff (v4 column). null = "from when I turned it
-    /// on" (the file-empty rule then supplies the cutoff, PRD-1), which is what the UX offers.
+    /// Per-folder time-shot cutoff. null = "from when I turned it
+    /// on" (the file-empty rule then supplies the cutoff), which is what the UX offers.
     /// </summary>
     public DateTime? SnapshotsFromUtc { get; set; }
 
     /// <summary>
-    /// Phase-2b (PRD): "don't ask again" for the per-folder prompt the watcher shows on the
-    /// first change in an ask-state folder (v4 column). OFF by default.
+    /// "Don't ask again" for the per-folder prompt the watcher shows on the
+    /// first change in an ask-state folder. OFF by default.
     /// </summary>
     public bool SnapshotPromptOff { get; set; }
 }
