@@ -1,6 +1,6 @@
 namespace QuaveNex.Services;
 
-// src/QuaveNex.Core/Services/SystemFolderScanner.cs — #50
+// src/QuaveNex.Core/Services/SystemFolderScanner.cs
 //
 // Finds directories worth excluding on Windows: the well-known built-in locations that exist on
 // every install, plus any top-level folder on a fixed drive that carries the FILE_ATTRIBUTE_SYSTEM

@@ -1,6 +1,6 @@
 namespace QuaveNex.Services;
 
-// src/QuaveNex.Core/Services/SystemPathHelper.cs — #50
+// src/QuaveNex.Core/Services/SystemPathHelper.cs
 //
 // Tells whether a path, file or directory, has FILE_ATTRIBUTE_SYSTEM set, so that such paths can
 // be excluded when folders are walked. One helper so every place that walks folders applies the

@@ -5,7 +5,7 @@ using QuaveNex.Data;
 
 namespace QuaveNex.Services;
 
-// src/QuaveNex.Core/Services/UpdateCheck.cs — has a newer build come out? (#80)
+// src/QuaveNex.Core/Services/UpdateCheck.cs — has a newer build come out?
 //
 // The manifest is a static JSON file, fetched from ManifestUrl or read from a local file named
 // by QUAVENEX_UPDATE_JSON. Versions compare on three components (Major.Minor.Build): the
