@@ -141,7 +141,7 @@ public sealed partial class UndoRunner
         if (run.ReversedByRunId is not null)
             throw new InvalidOperationException("That undo has already been undone.");
 
-        long fwd = _db.StartUndoRun(run.AgentSessionId, runId, userName);
+        long reverseRunId = _db.StartUndoRun(run.AgentSessionId, runId, userName);
         var results = new List<UndoFileResult>();
 
         // Folders the undo removed are made again first, parents before
@@ -154,14 +154,14 @@ public sealed partial class UndoRunner
         {
             var (result, after, movedTo) = ReverseStep(step);
             results.Add(result);
-            _db.AddUndoRunFile(fwd, step.Path, "Reverse" + step.Action, result.Outcome.ToString(), result.Detail,
+            _db.AddUndoRunFile(reverseRunId, step.Path, "Reverse" + step.Action, result.Outcome.ToString(), result.Detail,
                 step.Action == nameof(UndoAction.Move) ? step.Path : null, after, movedTo);
         }
 
         // Marking the run as reversed lets a second reverse of the same undo be refused above.
-        _db.MarkUndoRunReversed(runId, fwd);
-        var fwdRun = run.AgentSessionId is { } s ? _db.GetAgentSession(s) : null;
-        return Finish(fwd, run.AgentSessionId, fwdRun?.Agent ?? "agent", userName, results, undone: false);
+        _db.MarkUndoRunReversed(runId, reverseRunId);
+        var session = run.AgentSessionId is { } s ? _db.GetAgentSession(s) : null;
+        return Finish(reverseRunId, run.AgentSessionId, session?.Agent ?? "agent", userName, results, undone: false);
     }
 
     /// <summary>Carries out one step of a plan, if the file is still as the preview saw it.</summary>
@@ -347,15 +347,15 @@ public sealed partial class UndoRunner
                 step.Action == nameof(UndoAction.Remove)
                     ? "Too large to have been copied; it is in the Recycle Bin, if you want it back."
                     : "Too large to have been copied, so it can't be put back."), null, null);
-        var agents = hash["sha256:".Length..];
-        var content = Fetch(step.Path, agents);
+        var agentHash = hash["sha256:".Length..];
+        var content = Fetch(step.Path, agentHash);
         if (content is null)
             return (result(UndoOutcome.Failed,
                 "Its version from before the undo couldn't be fetched from the snapshot store."), null, null);
         // No expected state here: a reverse checked the file at the step before, so the result of
         // this write is not checked.
         WriteReplacing(step.Path, content);
-        return (result(UndoOutcome.Done, "Back as the agent left it."), step.After, "sha256:" + agents);
+        return (result(UndoOutcome.Done, "Back as the agent left it."), step.After, "sha256:" + agentHash);
     }
 
     private UndoRunResult Finish(
