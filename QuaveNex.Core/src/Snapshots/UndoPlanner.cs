@@ -249,12 +249,12 @@ public sealed partial class UndoPlanner
     {
         // Entries the undo itself takes away: removed files, sources of moves back, and folders
         // already planned for removal.
-        var still = new HashSet<string>(items.Where(i => i.Action == UndoAction.Remove).Select(i => i.Path)
-                                             .Concat(items.Where(i => i.Action == UndoAction.Move).Select(i => i.MoveFrom!)),
+        var goingAway = new HashSet<string>(items.Where(i => i.Action == UndoAction.Remove).Select(i => i.Path)
+                                                 .Concat(items.Where(i => i.Action == UndoAction.Move).Select(i => i.MoveFrom!)),
             StringComparer.OrdinalIgnoreCase);
         // Files the undo writes into place; a folder holding any of them stays.
         var files = items.Where(i => i.Action is UndoAction.Revert or UndoAction.Restore or UndoAction.Move).Select(i => i.Path).ToList();
-        // Longest paths first, so a child folder planned for removal is already in "still" when
+        // Longest paths first, so a child folder planned for removal is already in "goingAway" when
         // its parent is checked.
         foreach (var folder in createdFolders.OrderByDescending(f => f.Length))
         {
@@ -264,13 +264,13 @@ public sealed partial class UndoPlanner
             {
                 // Empty means every entry now inside is going away and no restored or moved file
                 // lands under it.
-                empty = Directory.EnumerateFileSystemEntries(folder).All(still.Contains) &&
+                empty = Directory.EnumerateFileSystemEntries(folder).All(goingAway.Contains) &&
                         !files.Any(p => p.StartsWith(folder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { continue; }
             if (!empty) continue;
             items.Add(new UndoPlanItem(folder, UndoAction.RemoveFolder, "Folder created by the session; removed, as undo leaves it empty.", null, null, null, null, null, null, null));
-            still.Add(folder);
+            goingAway.Add(folder);
         }
     }
 
