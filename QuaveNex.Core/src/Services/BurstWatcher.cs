@@ -146,8 +146,8 @@ public sealed class BurstWatcher(DatabaseManager db, Action<string> log, TimeSpa
             {
                 // The cooldown is per folder, process and agent, so a different agent in the same
                 // folder is still reported.
-                if (_lastBurst.TryGetValue(key, out var lastEmailed)
-                    && nowUtc - lastEmailed < Cooldown)
+                if (_lastBurst.TryGetValue(key, out var lastReported)
+                    && nowUtc - lastReported < Cooldown)
                 {
                     continue; // already reported within the cooldown
                 }
