@@ -171,17 +171,17 @@ public sealed class ProcessTracker
     {
         // This holds the parent PIDs of processes still running, not their own PIDs. Prune uses it
         // to keep exited parents that a live child still points to.
-        var alive = new HashSet<int>();
+        var liveParents = new HashSet<int>();
         foreach (var process in _processes.Values)
             if (process.ExitedUtc is null)
-                alive.Add(process.ParentPid);
+                liveParents.Add(process.ParentPid);
 
         var removed = 0;
         // This removes only if the entry is still the same instance. If a reused PID was re-added
         // by OnStart since the scan began, the new entry is left alone.
         foreach (var process in _processes.Values)
             if (process.ExitedUtc is { } exitedUtc && nowUtc - exitedUtc > KeepExitedFor
-                && !alive.Contains(process.Pid) && _processes.TryRemove(new KeyValuePair<int, ProcessInfo>(process.Pid, process)))
+                && !liveParents.Contains(process.Pid) && _processes.TryRemove(new KeyValuePair<int, ProcessInfo>(process.Pid, process)))
                 removed++;
         // The count covers this pass only. Entries kept as parents of live processes are
         // reconsidered once those children exit.
