@@ -59,7 +59,7 @@ public sealed partial class UndoRunner
             if (!IsChange(action))
             {
                 // A conflict nobody forces: the agent's own later work stands.
-                result = Skip(item, action, item.Action == UndoAction.Conflict ? item.Detail : item.Detail);
+                result = Skip(item, action, item.Detail);
             }
             else if (keepSet.Contains(item.Path))
             {
