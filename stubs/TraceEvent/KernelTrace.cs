@@ -27,7 +27,7 @@ namespace Microsoft.Diagnostics.Tracing.Session
 
         public string SessionName { get; }
         public bool StopOnDispose { get; set; }
-        public Tracing.KernelTraceSource Source { get; } = new();
+        public Tracing.ETWTraceEventSource Source { get; } = new();
         public int EventsLost => Source.EventsLost;
 
         /// <summary>Whether this process may trace the kernel: here, whether it runs as root.</summary>
@@ -52,7 +52,7 @@ namespace Microsoft.Diagnostics.Tracing.Session
 namespace Microsoft.Diagnostics.Tracing
 {
     /// <summary>Reads fanotify, the process connector and /proc, and raises what it finds as the kernel parser's events.</summary>
-    public sealed class KernelTraceSource
+    public sealed class ETWTraceEventSource
     {
         private const uint FanCloexec = 0x1, FanReportDfidName = 0xC00;
         private const uint FanMarkAdd = 0x1, FanMarkFilesystem = 0x100;
