@@ -323,7 +323,7 @@ public sealed class LogReader
         // Entries are separated by ';', with blanks and surrounding spaces dropped, so "bin;
         // obj;;" gives bin and obj.
         var folders = value.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        return SnapshotPolicy.Create(26214400L, folders, Array.Empty<string>(), 7, 2147483648L);
+        return SnapshotPolicy.Create(SnapshotPolicy.DefaultMaxFileBytes, folders, Array.Empty<string>(), SnapshotPolicy.DefaultKeepDays, SnapshotPolicy.DefaultMaxStoreBytes);
     }
 
     private static JsonObject WithMore(JsonArray rows, int limit, string what, string order)
