@@ -109,7 +109,7 @@ public static class UndoSelfTest
         // The 64 KB store limit sits below huge.bin's 100 KB, so no earlier copy of that file is
         // kept and check 14 expects SkippedTooLarge.
         db.SetSnapshotLimits(maxFileBytes: 64 * 1024, userSkipFolders: [], userSkipExtensions: [],
-            keepDays: 7, maxStoreBytes: 2L * 1024 * 1024 * 1024);
+            keepDays: SnapshotPolicy.DefaultKeepDays, maxStoreBytes: SnapshotPolicy.DefaultMaxStoreBytes);
         string Ws(string rel) => Path.Combine(workspace, rel);
         void WriteFile(string rel, string text)
         {
