@@ -215,12 +215,10 @@ public static class AttributionBenchmark
             Out($"  B. idle, tracing ON:         {ambient}");
 
             // ------------------------------------------------------------- 3 & 4. the work
-            var steadyProbes = new List<long>();
-            var steady = MeasureWithProbes(etw, watch, "c", () => RunAgent(watch, "c", "steady"), out steadyProbes);
+            var steady = MeasureWithProbes(etw, watch, "c", () => RunAgent(watch, "c", "steady"), out var steadyProbes);
             Out($"  C. steady load, tracing ON:  {steady}");
 
-            var burstProbes = new List<long>();
-            var burst = MeasureWithProbes(etw, watch, "d", () => RunAgent(watch, "d", "burst"), out burstProbes);
+            var burst = MeasureWithProbes(etw, watch, "d", () => RunAgent(watch, "d", "burst"), out var burstProbes);
             Out($"  D. burst, tracing ON:        {burst}");
 
             // Let the pipeline and the backfill drain, then look at the database.
@@ -372,7 +370,7 @@ public static class AttributionBenchmark
         var steady = mode == "steady";
 
         // The steady run's file count follows from its rate and duration.
-        var files = steady ? (int)((double)SteadyRate * SteadyTime.TotalSeconds * 0.7) : BurstFiles;
+        var files = steady ? (int)(SteadyRate * SteadyTime.TotalSeconds * 0.7) : BurstFiles;
 
         var performed = 0;
         var clock = Stopwatch.StartNew();
