@@ -6,26 +6,26 @@ internal class Program
     {
         if (args.Length > 0 && args[0] == "--attribution-selftest")
         {
-            return global::QuaveNex.Service.AttributionSelfTest.Run(args.Length > 1 ? args[1] : null);
+            return AttributionSelfTest.Run(args.Length > 1 ? args[1] : null);
         }
         if (args.Length > 0 && args[0] == "--undo-selftest")
         {
-            return QuaveNex.Service.UndoSelfTest.Run(args.Length > 1 ? args[1] : null);
+            return UndoSelfTest.Run(args.Length > 1 ? args[1] : null);
         }
 
         if (args.Length > 0 && args[0] == "--attribution-bench")
         {
-            return QuaveNex.Service.AttributionBenchmark.Run(args.Length > 1 ? args[1] : null);
+            return AttributionBenchmark.Run(args.Length > 1 ? args[1] : null);
         }
 
         if (args.Length > 3 && args[0] == "--attribution-bench-agent")
         {
-            return QuaveNex.Service.AttributionBenchmark.Agent(args[1], args[2], args[3]);
+            return AttributionBenchmark.Agent(args[1], args[2], args[3]);
         }
 
         if (args.Length > 0 && args[0] == "--attribution-probe")
         {
-            return QuaveNex.Service.AttributionProbe.Run(args.Length > 1 ? args[1] : null, args.Length > 2 ? args[2] : null);
+            return AttributionProbe.Run(args.Length > 1 ? args[1] : null, args.Length > 2 ? args[2] : null);
         }
 
         var builder = Host.CreateApplicationBuilder(args);

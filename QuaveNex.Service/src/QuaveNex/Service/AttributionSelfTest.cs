@@ -96,7 +96,7 @@ public static class AttributionSelfTest
             // Polls each write for up to five seconds; a timeout is recorded as about 5000 ms
             // rather than failing, and the check comes from the latency line.
             while (timer.ElapsedMilliseconds < 5000 &&
-                   etw.Attribute(file, null, QuaveNex.Models.FileChangeType.Created, DateTime.UtcNow) is null)
+                   etw.Attribute(file, null, FileChangeType.Created, DateTime.UtcNow) is null)
             {
                 Thread.Sleep(10);
             }
@@ -133,54 +133,54 @@ public static class AttributionSelfTest
         FileAttribution? Attribute(string name, FileChangeType type, string? oldName) =>
             etw.Attribute(Path.Combine(watch, name), oldName is null ? null : Path.Combine(watch, oldName), type, now);
 
-        var agentCreate = Attribute("a.txt", QuaveNex.Models.FileChangeType.Created, null);
+        var agentCreate = Attribute("a.txt", FileChangeType.Created, null);
         Check("agent's create is credited to the agent", agentCreate?.AgentName == "SelfTest Agent", Describe(agentCreate));
 
-        var agentAppend = Attribute("a.txt", QuaveNex.Models.FileChangeType.Modified, null);
+        var agentAppend = Attribute("a.txt", FileChangeType.Modified, null);
         Check("agent's append is credited to the agent", agentAppend?.AgentName == "SelfTest Agent", Describe(agentAppend));
 
-        var agentRename = Attribute("b.txt", QuaveNex.Models.FileChangeType.Renamed, "a.txt");
+        var agentRename = Attribute("b.txt", FileChangeType.Renamed, "a.txt");
         Check("agent's rename (looked up by its old name) is credited", agentRename?.AgentName == "SelfTest Agent", Describe(agentRename));
 
-        var agentDelete = Attribute("b.txt", QuaveNex.Models.FileChangeType.Deleted, null);
+        var agentDelete = Attribute("b.txt", FileChangeType.Deleted, null);
         Check("agent's delete is credited", agentDelete?.AgentName == "SelfTest Agent", Describe(agentDelete));
 
-        var grandchild = Attribute("c.txt", QuaveNex.Models.FileChangeType.Created, null);
+        var grandchild = Attribute("c.txt", FileChangeType.Created, null);
         Check("grandchild (agent -> powershell -> cmd) is credited, program cmd.exe",
               grandchild is { AgentName: "SelfTest Agent", ProcessName: "cmd.exe" }, Describe(grandchild));
 
-        var renamedAway = Attribute("d-new.txt", QuaveNex.Models.FileChangeType.Renamed, "d-old.txt");
-        var afterRename = Attribute("d-new.txt", QuaveNex.Models.FileChangeType.Created, null);
+        var renamedAway = Attribute("d-new.txt", FileChangeType.Renamed, "d-old.txt");
+        var afterRename = Attribute("d-new.txt", FileChangeType.Created, null);
         // The rename must be credited first; the Created lookup on the new name then relies on
         // that.
         Check("after a rename is credited, reports about the new name are credited too",
               renamedAway?.AgentName == "SelfTest Agent" && afterRename?.AgentName == "SelfTest Agent",
               Describe(afterRename));
 
-        var createdInside = Attribute("sub", QuaveNex.Models.FileChangeType.Created, null);
+        var createdInside = Attribute("sub", FileChangeType.Created, null);
         Check("a folder the agent created is credited", createdInside?.AgentName == "SelfTest Agent", Describe(createdInside));
 
-        var movedIn = Attribute(Path.Combine("sub", "e-moved.txt"), QuaveNex.Models.FileChangeType.Created, null);
+        var movedIn = Attribute(Path.Combine("sub", "e-moved.txt"), FileChangeType.Created, null);
         // A move to another folder reaches the watcher as Created at the new path, so it is looked
         // up without an old name.
         Check("a file moved into another folder: its new name is credited (the watcher reports Created)",
               movedIn?.AgentName == "SelfTest Agent", Describe(movedIn));
 
-        var own = Attribute("control.txt", QuaveNex.Models.FileChangeType.Created, null);
+        var own = Attribute("control.txt", FileChangeType.Created, null);
         Check("this program's own write: found, but no agent",
               own is not null && own.AgentName is null &&
               own.ProcessName.Equals(Path.GetFileName(Environment.ProcessPath), StringComparison.OrdinalIgnoreCase), Describe(own));
 
         Check("QuaveNex's own data folder is ignored",
               etw.Attribute(Path.Combine(dataFolder, "QuaveNex.db-journal"), null,
-                            QuaveNex.Models.FileChangeType.Created, now) is null, "no match");
+                            FileChangeType.Created, now) is null, "no match");
         Check("paths outside the monitored folders are ignored",
               etw.Attribute(Path.Combine(dir, "outside.txt"), null,
-                            QuaveNex.Models.FileChangeType.Created, now) is null, "no match");
+                            FileChangeType.Created, now) is null, "no match");
         // One minute after the write lies outside the matching window, so no match is expected.
         Check("a report far from the change in time does not match",
               etw.Attribute(controlFile, null,
-                            QuaveNex.Models.FileChangeType.Created, now.AddMinutes(1)) is null, "no match");
+                            FileChangeType.Created, now.AddMinutes(1)) is null, "no match");
 
         var touched = Path.Combine(watch, "c.txt");
         // The creation time points the earlier lookup at the agent's grandchild write instead of
@@ -190,8 +190,8 @@ public static class AttributionSelfTest
         var touchedAt = DateTime.UtcNow;
         // Waits so the append's kernel events are recorded before both lookups run.
         Thread.Sleep(2500);
-        var earlier = etw.Attribute(touched, null, QuaveNex.Models.FileChangeType.Created, createdAt);
-        var later = etw.Attribute(touched, null, QuaveNex.Models.FileChangeType.Modified, touchedAt);
+        var earlier = etw.Attribute(touched, null, FileChangeType.Created, createdAt);
+        var later = etw.Attribute(touched, null, FileChangeType.Modified, touchedAt);
         Check("a later touch by another program does not hide the earlier one",
               earlier is { AgentName: "SelfTest Agent", ProcessName: "cmd.exe" } && later is { AgentName: null },
               "earlier: " + Describe(earlier) + " | later: " + Describe(later));

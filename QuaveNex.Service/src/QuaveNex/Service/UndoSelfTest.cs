@@ -294,7 +294,7 @@ public static class UndoSelfTest
             Check("2. the preview changes nothing", Read("existing.txt")!.Contains("agent was here") &&
                 File.Exists(Ws("grandchild.txt")), "as the agent left it");
 
-            QuaveNex.Snapshots.UndoPlanItem Item(string rel) =>
+            UndoPlanItem Item(string rel) =>
                 plan.Items.First(i => i.Path.Equals(Ws(rel), StringComparison.OrdinalIgnoreCase));
             Check("12. a file changed without a record is a conflict",
                 Item("unrecorded.txt").Action == UndoAction.Conflict, Item("unrecorded.txt").Detail);
